@@ -1,0 +1,14 @@
+using UnityEngine;
+using System.Diagnostics;
+
+public class LaunchGameButton : MonoBehaviour
+{
+	internal void Launch()
+	{
+		Debug.Log("Launching Dark Souls");
+		Messages.SendFeedback("Starting Dark Souls..");
+		
+		// Hands the Steam URL to the OS shell and returns without waiting for the game.
+		Process.Start("steam://rungameid/211420");
+	}
+}

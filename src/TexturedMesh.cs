@@ -1,0 +1,6 @@
+using UnityEngine;
+public class TexturedMesh : MonoBehaviour
+{
+    public string MaterialName;
+    public string MaterialPath;
+}
