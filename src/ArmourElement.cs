@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Type = System.Type;
+using DSMapLoader;
 
 /// <summary>
 /// Represents any item of head/body/hand/leg armour.

@@ -145,8 +145,8 @@ public class Bnd
             var oldPos = reader.BaseStream.Position;
             reader.BaseStream.Position = rootPos;
             // Copies the header plus entry data; this assumes entries lie packed after the header
-            // in order.
-            var bytes = reader.ReadBytes(headerSize + entrySizeAccumulation);
+            // in order, the first after up to 16 bytes of padding.
+            var bytes = reader.ReadBytes(headerSize + 16 + entrySizeAccumulation);
             reader.BaseStream.Position = oldPos;
 
             return new Bnd(bytes)

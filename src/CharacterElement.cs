@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Object = System.Object;
+using DSMapLoader;
 
 /// <summary>
 /// Represents an in-game character.

@@ -355,10 +355,10 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 		{
 			UnityEngine.Debug.LogWarning(string.Format("Collada: No material defined for {0} primitive!", GetType()));
 			// With no material, falls back to the plain diffuse shader and the default texture.
-			Material material=new Material(Shader.Find("DarkSouls/Phn_Dif____________Csd"));
-			smr.sharedMaterial=material;
-			material.mainTexture=UnitySingleton<TextureCache>.Instance.DefaultTexture;
-			HydrateTexturedMesh(texturedMesh, material);
+			Material defaultMaterial=new Material(Shader.Find("DarkSouls/Phn_Dif____________Csd"));
+			smr.sharedMaterial=defaultMaterial;
+			defaultMaterial.mainTexture=UnitySingleton<TextureCache>.Instance.DefaultTexture;
+			HydrateTexturedMesh(texturedMesh, defaultMaterial);
 			return;
 		}
 

@@ -1,10 +1,10 @@
 using UnityEngine;
 using System.Collections;
 using Object = UnityEngine.Object;
-using DarkUnity;
 using System.IO;
 using System;
 using System.Collections.Generic;
+using DSMapLoader;
 
 /// <summary>
 /// Loads a part onto the shared c0000 skeleton under a chosen root; weapons and shields are

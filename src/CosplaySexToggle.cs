@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using com.ootii.Messages;
 using UnityEngine;
+using DSMapLoader;
 
 public class CosplaySexToggle : MonoBehaviour
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DSMapLoader;
 
 /// <summary>
 /// Lazy singleton through Instance; the protected constructor blocks outside creation.

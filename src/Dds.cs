@@ -1317,13 +1317,13 @@ public class Dds
         pOutNormal.y = pColor.y < 0.0f ? 0.0f : pColor.y > 1.0f ? 1.0f : pColor.y;
         pOutNormal.z = pColor.z < 0.0f ? 0.0f : pColor.z > 1.0f ? 1.0f : pColor.z;
 
-        // Worked numbers: an x of 1 gives (261120 - 528) / 8415 = 30.97, which truncates to 30. A
-        // y of 1 gives (1044480 - 2080) / 16575 = 62.9, which truncates to 62. An input of 0 gives
-        // a small negative value that truncates to 0.
+        // Worked numbers: an x of 1 gives (261120 - 528) / 8415 = 30.97, which rounds to 31. A
+        // y of 1 gives (1044480 - 2080) / 16575 = 62.9, which rounds to 63. An input of 0 gives
+        // a small negative value that rounds to 0.
         ushort w1 = (ushort)(
-            (((int)(((pOutNormal.x * 261120f) - 528f) / 8415f)) << 11) |
-            (((int)(((pOutNormal.y * 1044480f) - 2080f) / 16575f)) << 5) |
-            (((int)(((pOutNormal.z * 261120f) - 528f) / 8415f)) << 0)
+            (((int)(((pOutNormal.x * 261120f) - 528f) / 8415f + 0.5f)) << 11) |
+            (((int)(((pOutNormal.y * 1044480f) - 2080f) / 16575f + 0.5f)) << 5) |
+            (((int)(((pOutNormal.z * 261120f) - 528f) / 8415f + 0.5f)) << 0)
         );
 
 
@@ -1680,9 +1680,9 @@ public class Dds
             vector.z = pixels[i].b;
 
             // round the values towards 5:6:5 precision
-            pData[i].x = (float)((vector.x * 31.0f + 0.5f) * 1.0f / 31.0f);
-            pData[i].y = (float)((vector.y * 63.0f + 0.5f) * 1.0f / 63.0f);
-            pData[i].z = (float)((vector.z * 31.0f + 0.5f) * 1.0f / 31.0f);
+            pData[i].x = (float)((int)(vector.x * 31.0f + 0.5f) * 1.0f / 31.0f);
+            pData[i].y = (float)((int)(vector.y * 63.0f + 0.5f) * 1.0f / 63.0f);
+            pData[i].z = (float)((int)(vector.z * 31.0f + 0.5f) * 1.0f / 31.0f);
             pData[i].w = 1.0f;
         }
 

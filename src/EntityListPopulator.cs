@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using com.ootii.Messages;
 using UnityEngine;
+using DSMapLoader;
 
 /// <summary>
 /// Shows a fixed pool of ten rows over one of several element lists and reuses them while scrolling

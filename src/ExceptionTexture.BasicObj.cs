@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DSMapLoader;
 
 public class ExceptionTexture_BasicObj : ExceptionTexture
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DSMapLoader;
 
 internal class ExceptionTexture_Bnd : ExceptionTexture
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using DSMapLoader;
 
 public class ExceptionTexture_Chr : ExceptionTexture
 {

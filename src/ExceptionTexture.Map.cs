@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using DSMapLoader;
 
 public class ExceptionTexture_Map : ExceptionTexture
 {

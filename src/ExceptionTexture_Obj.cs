@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using DSMapLoader;
 
 /// <summary>
 /// Texture source for one object: the texture package stored at index 100 inside that object's

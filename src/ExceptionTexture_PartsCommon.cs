@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using DSMapLoader;
 
 /// <summary>
 /// Texture source for the shared parts packages; each flag set in the given value adds one package,

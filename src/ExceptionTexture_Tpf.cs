@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using DSMapLoader;
 
 /// <summary>
 /// Texture source for a list of package files under one lookup key; the list may be empty, which

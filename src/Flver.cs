@@ -114,10 +114,10 @@ public class Flver
         _hitboxCount = reader.ReadInt32();
         uint materialCount = reader.ReadUInt32();
         uint boneCount = reader.ReadUInt32();
-        uint vertexIndexCount = reader.ReadUInt32();
-        // The file stores the vertex info count before the mesh count, and Serialize writes them
-        // in the opposite order.
         uint meshCount = reader.ReadUInt32();
+        // The file stores the mesh count before the vertex info count, the order Serialize writes
+        // them in.
+        uint vertexIndexCount = reader.ReadUInt32();
 
         _bba = reader.ReadVector3();
         _bbb = reader.ReadVector3();
@@ -368,8 +368,7 @@ public class Flver
 				writer.Write(_hitboxCount);
 				writer.Write(Materials.Length);
 				writer.Write(Bones.Length);
-				// The mesh count comes before the vertex info count here, which is the reverse of
-				// the read order.
+				// The mesh count comes before the vertex info count, as Deserialize reads them.
 				writer.Write(Meshes.Length);
 				writer.Write(VertexInfos.Length);
 				writer.Write(_bba.x);

@@ -243,10 +243,10 @@ public class Flver_Mesh
             break;
           case 2:
             // Write bone indices (they are indices into the UsedBones list)
-            vertexBytes[writeOffset] = (byte)Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex0, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount);
-            vertexBytes[writeOffset + 1] = (byte)Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex1, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount);
-            vertexBytes[writeOffset + 2] = (byte)Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex2, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount);
-            vertexBytes[writeOffset + 3] = (byte)Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex3, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount);
+            vertexBytes[writeOffset] = (byte)(Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex0, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount) - FirstUsedBoneIndex);
+            vertexBytes[writeOffset + 1] = (byte)(Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex1, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount) - FirstUsedBoneIndex);
+            vertexBytes[writeOffset + 2] = (byte)(Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex2, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount) - FirstUsedBoneIndex);
+            vertexBytes[writeOffset + 3] = (byte)(Array.IndexOf(flver.UsedBoneIndices, (int)VertexBoneWeights[i].boneIndex3, (int)FirstUsedBoneIndex, (int)UsedBoneIndexCount) - FirstUsedBoneIndex);
             break;
           case 3:
             var normal = VertexNormals[i];
@@ -269,9 +269,8 @@ public class Flver_Mesh
                 {
                   Vector2 uv = VertexUV1s[i];
                   var dataUX = BitConverter.GetBytes((Int16)Math.Round(uv.x * UvDiv));
-                  // V is flipped as (1024 - v) * 1024 before storing, so v = 0 gives 1048576,
-                  // which does not fit in a 16-bit value.
-                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((UvDiv - uv.y) * UvDiv));
+                  // V is flipped as (1 - v) * 1024 before storing.
+                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((1 - uv.y) * UvDiv));
                   vertexBytes[writeOffset] = dataUX[0];
                   vertexBytes[writeOffset + 1] = dataUX[1];
                   vertexBytes[writeOffset + 2] = dataUY[0];
@@ -283,14 +282,14 @@ public class Flver_Mesh
                   writeOffset = (i * vertSize) + uv2Offset;
                   Vector2 uv = VertexUV1s[i];
                   var dataUX = BitConverter.GetBytes((Int16)Math.Round(uv.x * UvDiv));
-                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((UvDiv - uv.y) * UvDiv));
+                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((1 - uv.y) * UvDiv));
                   vertexBytes[writeOffset] = dataUX[0];
                   vertexBytes[writeOffset + 1] = dataUX[1];
                   vertexBytes[writeOffset + 2] = dataUY[0];
                   vertexBytes[writeOffset + 3] = dataUY[1];
                   uv = VertexUV2s[i];
                   dataUX = BitConverter.GetBytes((Int16)Math.Round(uv.x * UvDiv));
-                  dataUY = BitConverter.GetBytes((Int16)Math.Round((UvDiv - uv.y) * UvDiv));
+                  dataUY = BitConverter.GetBytes((Int16)Math.Round((1 - uv.y) * UvDiv));
                   vertexBytes[writeOffset + 4] = dataUX[0];
                   vertexBytes[writeOffset + 5] = dataUX[1];
                   vertexBytes[writeOffset + 6] = dataUY[0];
@@ -302,7 +301,7 @@ public class Flver_Mesh
                   writeOffset = (i * vertSize) + uv2Offset;
                   Vector2 uv = VertexUV1s[i];
                   var dataUX = BitConverter.GetBytes((Int16)Math.Round(uv.x * UvDiv));
-                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((UvDiv - uv.y) * UvDiv));
+                  var dataUY = BitConverter.GetBytes((Int16)Math.Round((1 - uv.y) * UvDiv));
                   vertexBytes[writeOffset] = dataUX[0];
                   vertexBytes[writeOffset + 1] = dataUX[1];
                   vertexBytes[writeOffset + 2] = dataUY[0];
@@ -312,7 +311,7 @@ public class Flver_Mesh
                   writeOffset = (i * vertSize) + uv1Offset;
                   uv = VertexUV2s[i];
                   dataUX = BitConverter.GetBytes((Int16)Math.Round(uv.x * UvDiv));
-                  dataUY = BitConverter.GetBytes((Int16)Math.Round((UvDiv - uv.y) * UvDiv));
+                  dataUY = BitConverter.GetBytes((Int16)Math.Round((1 - uv.y) * UvDiv));
                   vertexBytes[writeOffset] = dataUX[0];
                   vertexBytes[writeOffset + 1] = dataUX[1];
                   vertexBytes[writeOffset + 2] = dataUY[0];
@@ -325,10 +324,10 @@ public class Flver_Mesh
             // Write BiTangents
             {
               var tangent = VertexTangents[i];
-              var normal = VertexNormals[i];
+              var tangentNormal = VertexNormals[i];
 
               // Correctly reverse the biTangent to get the Binormal
-              var biTangent = Vector3.Cross(normal, tangent) * tangent.w;
+              var biTangent = Vector3.Cross(tangentNormal, tangent) * tangent.w;
 
               var vertBiTangentDataX = (byte)Math.Round(biTangent.x * 127 + 127);
               var vertBiTangentDataY = (byte)Math.Round(biTangent.y * 127 + 127);
@@ -367,5 +366,104 @@ public class Flver_Mesh
     writer.BaseStream.Position = viLateData[meshIndex] + 24;
     writer.Write((int)vertexBytes.Length);
     writer.BaseStream.Position = returnPosition;
+  }
+
+  /// <summary>
+  /// Reads this mesh's vertex buffer back, the inverse of WriteIndicesAndVertices: the layout is
+  /// the one named by the mesh's first vertex info, and arrays the layout lacks are left empty.
+  /// </summary>
+  internal void ReadVertices(BinaryReader reader, long rootPos, Flver flver)
+  {
+    Flver_VertexInfo vi = flver.VertexInfos[flver.VertexInfoIndices[FirstVertexInfoIndex]];
+    Flver_VertexDescriptor vd = flver.VertexDescriptors[vi.VertexDescriptorIndex];
+    int vertCount = vi.VertexCount;
+    int vertSize = vd.GetVertexSize(flver);
+    var uvCount = vd.GetUVDescriptorCount(flver);
+    int uv1Offset = vd.GetUv1Offset(flver);
+    int uv2Offset = vd.GetUv2Offset(flver);
+    int posOffset = vd.GetPositionOffset(flver);
+    int weightOffset = vd.GetBoneWeightOffset(flver);
+    int boneOffset = vd.GetBoneIndexOffset(flver);
+    int normalOffset = vd.GetNormalOffset(flver);
+    int tangentOffset = vd.GetBiTangentOffset(flver);
+    int colorOffset = vd.GetColorOffset(flver);
+
+    reader.BaseStream.Position = rootPos + vi.VertexBufferOffset;
+    byte[] data = reader.ReadBytes(vertCount * vertSize);
+
+    VertexPositions = new Vector3[posOffset < 0 ? 0 : vertCount];
+    VertexBoneWeights = new BoneWeight[weightOffset < 0 && boneOffset < 0 ? 0 : vertCount];
+    VertexNormals = new Vector3[normalOffset < 0 ? 0 : vertCount];
+    VertexTangents = new Vector4[tangentOffset < 0 || normalOffset < 0 ? 0 : vertCount];
+    VertexColors = new Color32[colorOffset < 0 ? 0 : vertCount];
+    VertexUV1s = new Vector2[uvCount == Flver_VertexDescriptor.DescriptorType.None ? 0 : vertCount];
+    VertexUV2s = new Vector2[(uvCount & Flver_VertexDescriptor.DescriptorType.Double) == 0 ? 0 : vertCount];
+
+    for (int i = 0; i < vertCount; i++)
+    {
+      int v = i * vertSize;
+      if (posOffset >= 0)
+      {
+        VertexPositions[i] = new Vector3(BitConverter.ToSingle(data, v + posOffset), BitConverter.ToSingle(data, v + posOffset + 4), BitConverter.ToSingle(data, v + posOffset + 8));
+      }
+      if (VertexBoneWeights.Length > 0)
+      {
+        var bw = new BoneWeight();
+        if (weightOffset >= 0)
+        {
+          bw.weight0 = BitConverter.ToInt16(data, v + weightOffset) / BoneWeightDiv;
+          bw.weight1 = BitConverter.ToInt16(data, v + weightOffset + 2) / BoneWeightDiv;
+          bw.weight2 = BitConverter.ToInt16(data, v + weightOffset + 4) / BoneWeightDiv;
+          bw.weight3 = BitConverter.ToInt16(data, v + weightOffset + 6) / BoneWeightDiv;
+        }
+        if (boneOffset >= 0)
+        {
+          // Stored indices point into this mesh's slice of the used-bone list.
+          bw.boneIndex0 = flver.UsedBoneIndices[FirstUsedBoneIndex + data[v + boneOffset]];
+          bw.boneIndex1 = flver.UsedBoneIndices[FirstUsedBoneIndex + data[v + boneOffset + 1]];
+          bw.boneIndex2 = flver.UsedBoneIndices[FirstUsedBoneIndex + data[v + boneOffset + 2]];
+          bw.boneIndex3 = flver.UsedBoneIndices[FirstUsedBoneIndex + data[v + boneOffset + 3]];
+        }
+        VertexBoneWeights[i] = bw;
+      }
+      if (normalOffset >= 0)
+      {
+        VertexNormals[i] = new Vector3((data[v + normalOffset] - 127) / 127f, (data[v + normalOffset + 1] - 127) / 127f, (data[v + normalOffset + 2] - 127) / 127f);
+      }
+      if (VertexTangents.Length > 0)
+      {
+        // The file holds the bitangent B = (N x T) * w, so T = (B x N) * w.
+        var biTangent = new Vector3((data[v + tangentOffset] - 127) / 127f, (data[v + tangentOffset + 1] - 127) / 127f, (data[v + tangentOffset + 2] - 127) / 127f);
+        float w = (data[v + tangentOffset + 3] - 127) / 127f;
+        var tangent = Vector3.Cross(biTangent, VertexNormals[i]) * w;
+        VertexTangents[i] = new Vector4(tangent.x, tangent.y, tangent.z, w);
+      }
+      if (colorOffset >= 0)
+      {
+        VertexColors[i] = new Color32(data[v + colorOffset], data[v + colorOffset + 1], data[v + colorOffset + 2], data[v + colorOffset + 3]);
+      }
+      switch (uvCount)
+      {
+        case Flver_VertexDescriptor.DescriptorType.Single:
+          VertexUV1s[i] = ReadUv(data, v + uv1Offset);
+          break;
+        case Flver_VertexDescriptor.DescriptorType.Double:
+          VertexUV1s[i] = ReadUv(data, v + uv2Offset);
+          VertexUV2s[i] = ReadUv(data, v + uv2Offset + 4);
+          break;
+        case Flver_VertexDescriptor.DescriptorType.Both:
+          VertexUV1s[i] = ReadUv(data, v + uv2Offset);
+          VertexUV2s[i] = ReadUv(data, v + uv1Offset);
+          break;
+      }
+    }
+  }
+
+  /// <summary>
+  /// One UV pair stored as 16-bit values scaled by 1024, with V flipped as the writer stores it.
+  /// </summary>
+  private static Vector2 ReadUv(byte[] data, int offset)
+  {
+    return new Vector2(BitConverter.ToInt16(data, offset) / UvDiv, 1f - BitConverter.ToInt16(data, offset + 2) / UvDiv);
   }
 }

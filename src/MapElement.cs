@@ -255,4 +255,14 @@ public class MapElement : ConcreteElement
 			TextureCache.Instance.ClearCache ();
 		}
 	}
+
+	internal override void ExtractFiles (string customName)
+	{
+		throw new NotImplementedException ();
+	}
+
+	internal override void ApplyChanges ()
+	{
+		throw new NotImplementedException ();
+	}
 }

@@ -306,7 +306,7 @@ public class MaterialEditor : MonoBehaviour
             Material = mat,
             TMesh = tMesh,
             SlotName = materialPropertyName,
-            PixelFormat = isBump ? Dds.PixelFormat.ARGB8888 : Dds.PixelFormat.DXT5
+            PixelFormat = isBump ? Dds.PixelFormat._U_V : Dds.PixelFormat.RGBA
         };
     }
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.IO;
 using com.ootii.Messages;
+using DSMapLoader;
 
 public class MaterialSelect : MonoBehaviour
 {

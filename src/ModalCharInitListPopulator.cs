@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using com.ootii.Messages;
 using UnityEngine;
+using DSMapLoader;
 
 /// <summary>
 /// Virtual list: a fixed set of 10 rows is reused, and scrolling only changes which elements they

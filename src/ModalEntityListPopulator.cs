@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using DSMapLoader;
 
 /// <summary>
 /// Holds the logic for the entity lists.

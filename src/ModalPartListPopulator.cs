@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using DSMapLoader;
 
 /// <summary>
 /// Holds the logic for the part lists.

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
+using DSMapLoader;
 
 /// <summary>
 /// An object loaded from the game's archives, shown in the view and extractable under a new name.
@@ -182,5 +183,10 @@ public class ObjectElement : ConcreteElement
 				objBnd.SerializeEntry (e.Id, fs);
 			}
 		}
+	}
+
+	internal override void ApplyChanges ()
+	{
+		throw new NotImplementedException ();
 	}
 }

@@ -1,3 +1,5 @@
+using System;
+
 /// <summary>
 /// A weapon or armour part whose icon sprite depends on its display data and, for armour, on the
 /// chosen gender.
@@ -49,5 +51,20 @@ public class PartElement : ConcreteElement
 
 		hydrator.IconSprite.atlas = Atlas;
 		hydrator.IconSprite.spriteName = SpriteName;
+	}
+
+	internal override void Select (Action<Element> elementLoadCompleteCallback)
+	{
+		throw new NotImplementedException ();
+	}
+
+	internal override void ExtractFiles (string customName)
+	{
+		throw new NotImplementedException ();
+	}
+
+	internal override void ApplyChanges ()
+	{
+		throw new NotImplementedException ();
 	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using DSMapLoader;
 
 public class PartsDollUiGraphics : UnitySingleton<PartsDollUiGraphics> {
     private const string _armourSpriteName = "Armour Inv Slot";

@@ -14,7 +14,7 @@ public class ReadCommandLineArgs : MonoBehaviour
         // Used when no -lang flag is given; it matches neither case, so no language parameter is
         // set.
         string languageData = "english";
-        string[] args = Environment.GetCommandLineArgs();
+        string[] args = System.Environment.GetCommandLineArgs();
 
         for (int i = 0; i < args.Length; ++i) 
         {

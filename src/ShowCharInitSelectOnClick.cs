@@ -4,6 +4,7 @@ using System;
 using System.IO;
 
 using UnityEngine;
+using DSMapLoader;
 
 public class ShowCharInitSelectOnClick : MonoBehaviour
 {

@@ -301,9 +301,9 @@ public class Tpf
                 long startDataPos = stream.Position;
                 // Each texture is re-encoded to DDS here, which forces entries that have not been
                 // decoded yet to decode first.
-                byte[] bytes = Dds.GetSerializingBytes(offset.Entry.Texture, offset.Entry.PixelFormat);
+                byte[] ddsBytes = Dds.GetSerializingBytes(offset.Entry.Texture, offset.Entry.PixelFormat);
 
-                writer.Write(bytes);
+                writer.Write(ddsBytes);
 
                 long dataSize = stream.Position - startDataPos;
 

@@ -1,11 +1,3 @@
-using Dark.Core;
-using Dark.Core.Archive.Container;
-using Dark.Core.Archive.Flver;
-using Dark.Core.Archive.Flver.Materials;
-using Dark.Core.Archive.Flver.MaterialTemplates;
-using Dark.Core.Archive.Texture;
-using Dark.Core.Archive.Texture.Mood;
-using Dark.Core.Static;
 using ICSharpCode.SharpZipLib.BZip2;
 using System;
 using System.Collections;
@@ -13,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using DSMapLoader;
 
 public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using UnityEngine;
 using ICSharpCode.SharpZipLib.Tar;
 using com.ootii.Messages;
+using DSMapLoader;
 
 /// <summary>
 /// Owns the project list, the active project and the temp files staged for packaging. The project

@@ -1,6 +1,7 @@
 using System.Collections;
 using UnityEngine;
 using UObject = UnityEngine.Object;
+using DSMapLoader;
 
 /// <summary>
 /// A user-saved object copy, loaded by its display name.

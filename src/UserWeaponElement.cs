@@ -1,6 +1,7 @@
 using System.Collections;
 using UnityEngine;
 using UObject = UnityEngine.Object;
+using DSMapLoader;
 
 /// <summary>
 /// A user-saved weapon copy. Unlike the other user elements, it writes scene edits back into its

@@ -102,12 +102,10 @@ public class VersionCheck : MonoBehaviour
 					var text = _updateLocation.text;
 					
 					Debug.Log(string.Format("Update Location: {0}", text));
-					ModalDialog.ShowYesNo(
-						Localization.Get("Update_UpdateDetectedTitle"),
-						Localization.Get("Update_UpdateDetectedMessage"),
-						HandleUpdateYes,
-						HandleUpdateNo,
-						ModalDialog.WindowPosition.Bottom);
+					YesNo.Instance.Show(
+						title: Localization.Get("Update_UpdateDetectedTitle"),
+						message: Localization.Get("Update_UpdateDetectedMessage"),
+						callback: (yes, arg) => { if (yes) HandleUpdateYes(); else HandleUpdateNo(); });
 				}
 				else
 				{
@@ -145,11 +143,10 @@ public class VersionCheck : MonoBehaviour
 					}
 					else
 					{
-						ModalDialog.ShowOk(
-							Localization.Get("Update_UpdateErrorTitle"),
-							Localization.Get("Update_UpdateErrorMessage"),
-							HandleDownloadFailedOk,
-							ModalDialog.WindowPosition.Center);
+						Dialog.Instance.Show(
+							title: Localization.Get("Update_UpdateErrorTitle"),
+							message: Localization.Get("Update_UpdateErrorMessage"),
+							callback: arg => HandleDownloadFailedOk());
 					}
 				}
 			}
@@ -163,7 +160,6 @@ public class VersionCheck : MonoBehaviour
 	
 	private void HandleUpdateYes()
 	{
-		ModalDialog.ClearEventHandlers();
 		Debug.Log(string.Format("Downloading update from {0}", _updateLocation.text));
 		
 		LoadingBar.gameObject.SetActive(true);
@@ -173,13 +169,11 @@ public class VersionCheck : MonoBehaviour
 	
 	private void HandleUpdateNo()
 	{
-		ModalDialog.ClearEventHandlers();
 		Finish();
 	}
 	
 	private void HandleDownloadFailedOk()
 	{
-		ModalDialog.ClearEventHandlers();
 		Finish();
 	}
 	

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using System.IO;
+using DSMapLoader;
 
 public class WeaponElement : ConcreteElement
 {
@@ -167,5 +168,10 @@ public class WeaponElement : ConcreteElement
                 partsBnd.SerializeEntry(entry.Id, stream);
             }
         }
+    }
+
+    internal override void ApplyChanges()
+    {
+        throw new NotImplementedException();
     }
 }

@@ -6,6 +6,8 @@ using System.Reflection;
 using UnityEngine;
 
 using Object = UnityEngine.Object;
+using DSMapLoader;
+using com.ootii.Messages;
 
 /// <summary>
 /// Handles the loading of a Workspace at program startup and serves as middle for interacting with the workspace once loaded

@@ -1,0 +1,54 @@
+// Stand-in for NGUI's UISpriteAnimation: cycles the sprite on its object through the atlas's sprites named with a prefix.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class UISpriteAnimation : MonoBehaviour
+{
+    [SerializeField] protected int mFPS = 30;
+    [SerializeField] protected string mPrefix = "";
+    [SerializeField] protected bool mLoop = true;
+    [SerializeField] protected bool mSnap = true;
+
+    protected UISprite mSprite;
+    protected float mDelta;
+    protected int mIndex;
+    protected bool mActive = true;
+    protected List<string> mSpriteNames = new List<string>();
+
+    public int frames { get { return mSpriteNames.Count; } }
+    public int framesPerSecond { get { return mFPS; } set { mFPS = value; } }
+    public string namePrefix { get { return mPrefix; } set { if (mPrefix != value) { mPrefix = value; RebuildSpriteList(); } } }
+    public bool loop { get { return mLoop; } set { mLoop = value; } }
+    public bool isPlaying { get { return mActive; } }
+
+    public void Start() { RebuildSpriteList(); }
+
+    public void Update()
+    {
+        if (!mActive || mSpriteNames.Count <= 1 || mFPS <= 0) return;
+        mDelta += Time.deltaTime;
+        float rate = 1f / mFPS;
+        if (rate >= mDelta) return;
+        mDelta = rate > 0f ? mDelta - rate : 0f;
+        if (++mIndex >= mSpriteNames.Count)
+        {
+            mIndex = 0;
+            mActive = mLoop;
+        }
+        if (mActive)
+        {
+            mSprite.spriteName = mSpriteNames[mIndex];
+            if (mSnap) mSprite.MakePixelPerfect();
+        }
+    }
+
+    public void RebuildSpriteList()
+    {
+        if (mSprite == null) mSprite = GetComponent<UISprite>();
+        mSpriteNames.Clear();
+        if (mSprite == null || mSprite.atlas == null) return;
+        foreach (UISpriteData sd in mSprite.atlas.spriteList)
+            if (string.IsNullOrEmpty(mPrefix) || sd.name.StartsWith(mPrefix)) mSpriteNames.Add(sd.name);
+        mSpriteNames.Sort();
+    }
+}

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder.
+/// </summary>
+public class ArchiveTests : IClassFixture<ArchiveTests.Folder>
+{
+    public class Folder : IDisposable
+    {
+        public readonly string Dir = Directory.CreateTempSubdirectory("archives").FullName;
+
+        public Folder()
+        {
+            FakeGameData.Write(Dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    private readonly string _dir;
+
+    public ArchiveTests(Folder folder)
+    {
+        _dir = folder.Dir;
+    }
+
+    private static Bhd5 Mount(string dir, int index)
+    {
+        Assert.True(Bhd5.FromFile(Path.Combine(dir, "dvdbnd" + index), out Bhd5 bhd5));
+        return bhd5;
+    }
+
+    private static void AssertPixels(Tpf tpf, string name, Dds.PixelFormat format, Func<int, int, Color32> expected, int tolerance)
+    {
+        Assert.True(tpf.TryGetTexture(name, out Texture2D texture, out Dds.PixelFormat readFormat));
+        Assert.Equal(format, readFormat);
+        Color32[] pixels = texture.GetPixels32();
+        for (int y = 0; y < texture.height; y++)
+        {
+            for (int x = 0; x < texture.width; x++)
+            {
+                Color32 e = expected(x, y), a = pixels[y * texture.width + x];
+                int diff = new[] { e.r - a.r, e.g - a.g, e.b - a.b, e.a - a.a }.Max(Math.Abs);
+                Assert.True(diff <= tolerance, $"{name} ({x},{y}): read {a}, wrote {e}");
+            }
+        }
+    }
+
+    [Theory]
+    [InlineData(true, 0, 1, 2, 3)]
+    [InlineData(false, 0, 1, 0, 1)]
+    public void MountsEachRootArchiveWithEntryNamesFromTheHashList(bool patched, int chr, int parts, int evt, int msg)
+    {
+        var archiveOf = new Dictionary<string, int> {
+            { FakeGameData.ChrBnd, chr }, { FakeGameData.CommonBodyTpf, parts }, { FakeGameData.EventFile, evt }, { FakeGameData.ItemMsgBnd, msg },
+        };
+        int count = patched ? 4 : 2;
+        string dir = Directory.CreateTempSubdirectory("archives").FullName;
+        try
+        {
+            FakeGameData.Write(dir, patched);
+            var names = Enumerable.Range(0, count).Select(i => Mount(dir, i).Entries.Select(e => e.Name).ToList()).ToList();
+            foreach (var kv in archiveOf)
+            {
+                Assert.Contains(kv.Key, names[kv.Value]);
+            }
+            // A name missing from the hash list would read back as its decimal hash.
+            Assert.All(names.SelectMany(n => n), n => Assert.StartsWith("/", n));
+            Assert.False(File.Exists(Path.Combine(dir, "dvdbnd" + count + ".bhd5")));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Theory]
+    [InlineData("/chr/c2300.chrbnd")]
+    [InlineData("/chr/c2300.chrbnd.dcx")]
+    public void ReadsCompressedBndAndItsFlatTexturesExactly(string path)
+    {
+        Bnd bnd = Mount(_dir, 0).GetFile<Bnd>(path);
+        Assert.Equal(FakeGameData.ChrTpfName, bnd.GetEntryName(100));
+        Tpf tpf = bnd.GetFile<Tpf>(FakeGameData.ChrTpfName);
+        AssertPixels(tpf, "c2300_body", Dds.PixelFormat.RGBA, (x, y) => FakeGameData.Flat, 0);
+        AssertPixels(tpf, "c2300_body_n", Dds.PixelFormat._U_V, (x, y) => FakeGameData.FlatUV, 0);
+    }
+
+    [Fact]
+    public void ReadsDxt5AndDxt1GradientsWithinTolerance()
+    {
+        // Tolerance: one 5-bit step of the 565 block colours.
+        Tpf tpf = Mount(_dir, 1).GetFile<Tpf>(FakeGameData.CommonBodyTpf);
+        AssertPixels(tpf, "body", Dds.PixelFormat.RGBA, FakeGameData.Gradient, 8);
+        AssertPixels(tpf, "body_n", Dds.PixelFormat._U_V, FakeGameData.GradientUV, 8);
+    }
+
+    [Fact]
+    public void MissingNamesGiveNothing()
+    {
+        Bhd5 archive = Mount(_dir, 1);
+        Assert.Null(archive.GetFile<Tpf>("/parts/Common_Ghost.tpf"));
+        Assert.Null(archive.GetEntry("/parts/Common_Ghost.tpf"));
+        Assert.False(archive.GetFile<Tpf>(FakeGameData.CommonBodyTpf).TryGetTexture("body_s", out Texture2D _));
+        Bnd bnd = Mount(_dir, 0).GetFile<Bnd>(FakeGameData.ChrBnd);
+        Assert.Null(bnd.GetFile<Tpf>(200));
+        Assert.Throws<KeyNotFoundException>(() => bnd.GetFile<Tpf>("c2300.flver"));
+    }
+
+    [Fact]
+    public void BndReadsBackItsLastEntryWhole()
+    {
+        // An 8-character name starts the data 15 bytes past the header; a 9-byte entry ends 7 bytes
+        // short of the next 16.
+        string stage = Directory.CreateTempSubdirectory("bnd").FullName;
+        byte[] data = Enumerable.Range(1, 9).Select(i => (byte)i).ToArray();
+        Bnd bnd = Bnd.FromStream(new MemoryStream(FakeGameData.Bnd(stage, (12, "item.fmg", data))), 0);
+        Directory.Delete(stage, true);
+        var read = new MemoryStream();
+        bnd.SerializeEntry(12, read);
+        Assert.Equal(data, read.ToArray());
+    }
+}
