@@ -9,16 +9,20 @@ using UnityEngine;
 /// </summary>
 public static class Dump
 {
-    /// <summary>The subtree of go, or every root when go is null; null when go is missing.</summary>
+    /// <summary>The subtree of go, or every root and an open folder window when go is null.</summary>
     public static string Text(GameObject go)
     {
         var sb = new StringBuilder();
         if (go != null)
             Write(sb, go, 0);
         else
+        {
             foreach (GameObject root in Host.Roots)
                 Write(sb, root, 0);
-        return sb.Length == 0 && go == null ? null : sb.ToString();
+            if (FileBrowser.IsOpen)
+                sb.Append("[folder window \"").Append(FileBrowser.Instance.Title).Append("\" at ").Append(FileBrowser.Instance.Path).Append("]\n");
+        }
+        return sb.ToString();
     }
 
     static void Write(StringBuilder sb, GameObject go, int depth)
@@ -45,7 +49,7 @@ public static class Dump
         if (c is Transform)
             return null;
         var b = c as Behaviour;
-        string name = c.GetType().Name + (b != null && !b.enabled ? " off" : string.Empty);
+        string name = c.GetType().Name + ((b != null && !b.enabled) || (c is Renderer r && !r.enabled) ? " off" : string.Empty);
         if (c is UILabel label)
             return name + " \"" + label.text.Replace("\n", "\\n") + "\"" + (label.font != null ? " font " + label.font.bmFont.spriteName : string.Empty);
         if (c is UISprite sprite)
@@ -58,6 +62,14 @@ public static class Dump
             return name + (toggle.value ? " on" : " off");
         if (c is UIProgressBar bar)
             return name + " " + F(bar.value);
+        if (c is Camera cam)
+            return name + " bg " + F(cam.backgroundColor.r) + "," + F(cam.backgroundColor.g) + "," + F(cam.backgroundColor.b);
+        if (c is BoundingDisplay display)
+        {
+            // The wire box it draws in the editor's scene view.
+            var box = (Bounds)typeof(BoundingDisplay).GetField("_bounds", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(display);
+            return name + " box " + F(box.center.x) + "," + F(box.center.y) + "," + F(box.center.z) + " size " + F(box.size.x) + "," + F(box.size.y) + "," + F(box.size.z);
+        }
         if (c is UIInput input)
             return name + " \"" + input.value + "\"";
         if (c is MeshFilter filter)
@@ -91,12 +103,12 @@ public static class Dump
         var parts = new List<string>();
         foreach (var kv in m.Textures)
             parts.Add(kv.Key + "=" + Tex(kv.Value));
-        return "material " + m.name + " (" + (m.shader != null ? m.shader.name : "no shader") + (parts.Count > 0 ? " " + string.Join(" ", parts) : string.Empty) + ")";
+        return "material " + (string.IsNullOrEmpty(m.name) ? string.Empty : m.name + " ") + "(" + (m.shader != null ? m.shader.name : "no shader") + (parts.Count > 0 ? " " + string.Join(" ", parts) : string.Empty) + ")";
     }
 
     static string Tex(Texture t)
     {
-        return t == null ? "none" : t.name + " " + t.width + "x" + t.height;
+        return t == null ? "none" : (string.IsNullOrEmpty(t.name) ? string.Empty : t.name + " ") + t.width + "x" + t.height;
     }
 
     static string F(float f)

@@ -20,6 +20,8 @@ public static class Program
             if (!string.IsNullOrEmpty(output))
                 Console.Write(output);
         }
+        // As Unity does on quitting, the scene goes: each OnDestroy runs (the options are saved).
+        Host.Reset();
         return 0;
     }
 }

@@ -37,7 +37,8 @@ internal static class StartScene
         initEnvironment.RequiredFilesUnpatched = Files(RootArchives[0], RootArchives[1]);
 
         GameObject check = Ui.Child(ui, "VersionCheck");
-        var versionCheck = check.AddComponent<VersionCheck>();
+        // On the UI root, which stays active: the corner menu and the bug report find it after the check.
+        var versionCheck = ui.AddComponent<VersionCheck>();
         versionCheck.CurrentVersion = "1.0";
         versionCheck.VersionUrl = Player.ServerUrl + "version.txt";
         versionCheck.ChangelogUrl = Player.ServerUrl + "changelog.txt";

@@ -14,7 +14,10 @@ internal static class Ui
     {
         var go = new GameObject(name);
         if (parent != null)
+        {
             go.transform.parent = parent.transform;
+            go.transform.localPosition = Vector3.zero;
+        }
         if (!active)
             go.SetActive(false);
         return go;

@@ -1,3 +1,4 @@
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -16,9 +17,12 @@ internal static partial class WorkspaceScene
     internal static void Build()
     {
         // FileLookup reads the game folder and version in its static initializer; a test process
-        // starts the tool more than once, so it is read again for this start.
+        // starts the tool more than once, so the initializer runs again for this start.
         RuntimeHelpers.RunClassConstructor(typeof(DSMapLoader.FileLookup).TypeHandle);
-        typeof(DSMapLoader.FileLookup).TypeInitializer.Invoke(null, null);
+        var rerun = new DynamicMethod("RerunFileLookupInitializer", null, null, typeof(DSMapLoader.FileLookup), true);
+        rerun.GetILGenerator().Emit(OpCodes.Call, typeof(DSMapLoader.FileLookup).TypeInitializer);
+        rerun.GetILGenerator().Emit(OpCodes.Ret);
+        rerun.Invoke(null, null);
 
         var scene = new SceneRoots();
         scene.Root("NoEnvironmentCheck").AddComponent<NoEnvironmentCheck>().LevelName = Player.StartSceneName;
@@ -63,6 +67,9 @@ internal static partial class WorkspaceScene
         Workspace.EnableOnInitialized = new[] { Menus };
         BuildMenus();
         userData.EntityPopulator = List;
+        BuildMap(scene);
+        BuildMenuParts(scene, cam);
+        BuildEdit(scene);
 
         scene.Activate();
     }
@@ -153,6 +160,11 @@ internal static partial class WorkspaceScene
         Edit = Panel("Edit", 1000f, 400f, "_editMenuTween");
         BuildOptions();
         BuildLists();
+        BuildDoll();
+        BuildAnim();
+        BuildModels();
+        BuildWeb();
+        BuildProjects();
     }
 
     /// <summary>A menu panel that slides in from x = hidden to x = shown.</summary>

@@ -388,7 +388,7 @@ public class Bhd5
                     var entryData = entry.Serialize();
 
                     // Hash
-                    bhd5Writer.Write(entry.Name.GetHash());
+                    bhd5Writer.Write(entry.Hash);
 
                     // Remaining
                     bhd5Writer.Write(entryData.Length);
@@ -694,7 +694,7 @@ public class Bhd5
                     var userEntry = entry as Bhd5_UserFileStreamEntry;
 
                     // Hash
-                    bhd5Writer.Write(entry.Name.GetHash());
+                    bhd5Writer.Write(entry.Hash);
 
                     // Original entries reuse their recorded size and offset; no bytes are copied.
                     // An entry matching neither type writes only a hash, which would misalign the

@@ -13,7 +13,7 @@ internal class BndBuilder {
     internal void Add(int id, string dsPath, string fullPath) {
         BndBuilderData entry = new BndBuilderData {
             BndID = id,
-            DSPath = dsPath,
+            DSPath = dsPath.Replace("\\/", "\\").Replace('/', '\\'), // a Windows path, as Path.Combine joins it there
             FullPath = fullPath
         };
         Entries.Add(entry);

@@ -13,15 +13,12 @@ public class BoundingDisplay : MonoBehaviour {
 	// Update is called once per frame
 	public void Update ()
 	{
-		if(_renderers == null)
-		{
-			// Renderers are looked up once; children added later are not picked up.
-			_renderers = GetComponentsInChildren<SkinnedMeshRenderer>();
-		}
+		// Looked up and measured afresh each frame, so the box follows what is loaded and cleared.
+		_renderers = GetComponentsInChildren<SkinnedMeshRenderer>();
+		_bounds = _renderers.Length > 0 ? _renderers[0].bounds : new Bounds();
 
 		for(int i=0;i<_renderers.Length;++i)
 		{
-			// Bounds only grow, as they are never reset between frames.
 			_bounds.Encapsulate(_renderers[i].bounds);
 		}
 	}

@@ -121,8 +121,7 @@ public class ColladaLoader : MonoBehaviour
     /// <summary>
     /// Creates a bone GameObject for the node and, depth-first, for all its children, recording
     /// each in nodes2Bones. Node positions are absolute, so the world pose is set before parenting
-    /// and kept by SetParent with worldPositionStays false only for the local pose relative to an
-    /// identity-placed object.
+    /// and kept by SetParent with worldPositionStays true.
     /// </summary>
     private bool CreateBoneGOForNode(Collada_Node boneNode, out Transform newBone, ref int boneIndex, Dictionary<Collada_Node, Transform> nodes2Bones)
     {
@@ -157,7 +156,7 @@ public class ColladaLoader : MonoBehaviour
 
                 nodes2Bones[childBoneNode] = childBone;
 
-                childBone.SetParent(t, false);
+                childBone.SetParent(t, true);
             }
 
         newBone = t;
@@ -165,7 +164,7 @@ public class ColladaLoader : MonoBehaviour
     }
 
     /// <summary>
-    /// Walks the node tree depth-first and builds one mesh GameObject per node that has
+    /// Walks the node tree depth-first and builds one mesh GameObject per primitive of a node with
     /// controllers; meshIdx numbers them in visit order. A failure in a nested call is not passed
     /// back up.
     /// </summary>
@@ -176,9 +175,10 @@ public class ColladaLoader : MonoBehaviour
             Collada_Node node = nodes[i];
 
             if (node.Controllers != null)
+            for (int p = 0; p < node.Controllers[0].Geometry.Primitives.Length; p++)
             {
                 // For each controller attached to the node, create a skinned mesh renderer attached to a unique GO
-                if (!CreateMeshGOForNode(node, meshIdx, rootTransform, nodes2Bones))
+                if (!CreateMeshGOForNode(node, meshIdx, p, rootTransform, nodes2Bones))
                 {
                     Debug.LogError(string.Format("Collada: Error creating mesh for node index {0}: {1}", i, node != null ? node.Name : "<null>"));
                     return false;
@@ -195,10 +195,10 @@ public class ColladaLoader : MonoBehaviour
     }
 
     /// <summary>
-    /// Builds a GameObject with a SkinnedMeshRenderer for the node, parented under parentTrans,
+    /// Builds a GameObject with a SkinnedMeshRenderer for a node's primitive, parented under parentTrans,
     /// which is also used as the root bone. Always returns true.
     /// </summary>
-    private bool CreateMeshGOForNode(Collada_Node geoNode, int meshIdx, Transform parentTrans, Dictionary<Collada_Node, Transform> nodes2Bones)
+    private bool CreateMeshGOForNode(Collada_Node geoNode, int meshIdx, int primIdx, Transform parentTrans, Dictionary<Collada_Node, Transform> nodes2Bones)
     {
         Matrix4x4 parentLocalToWorld = parentTrans.localToWorldMatrix;
 
@@ -253,10 +253,10 @@ public class ColladaLoader : MonoBehaviour
                 Collada_Controller controller = geoNode.Controllers[c];
                 
                 // Create vertex buffer with correct data
-                controller.Geometry.ApplyToMesh(mesh, name2Indices);
+                controller.Geometry.Primitives[primIdx].ApplyToMesh(mesh, name2Indices);
 
                 // Create correct number of sub-meshes with materials
-                controller.Geometry.ApplyToSkinnedMeshRenderer(smRend, texMesh, c);
+                controller.Geometry.Primitives[primIdx].ApplyToSkinnedMeshRenderer(smRend, texMesh, meshIdx);
 
                 // Only handle one for now
                 break;

@@ -63,7 +63,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 	{
 		get
 		{
-			return Indices.Length;
+			return Positions.Length;
 		}
 	}
 

@@ -155,12 +155,16 @@ public class CosplaySexToggle : MonoBehaviour
             CosplayElement ce = CosplayElement.From(newMeshStr, rootGo, HandleLoadComplete);
             Workspace.Instance.Select(ce);
         }
+        else
+        {
+            _partsToComplete--;
+        }
 
         if (iconGenderInfo != null)
         {
             int newIconId = newGender == "M" ? iconGenderInfo.IconIdM : iconGenderInfo.IconIdF;
 
-            PartsDollUiGraphics.IconData newIconData = PartsDollUiGraphics.Instance.Icons[newIconId];
+            PartsDollUiGraphics.IconData newIconData = PartsDollUiGraphics.Instance.Icons[newIconId == -1 ? 0 : newIconId];
 
             iconGenderInfo.IconSprite.atlas = newIconData.Atlas;
             iconGenderInfo.IconSprite.spriteName = newIconData.SpriteName;

@@ -496,7 +496,7 @@ public class EntityListPopulator : MonoBehaviour, IScrollableVirtualList
         }
 
         float value;
-        if (_entryUis.Length == 0 || _allElements[_activeElementList].Count == 0)
+        if (_entryUis.Length == 0 || _allElements[_activeElementList].Count <= _entryUis.Length)
         {
             value = 0;
         }

@@ -416,6 +416,11 @@ public class Flver_Mesh
           bw.weight2 = BitConverter.ToInt16(data, v + weightOffset + 4) / BoneWeightDiv;
           bw.weight3 = BitConverter.ToInt16(data, v + weightOffset + 6) / BoneWeightDiv;
         }
+        else
+        {
+          // Without a weight stream each vertex follows its first bone fully.
+          bw.weight0 = 1f;
+        }
         if (boneOffset >= 0)
         {
           // Stored indices point into this mesh's slice of the used-bone list.

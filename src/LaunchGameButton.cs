@@ -10,6 +10,6 @@ public class LaunchGameButton : MonoBehaviour
 		Messages.SendFeedback("Starting Dark Souls..");
 		
 		// Hands the Steam URL to the OS shell and returns without waiting for the game.
-		Process.Start("steam://rungameid/211420");
+		Process.Start(new ProcessStartInfo("steam://rungameid/211420") { UseShellExecute = true });
 	}
 }

@@ -158,7 +158,7 @@ public class LoadCharacter : MonoBehaviour {
 		PartDisplayData data = new PartDisplayData {
 			NameEN = partData.NameEN,
 			NameJP = partData.NameJP,
-			CurrentIconId = gender == CosplaySexToggle.GenderType.Male ? partData.MaleIconId : partData.FemaleIconId,
+			CurrentIconId = partType == ModalPartListPopulator.ElementListType.Weapon ? partData.WeaponIconId : gender == CosplaySexToggle.GenderType.Male ? partData.MaleIconId : partData.FemaleIconId,
 			MaleArmourIconId = partData.MaleIconId,
 			FemaleArmourIconId = partData.FemaleIconId,
 			WeaponIconId = partData.WeaponIconId,

@@ -97,8 +97,7 @@ public class MeshReplacementDropper : MonoBehaviour
 			Debug.LogError("Error loading Collada DAE");
 			Destroy(tempGO);
 		}
-
-		// This is sent on failure too, replacing the error feedback just sent.
-		Messages.SendFeedback(Localization.Get("Feedback_Done"));
+		else
+			Messages.SendFeedback(Localization.Get("Feedback_Done"));
 	}
 }

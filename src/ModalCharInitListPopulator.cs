@@ -230,7 +230,7 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 
 		float scroll;
 
-		if (_entryUis.Length == 0 || _elements.Count == 0)
+		if (_entryUis.Length == 0 || _elements.Count <= _entryUis.Length)
 		{
 			scroll = 0;
 		}

@@ -254,7 +254,7 @@ public class ModalEntityListPopulator : MonoBehaviour, IScrollableVirtualList {
         }
 
         float perc;
-        if (_entryUis.Length == 0 || _elements.Count == 0) {
+        if (_entryUis.Length == 0 || _elements.Count <= _entryUis.Length) {
             perc = 0.0f;
         } else {
             // Scroll position as a fraction, for example top index 5 of 25 elements with 10 rows

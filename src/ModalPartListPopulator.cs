@@ -298,7 +298,7 @@ public class ModalPartListPopulator : MonoBehaviour, IScrollableVirtualList {
         }
 
         float perc;
-        if (_entryUis.Length == 0 || _allElements[_activeElementList].Count == 0) {
+        if (_entryUis.Length == 0 || _allElements[_activeElementList].Count <= _entryUis.Length) {
             perc = 0.0f;
         } else {
             perc = (float)_topIndex / (_allElements[_activeElementList].Count - _entryUis.Length);

@@ -89,6 +89,8 @@ public class Msb
 				string modelName = reader.ReadStrFromAddress(reader.BaseStream.Position);
 				if (modelName == string.Empty)
 				{
+					// The last entry links to the next section: its header is read on from past its first int.
+					if (i < modelCount - 1) reader.BaseStream.Position = modelSavePos;
 					continue;
 				}
 				var model = new Msb_Model();
@@ -133,6 +135,7 @@ public class Msb
 				int pointerOffset = reader.ReadInt32();
 				if (pointerOffset == 0)
 				{
+					if (i < eventCount - 1) reader.BaseStream.Position = eventSavePos;
 					continue;
 				}
 				// Step back over the int just checked so the name read begins at the record start.
@@ -254,6 +257,7 @@ public class Msb
 				string pointName = reader.ReadShiftJisStrFromAddress(reader.BaseStream.Position);
 				if (pointName == string.Empty)
 				{
+					if (i < pointCount - 1) reader.BaseStream.Position = pointTablePos;
 					continue;
 				}
 				var point = new Msb_Point();
@@ -322,6 +326,7 @@ public class Msb
 				string partsName = reader.ReadStrFromAddress(reader.BaseStream.Position);
 				if (partsName == string.Empty)
 				{
+					if (i < partsCount - 1) reader.BaseStream.Position = partsPos;
 					continue;
 				}
 				var p = new Msb_Parts();

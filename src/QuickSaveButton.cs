@@ -6,7 +6,7 @@ using System;
 using System.IO;
 
 /// <summary>
-/// Writes every replacement of the active project into the four root archives while showing a
+/// Writes every replacement of the active project into the root archives while showing a
 /// progress bar.
 /// </summary>
 public class QuickSaveButton : MonoBehaviour
@@ -43,6 +43,7 @@ public class QuickSaveButton : MonoBehaviour
 		
 		_replacementPercent = 0f;
 		_writePercent = 0f;
+		_writeError = false;
 		
 		// Lets the progress bar draw before the long work starts.
 		yield return new WaitForEndOfFrame();
@@ -52,8 +53,8 @@ public class QuickSaveButton : MonoBehaviour
 		float replacementsFound = 0;
 		Dictionary<string, string> replacements = UnitySingleton<UserDataService>.Instance.GetAllReplacements();
 		
-		// Archives dvdbnd0 to dvdbnd3 in the game data folder.
-		for (int i = 0; i < 4; i++)
+		// The root archives dvdbnd0.. in the game data folder: four, or two on an unpatched game.
+		for (int i = 0; i < UnitySingleton<Workspace>.Instance.RootArchiveNames.Length; i++)
 		{
 			string path = Path.Combine(Environment.Instance.DarkSoulsDataDir, string.Format("dvdbnd{0}", i));
 			Bhd5 rootArchive = null;
@@ -82,9 +83,9 @@ public class QuickSaveButton : MonoBehaviour
 				}
 				
 				replacementsFound++;
-				// Keeps the archive's own entry name, including ".dcx" when matched that way, with
-				// the user's file as the source.
-				Bhd5_UserFileStreamEntry userEntry = new Bhd5_UserFileStreamEntry(dsEntry.Name);
+				// Named by the replaced path if that hashes to the entry (an unlisted entry's Name is its
+				// decimal hash), else by the entry's name, with the user's file as the source.
+				Bhd5_UserFileStreamEntry userEntry = new Bhd5_UserFileStreamEntry(dsEntry.Hash == kvp.Key.GetHash() ? kvp.Key : dsEntry.Name);
 				
 				userEntry.SourceFile = kvp.Value;
 				

@@ -65,7 +65,8 @@ public class RestoreRootArchivesButton : MonoBehaviour
 
         _progressText = Localization.Get("Progress_RestoringDarkSouls");
         UnitySingleton<ProgressBar>.Instance.Show(_progressText);
-        _isWorking = true;
+        _isWorking = _wasWorking = true;
+        _errorMessage = null;
         System.ComponentModel.BackgroundWorker worker = new BackgroundWorker();
         worker.DoWork += new DoWorkEventHandler(DoWork);
         // Paths and names are read here on the main thread and passed in, so the worker never has
@@ -97,14 +98,14 @@ public class RestoreRootArchivesButton : MonoBehaviour
 
             if (!Directory.Exists(workspacePath))
             {
-                // This return never calls Finished, so _isWorking stays true and the bar stays up.
-                worker.ReportProgress(0, string.Format("DSMODT Working Directory not found at {0}", workspacePath));
+                // Ends the run with the error, as a failed copy does.
+                ErrorHandler(new DirectoryNotFoundException(string.Format("DSMODT Working Directory not found at {0}", workspacePath)));
                 return;
             }
 
             if (!Directory.Exists(dsinstallDir))
             {
-                worker.ReportProgress(0, string.Format("Dark Souls Install Directory not found at {0}", dsinstallDir));
+                ErrorHandler(new DirectoryNotFoundException(string.Format("Dark Souls Install Directory not found at {0}", dsinstallDir)));
                 return;
             }
 
@@ -149,7 +150,7 @@ public class RestoreRootArchivesButton : MonoBehaviour
         catch (Exception ex)
         {
             if (worker != null)
-                worker.ReportProgress(0, ex.Message);
+                ErrorHandler(ex);
         }
     }
 

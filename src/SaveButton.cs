@@ -26,8 +26,7 @@ public class SaveButton : MonoBehaviour
     float _replacementPercent;
     float _writePercent;
     /// <summary>
-    /// Never reset within this class, so one failed write keeps reporting out of sync on later
-    /// saves.
+    /// Reset at the start of each save.
     /// </summary>
     bool _writeError; // if any write operations failed
 
@@ -60,6 +59,7 @@ public class SaveButton : MonoBehaviour
 
         _replacementPercent = 0;
         _writePercent = 0;
+        _writeError = false;
 
         // allow progressbar to be seen
         yield return new WaitForEndOfFrame();
@@ -101,7 +101,7 @@ public class SaveButton : MonoBehaviour
 
                 replacementsFound++;
 
-                Bhd5_UserFileStreamEntry userEntry = new Bhd5_UserFileStreamEntry(dsEntry.Name);
+                Bhd5_UserFileStreamEntry userEntry = new Bhd5_UserFileStreamEntry(dsEntry.Hash == kvp.Key.GetHash() ? kvp.Key : dsEntry.Name);
                 userEntry.SourceFile = kvp.Value;
 
                 // remove the ones you're replacing, replace them with the user file

@@ -253,7 +253,7 @@ public class ScrollablePopupList : MonoBehaviour
         _scrollbar.value = 0;
         _ignoreScrollbarEvents = false;
 
-        if (itemCount < 0)
+        if (itemCount == 0)
         {
             _currentTopIdx = -1;
             RefreshUI();
@@ -262,6 +262,7 @@ public class ScrollablePopupList : MonoBehaviour
         {
             // The selected index becomes the top row, and selecting it fires OnSelect.
             _currentTopIdx = initSelectedIndex;
+            RefreshUI();
             string text = GetValueAt(_currentTopIdx);
             HandleItemSelect(text);
         }

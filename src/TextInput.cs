@@ -50,7 +50,8 @@ public class TextInput : UnitySingleton<TextInput> {
         _argument = arg;
 
         TitleLabel.text = title ?? string.Empty;
-        // The starting text is set as defaultText, the placeholder, not as the value.
+        // The starting text is the placeholder (defaultText); the text typed last time is cleared so it shows.
+        InputField.value = string.Empty;
         InputField.defaultText = startingInput ?? string.Empty;
         MessageLabel.text = message;
 

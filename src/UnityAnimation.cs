@@ -48,9 +48,8 @@ public class UnityAnimation : MonoBehaviour
 
     internal void SetActiveAnimation(int animationId, bool resetToStart)
     {
-        // Compares an animation id to a Havok-side id, so the two number spaces must not overlap
-        // for this early exit to be meaningful.
-        if (animationId == this._currentAnimSkelId) return;
+        // Nothing to do when the animation asked for is already the active one.
+        if (this._currentAnimSkelId != -1 && this._animId2AnimSkelId[animationId] == this._currentAnimSkelId) return;
 
         // Throws if the id was not passed to SetAnimations.
         var animSkeletonId = this._animId2AnimSkelId[animationId];

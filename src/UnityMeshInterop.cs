@@ -379,13 +379,13 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
 
             var t = myBone.transform;
 
-            var existingBone =
+            var existingBone = FindFlverBone(flver.Bones, myBone.name) ??
                 flver.Bones.LastOrDefault(b => b.ParentId == 65535 && b.Name.StartsWith("WP_")) ??
                 flver.Bones.LastOrDefault(b => b.ParentId == 65535);
 
             myBone.name = existingBone.Name;
 
-            t.parent = parentTransform;
+            if (t.parent.name == existingBone.Name) t.parent = parentTransform;
 
             float xRot = existingBone.EulerRadians.x * Mathf.Rad2Deg;
             float yRot = existingBone.EulerRadians.y * Mathf.Rad2Deg;
@@ -711,6 +711,7 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
             if (mtd == null)
             {
                 Debug.LogWarning(string.Format("Unable to find selected MTD: {0}!", texMesh.MaterialPath));
+                mtd = new Mtd { Parameters = new Mtd_Parameter[0] };
             }
 
             byte[] tRawData = new byte[12];

@@ -221,15 +221,15 @@ internal class UserDataService : UnitySingleton<UserDataService> {
     }
 
     /// <summary>
-    /// Maps the loaded element type to the custom data folder where its entries live. Weapons go
-    /// under the part folder. Any other type returns an empty string.
+    /// Maps the loaded element type to the custom data folder where its entries live. Weapons and
+    /// armour go under the part folder. Any other type returns an empty string.
     /// </summary>
     private string GetRootPathForLoadedElement()
     {
         string entryDirName = string.Empty;
 
         Element loadedElement = UnitySingleton<Workspace>.Instance.LoadedElement;
-        if (loadedElement is WeaponElement)
+        if (loadedElement is WeaponElement || loadedElement is ArmourElement)
         {
             entryDirName = PartsPath;
         }
@@ -453,12 +453,12 @@ internal class UserDataService : UnitySingleton<UserDataService> {
     }
 
     /// <summary>
-    /// Only refuses names whose project file already exists. The name is not otherwise checked
-    /// here.
+    /// Refuses names with a character invalid in a file name and names whose project file already
+    /// exists.
     /// </summary>
     private bool VerifyProjectNameInput(string input)
     {
-        return !File.Exists(Path.Combine(ProjectsPath, input + ProjectExtension));
+        return input.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && !File.Exists(Path.Combine(ProjectsPath, input + ProjectExtension));
     }
 
     /// <summary>
@@ -579,6 +579,10 @@ internal class UserDataService : UnitySingleton<UserDataService> {
 		// modified.
 		EnsureActiveProjectIsEditable();
 		_activeProject.ChangeReplacement(existingDsPath, newDsPath);
+		// A weapon's left-hand twin, recorded with it by SelectTarget, moves with it.
+		string lExistingDsPath = existingDsPath.Insert(existingDsPath.IndexOf(".partsbnd"), "_L");
+		if (_activeProject.HasReplacement(lExistingDsPath))
+			_activeProject.ChangeReplacement(lExistingDsPath, newDsPath.Insert(newDsPath.IndexOf(".partsbnd"), "_L"));
 	}
 
     internal string[] GetAllProjectNames()

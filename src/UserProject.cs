@@ -107,8 +107,8 @@ internal class UserProject
                 UserEntryInfo.UserEntryType entryType = (UserEntryInfo.UserEntryType)reader.ReadInt32();
                 string dsPath = reader.ReadString();
                 string fileName = reader.ReadString();
-                // Only a file name is stored, so the directory is supplied again at load time.
-                string path = Path.Combine(UserDataService.ChrsPath, fileName);
+                // Only a file name is stored, so the directory of its type is supplied again at load time.
+                string path = Path.Combine(entryType == UserEntryInfo.UserEntryType.Chr ? UserDataService.ChrsPath : entryType == UserEntryInfo.UserEntryType.Obj ? UserDataService.ObjsPath : UserDataService.PartsPath, fileName);
 
                 AddReplacement(entryType, dsPath, path);
             }

@@ -111,8 +111,8 @@ public class ArchiveTests : IClassFixture<ArchiveTests.Folder>
         Assert.Null(archive.GetEntry("/parts/Common_Ghost.tpf"));
         Assert.False(archive.GetFile<Tpf>(FakeGameData.CommonBodyTpf).TryGetTexture("body_s", out Texture2D _));
         Bnd bnd = Mount(_dir, 0).GetFile<Bnd>(FakeGameData.ChrBnd);
-        Assert.Null(bnd.GetFile<Tpf>(200));
-        Assert.Throws<KeyNotFoundException>(() => bnd.GetFile<Tpf>("c2300.flver"));
+        Assert.Null(bnd.GetFile<Tpf>(999));
+        Assert.Throws<KeyNotFoundException>(() => bnd.GetFile<Tpf>("c2300_missing.tpf"));
     }
 
     [Fact]

@@ -31,7 +31,7 @@ public class DevILTests
         Assert.Equal(new Color32(0, 0, 255, 255), pixels[5]);
     }
 
-    static byte[] Png(int width, int height, byte[] rgba)
+    internal static byte[] Png(int width, int height, byte[] rgba)
     {
         var rows = new MemoryStream();
         using (var z = new ZLibStream(rows, CompressionLevel.Optimal, true))

@@ -82,6 +82,7 @@ void InitHavok(Callback fn) { errorFn = fn; }
 void ShutdownHavok(void)
 {
     while (handles) { Handle *h = handles; handles = h->next; free(h->bytes); free(h); }
+    nextId = 0;
 }
 
 void LoadSkeletonFromBytes(const void *bytes, int length, SkeletonData *skeleton)

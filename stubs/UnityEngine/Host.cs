@@ -221,10 +221,10 @@ namespace UnityEngine
             foreach (Component c in comps)
             {
                 c._destroyed = true;
-                if (comp != null) comp._gameObject._components.Remove(comp);
+                if ((object)comp != null) comp._gameObject._components.Remove(comp);
             }
             foreach (GameObject g in gos) g._destroyed = true;
-            if (go != null && go.transform._parent != null) go.transform._parent._children.Remove(go.transform);
+            if ((object)go != null && go.transform._parent != null) go.transform._parent._children.Remove(go.transform);
             obj._destroyed = true;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -44,6 +45,11 @@ public static class FakeGameData
         {
             var entries = new Dictionary<string, byte[]>();
             AddArchiveContent(entries, stage);
+            FakeMap.Add(entries, stage);
+            FakeModels.Add(entries, stage);
+            FakeAnim.Add(entries, stage);
+            FakeLists.Add(entries, stage, patched);
+            FakeDoll.Add(entries, stage, patched);
 
             var archives = new Bhd5[patched ? 4 : 2];
             foreach (var kv in entries)
@@ -73,9 +79,9 @@ public static class FakeGameData
     /// TPF with gradients, and one entry for each of the other root archives.</summary>
     private static void AddArchiveContent(Dictionary<string, byte[]> entries, string stage)
     {
-        AddEntry(entries, ChrBnd, Bnd(stage, (100, ChrTpfName, Tpf(
+        AddEntry(entries, ChrBnd, Bnd(stage, FakeModels.ChrEntries(entries, stage).Prepend((100, ChrTpfName, Tpf(
             Texture("c2300_body", 8, 8, (x, y) => Flat, Dds.PixelFormat.RGBA),
-            Texture("c2300_body_n", 8, 8, (x, y) => FlatUV, Dds.PixelFormat._U_V)))));
+            Texture("c2300_body_n", 8, 8, (x, y) => FlatUV, Dds.PixelFormat._U_V)))).ToArray()));
         AddEntry(entries, CommonBodyTpf, Tpf(
             Texture("body", 8, 8, Gradient, Dds.PixelFormat.RGBA),
             Texture("body_n", 8, 8, GradientUV, Dds.PixelFormat._U_V)));

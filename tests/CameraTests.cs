@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// J20 and J23 through the player: the cameras from the mouse and keys, focus, the Y axis; the icon
+/// checkboxes on the map and the bounding box of the loaded element.
+/// </summary>
+public class CameraTests : IClassFixture<OptionsTests.Data>
+{
+    const string Category = "UI/Menus/Right/CategoryBox/Category", Display = OptionsTests.Options + "Display/";
+    readonly OptionsTests.Data _data;
+
+    public CameraTests(OptionsTests.Data data)
+    {
+        _data = data;
+    }
+
+    /// <summary>Clicks the first row of the category and waits until its meshes are under root.</summary>
+    static void LoadFirst(string category, Transform root)
+    {
+        Player.Command("select " + Category + " " + category);
+        Player.Command("click UI/Menus/Right/List/Grid/Entry#0");
+        Assert.True(Player.FramesUntil(() => root.GetComponentInChildren<SkinnedMeshRenderer>() != null));
+        Player.Command("frames 60");
+    }
+
+    /// <summary>Holds a mouse button, moves the mouse along an axis for a frame, lets go and lets the camera settle.</summary>
+    static void Drag(string button, string axis, float amount)
+    {
+        Player.Command("button " + button + " down");
+        Player.Command("axis " + axis + " " + amount.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        Player.Command("button " + button + " up");
+        Player.Command("frames 60");
+    }
+
+    [Fact]
+    public void J20_TheCamerasFollowTheMouseAndKeys()
+    {
+        OptionsTests.Load(_data.Dir, "j20");
+        LoadFirst("Popup_Display_Characters", Workspace.Instance.EntitiesRoot);
+        Transform cam = Camera.main.transform, target = Camera.main.GetComponent<EditorCameraController>().Target;
+        Vector3 focus = target.position, before = cam.position - focus;
+        Assert.Equal(Workspace.Instance.EntitiesRoot.GetChild(0).position, focus);
+
+        Drag("mouse1", "Mouse X", 2f);
+        Vector3 after = cam.position - focus;
+        Assert.Equal(before.magnitude, after.magnitude, 2);
+        Assert.Equal(32f, Vector3.Angle(before, after), 0);
+        Assert.Equal(before.y, after.y, 2);
+        Drag("mouse1", "Mouse Y", 1f);
+        float below = cam.position.y;
+        Assert.True(below < focus.y);
+        Player.Command("select " + OptionsTests.Options + "YAxisBox/YAxis Popup_YAxis_Flipped");
+        Drag("mouse1", "Mouse Y", 2f);
+        Assert.True(cam.position.y > focus.y);
+
+        Player.Command("axis Mouse ScrollWheel 5");
+        Player.Command("frames 60");
+        Assert.True(Vector3.Distance(cam.position, focus) < before.magnitude - 0.3f);
+
+        Drag("mouse2", "Mouse X", 5f);
+        Assert.True(Vector3.Distance(target.position, focus) > 0.2f);
+        Player.Command("click UI/Menus/Buttons/Focus");
+        Assert.Equal(focus, target.position);
+
+        Player.Command("select " + OptionsTests.Options + "CameraMode Popup_CameraMode_WASD1");
+        Assert.True(Camera.main.GetComponent<WASDCameraController>().enabled);
+        Vector3 start = cam.position, forward = cam.forward;
+        Player.Command("button mouse1 down");
+        Player.Command("button Camera W down");
+        Player.Command("frames 8");
+        Player.Command("button Camera W up");
+        Assert.Equal(0f, Vector3.Distance(start + forward, cam.position), 3);
+    }
+
+    [Fact]
+    public void J23_IconKindsHideAndTheBoxFollowsTheElement()
+    {
+        OptionsTests.Load(_data.Dir, "j23");
+        LoadFirst("Popup_Display_Maps", Workspace.Instance.MapPiecesRoot);
+        Transform icons = Workspace.Instance.EntityIconsRoot.parent;
+        Assert.True(Workspace.Instance.EntityIconsRoot.childCount > 0 && Workspace.Instance.ObjectIconsRoot.childCount > 0);
+        Player.Command("toggle " + Display + "IconsEntityBox/IconsEntity off");
+        Assert.DoesNotContain("Entity", Player.Command("dump Workspace/Icons"));
+        Assert.True(Workspace.Instance.ObjectIconsRoot.gameObject.activeInHierarchy);
+        Player.Command("toggle " + Display + "IconsAllBox/IconsAll off");
+        Assert.DoesNotContain("Icons", Player.Command("dump Workspace"));
+
+        Player.Command("toggle " + Display + "BoundingBoxBox/BoundingBox on");
+        string map = Box();
+        LoadFirst("Popup_Display_Characters", Workspace.Instance.EntitiesRoot);
+        Assert.NotEqual(map, Box());
+        Bounds expected = Workspace.Instance.EntitiesRoot.GetComponentInChildren<SkinnedMeshRenderer>().bounds;
+        foreach (SkinnedMeshRenderer r in Workspace.Instance.GetComponentsInChildren<SkinnedMeshRenderer>())
+            expected.Encapsulate(r.bounds);
+        Assert.Equal(expected.center.x.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), Box().Split(' ')[2].Split(',')[0]);
+    }
+
+    /// <summary>The bounding box as the dump shows it.</summary>
+    static string Box()
+    {
+        string line = Player.Command("dump Workspace").Split('\n')[0];
+        return line.Substring(line.IndexOf("[BoundingDisplay"));
+    }
+}

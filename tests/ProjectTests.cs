@@ -1,0 +1,243 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// J10, J11, J12 and J16 through the player: projects are added, switched and remembered; Edit
+/// makes a user copy of the loaded weapon, armour piece or object; the user lists load the copies
+/// after a restart; a user weapon's target is changed.
+/// </summary>
+public class ProjectTests : IClassFixture<ProjectTests.Data>
+{
+    public class Data : IDisposable
+    {
+        public readonly string Dir = Directory.CreateTempSubdirectory("projects").FullName;
+
+        public Data()
+        {
+            FakeGameData.Write(Path.Combine(Dir, "DATA"));
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    const string Popup = "UI/Menus/ProjectBox/Project", Input = "TextInput/Window/Input", Rows = "UI/Menus/Right/List/Grid/Entry#";
+    readonly Data _data;
+    readonly string _config;
+
+    public ProjectTests(Data data)
+    {
+        _data = data;
+        _config = Path.Combine(data.Dir, Guid.NewGuid().ToString());
+        string workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
+        if (Directory.Exists(workspace))
+            Directory.Delete(workspace, true);
+    }
+
+    /// <summary>Starts the player and waits for the workspace; the first start is told the DATA folder, a restart finds it.</summary>
+    void Start(bool first = true)
+    {
+        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
+        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
+        if (first)
+            Player.Command("browse " + Path.Combine(_data.Dir, "DATA"));
+        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        Player.Command("frames 5");
+    }
+
+    static Element Loaded { get { return UnitySingleton<Workspace>.Instance.LoadedElement; } }
+    static UserDataService Service { get { return UnitySingleton<UserDataService>.Instance; } }
+    static string Text(string path) { return Player.FindPath(path).GetComponent<UILabel>().text; }
+    static bool DialogOpen { get { return Player.FindPath("TextInput/Window").activeSelf; } }
+
+    /// <summary>Answers the open name dialog: types the name (none takes the offered one) and clicks OK.</summary>
+    static void Answer(string name)
+    {
+        if (name != null)
+            Player.Command("type " + Input + " " + name);
+        Player.Command("click TextInput/Window/Ok");
+    }
+
+    static void AddProject(string name)
+    {
+        Player.Command("select " + Popup + " " + Localization.Get("ProjectList_AddNew"));
+        Assert.True(DialogOpen);
+        Answer(name);
+    }
+
+    /// <summary>Shows the category, scrolls to the row of the element that is, clicks it and waits until it is loaded.</summary>
+    static void Load(string category, Func<Element, bool> isIt)
+    {
+        Player.Command("select UI/Menus/Right/CategoryBox/Category " + category);
+        // With a user copy loaded, the tool asks whether to save it first.
+        if (Player.FindPath("YesNo/Window").activeSelf)
+            Player.Command("click YesNo/Window/No");
+        int row;
+        for (int scrolls = 0; (row = Enumerable.Range(0, 10).FirstOrDefault(i => Player.FindPath(Rows + i).GetComponent<EntitySelectButton>().MyElement is Element e && isIt(e), -1)) < 0; scrolls++)
+        {
+            Assert.True(scrolls < 50, category + ": no such row");
+            Player.Command("scroll UI/Menus/Right/List/Wheel -1");
+        }
+        Player.Command("click " + Rows + row);
+        if (Player.FindPath("YesNo/Window").activeSelf)
+            Player.Command("click YesNo/Window/No");
+        Assert.True(Player.FramesUntil(() => Loaded != null && isIt(Loaded) && Loaded.DynamicData != null));
+    }
+
+    static Func<Element, bool> Game(string path) { return e => e is ConcreteElement && e.FilePath == path; }
+
+    /// <summary>Loads a game element, presses Edit and accepts the offered name: returns the user copy's name.</summary>
+    static string Copy(string category, string path)
+    {
+        Load(category, Game(path));
+        return Edit();
+    }
+
+    /// <summary>Presses Edit and accepts the offered name: returns the user copy's name.</summary>
+    static string Edit()
+    {
+        string path = Loaded.FilePath;
+        Assert.True(Player.FindPath("UI/Menus/View/EditBox/Edit").activeInHierarchy);
+        Player.Command("click UI/Menus/View/EditBox/Edit");
+        Assert.True(DialogOpen);
+        string name = Text(Input + "/Label");
+        Answer(null);
+        Assert.False(DialogOpen);
+        Assert.True(Loaded is UserElement && Loaded.DisplayName == name && Loaded.FilePath == path);
+        return name;
+    }
+
+    static string[] Replaced(string name)
+    {
+        return Service.GetUserEntries().Where(e => Path.GetFileName(e.FullPath) == name).Select(e => e.DSPath).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+    }
+
+    [Fact]
+    public void J10_ProjectsAreAddedSwitchedAndRememberedAcrossStarts()
+    {
+        Start();
+        Assert.Equal("Default Project", Text("UI/Menus/ProjectBox/NameBox/Name"));
+        AddProject("Alpha");
+        AddProject("Beta");
+        Assert.Equal("Beta", Text("UI/Menus/ProjectBox/NameBox/Name"));
+        Assert.Equal(new[] { "Alpha", "Beta" }, Service.GetAllProjectNames().OrderBy(n => n));
+
+        // A used name and a name with '/' are refused: the dialog stays open.
+        foreach (string bad in new[] { "Alpha", "a/b" })
+        {
+            AddProject(bad);
+            Assert.True(DialogOpen);
+            Player.Command("click TextInput/Window/Cancel");
+        }
+        Assert.Equal(2, Service.GetAllProjectNames().Length);
+
+        foreach (string name in new[] { "Alpha", "Beta", "Alpha" })
+        {
+            Player.Command("select " + Popup + " " + name);
+            Assert.Equal(name, Service.ActiveProjectName);
+            Assert.Equal(name, Text("UI/Menus/ProjectBox/NameBox/Name"));
+            // A restart keeps the active project.
+            Start(false);
+            Assert.Equal(name, Text("UI/Menus/ProjectBox/NameBox/Name"));
+            Assert.Equal(new[] { "Alpha", "Beta", Localization.Get("ProjectList_AddNew") }, Player.FindPath(Popup).GetComponent<UIPopupList>().items.OrderBy(n => n == "Alpha" ? 0 : n == "Beta" ? 1 : 2));
+        }
+    }
+
+    [Fact]
+    public void J11_EditCopiesTheWeaponArmourAndObjectIntoTheProject()
+    {
+        Start();
+        Load("Popup_Display_Weapons", Game(FakeModels.WeaponBnd));
+        Player.Command("click UI/Menus/View/EditBox/Edit");
+        // Editing in the default project makes a project first; a name with '/' is refused.
+        Assert.Equal("MyProject_0", Text("UI/Menus/ProjectBox/NameBox/Name"));
+        Assert.Equal("MyData_0", Text(Input + "/Label"));
+        Answer("x/y");
+        Assert.True(DialogOpen);
+        Assert.Equal(Localization.Get("TextInput_InvalidName"), Text("UI/Menus/FeedbackBox/Feedback"));
+        Answer("Blade");
+        Assert.True(Loaded is UserWeaponElement && Loaded.DisplayName == "Blade");
+        Assert.Equal("Blade", UnitySingleton<Workspace>.Instance.WeaponsRoot.GetChild(0).name);
+        Assert.Equal(new[] { FakeModels.WeaponBnd, "/parts/WP_A_0100_L.partsbnd.dcx" }, Replaced("Blade"));
+        // Armour goes to the part folder too: a name in use there is refused.
+        Load("Popup_Display_Armour", Game(FakeModels.ArmourBnd));
+        Player.Command("click UI/Menus/View/EditBox/Edit");
+        Answer("Blade");
+        Assert.Equal(Localization.Get("TextInput_NameInUse"), Text("UI/Menus/FeedbackBox/Feedback"));
+        Player.Command("click TextInput/Window/Cancel");
+        Assert.Equal(Workspace.ElementMode.View, UnitySingleton<Workspace>.Instance.Mode);
+        Assert.Equal("MyData_0", Edit());
+        Assert.True(Loaded is UserArmourElement);
+        Assert.Equal(new[] { FakeModels.ArmourBnd }, Replaced("MyData_0"));
+        Assert.Equal("MyData_0", Copy("Popup_Display_Objects", FakeModels.ObjBnd));
+        Assert.True(Loaded is UserObjectElement);
+        Assert.Equal(new[] { FakeModels.ObjBnd }, Service.GetUserEntries().Where(e => e.EntryType == UserEntryInfo.UserEntryType.Obj).Select(e => e.DSPath));
+
+        string[] files =
+        {
+            "part/Blade/part/Blade.flver", "part/Blade/part/Blade.tpf", "part/MyData_0/part/MyData_0.flver", "part/MyData_0/part/MyData_0.tpf",
+            "obj/MyData_0/obj/MyData_0.flver", "obj/MyData_0/obj/MyData_0.tpf", "proj/MyProject_0.dsmproj",
+        };
+        string data = UnitySingleton<Workspace>.Instance.WorkspaceCustomDataPath;
+        Assert.All(files, f => Assert.True(File.Exists(Path.Combine(data, f)), f));
+        Assert.Equal(4, Service.GetUserEntries().Length);
+    }
+
+    [Fact]
+    public void J12_AfterARestartTheUserListsLoadTheCopiesFromTheirFiles()
+    {
+        Start();
+        Copy("Popup_Display_Weapons", FakeModels.WeaponBnd);
+        Copy("Popup_Display_Armour", FakeModels.ArmourBnd);
+        Copy("Popup_Display_Objects", FakeModels.ObjBnd);
+        Start(false);
+        // Each entry's folder is found again, whatever its kind.
+        Assert.All(Service.GetUserEntries(), e => Assert.True(Directory.Exists(e.FullPath), e.FullPath));
+        var copies = new (string category, string path, Func<Workspace, Transform> root, FakeModels.MeshSpec[] meshes)[]
+        {
+            ("Popup_Display_UserWeapons", FakeModels.WeaponBnd, w => w.WeaponsRoot, FakeModels.WeaponMeshes),
+            ("Popup_Display_UserArmour", FakeModels.ArmourBnd, w => w.ArmourRoot, FakeModels.ArmourMeshes),
+            ("Popup_Display_UserObjects", FakeModels.ObjBnd, w => w.ObjectsRoot, FakeModels.ObjMeshes),
+        };
+        foreach (var copy in copies)
+        {
+            Load(copy.category, e => e is UserElement && e.FilePath == copy.path);
+            Assert.Equal(Workspace.ElementMode.Edit, UnitySingleton<Workspace>.Instance.Mode);
+            Transform go = copy.root(UnitySingleton<Workspace>.Instance).Find(Loaded.DisplayName);
+            Assert.Equal(copy.meshes.Select(m => m.VertexCount), go.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.sharedMesh.vertexCount));
+        }
+    }
+
+    [Fact]
+    public void J16_AUserWeaponsTargetChangesToAWeaponNotYetReplaced()
+    {
+        Start();
+        Copy("Popup_Display_Weapons", FakeModels.WeaponBnd);
+        Player.Command("click UI/Menus/Edit/TargetBox/ChangeTarget");
+        Assert.True(Player.FindPath("UI/ElementSelect/Window").activeSelf);
+        string Row(string path)
+        {
+            int row = Enumerable.Range(0, 10).First(i => Player.FindPath("UI/ElementSelect/Window/List/Grid/Entry#" + i).GetComponent<ModalEntitySelectButton>().MyElement?.FilePath == path);
+            return "click UI/ElementSelect/Window/List/Grid/Entry#" + row;
+        }
+        // The weapon itself is replaced already: refused, the picker stays open.
+        Player.Command(Row(FakeModels.WeaponBnd));
+        Assert.True(Player.FindPath("UI/ElementSelect/Window").activeSelf);
+        Assert.Equal(string.Format(Localization.Get("ElementSelect_ReplacementExists"), "MyData_0"), Text("UI/Menus/FeedbackBox/Feedback"));
+        const string axe = "/parts/WP_A_0200.partsbnd.dcx";
+        Player.Command(Row(axe));
+        Assert.False(Player.FindPath("UI/ElementSelect/Window").activeSelf);
+        Assert.Equal("WP_A_0200", Text("UI/Menus/Edit/TargetBox/TargetBox/Target"));
+        Assert.Equal(axe, Loaded.FilePath);
+        // The project, also as saved, has the new target and its left-hand twin.
+        string[] expected = { axe, "/parts/WP_A_0200_L.partsbnd.dcx" };
+        Assert.Equal(expected, Replaced("MyData_0"));
+        Start(false);
+        Assert.Equal(expected, Replaced("MyData_0"));
+    }
+}
