@@ -50,7 +50,10 @@ public static class Player
     /// <summary>Runs one input command, then one frame; returns the dump for `dump`, else an error or nothing.</summary>
     public static string Command(string line)
     {
-        string output = Run(line.Trim());
+        string output = null;
+        // The engine logs what a callback throws and goes on.
+        try { output = Run(line.Trim()); }
+        catch (System.Exception e) { Debug.LogException(e); }
         Host.Frame();
         return output;
     }

@@ -6,7 +6,8 @@ internal static partial class WorkspaceScene
 
     /// <summary>
     /// The main camera's parts: its background colours before and after the workspace loads, the
-    /// line canvas on it, the menu shift its tweens play while the list menu is open, the focus button.
+    /// line canvas on it, the menu shift its tweens play while the list menu is open, the focus button
+    /// (shown while an element is loaded).
     /// </summary>
     static void BuildCamera(GameObject cam)
     {
@@ -19,6 +20,11 @@ internal static partial class WorkspaceScene
         var rotate = cam.GetComponent<TweenOrbitCameraRotate>();
         rotate.to = new Vector3(0f, 10f, 0f);
         rotate.duration = 0.3f;
-        Ui.At(Ui.Button(Menus.transform.Find("Buttons").gameObject, "Focus", "Button_Focus"), 0f, -40f).AddComponent<FocusButton>();
+        GameObject buttons = Menus.transform.Find("Buttons").gameObject;
+        GameObject focus = Ui.At(Ui.Button(buttons, "Focus", "Button_Focus"), 0f, -40f);
+        focus.AddComponent<FocusButton>();
+        // It turns the camera back to the loaded element: there while one is.
+        focus.SetActive(false);
+        Ui.Set(buttons.AddComponent<ActiveByLoadedElement>(), "_target", focus);
     }
 }

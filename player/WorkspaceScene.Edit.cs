@@ -5,10 +5,11 @@ internal static partial class WorkspaceScene
     /// <summary>
     /// Editing a user copy (J13, J14, J15): the COLLADA mesh dropper, the sub-mesh picking (its camera,
     /// picking shader and outline material), the material editor (slot grid, slot template, .mtd list,
-    /// hide button), the edit menu's mirror and rotate buttons, and the corner menu's Apply.
+    /// hide button), the edit menu's info, mirror and rotate buttons, and the corner menu's Apply.
     /// </summary>
     static void BuildEdit(SceneRoots scene)
     {
+        scene.Root("DragAndDropHookManager").AddComponent<DragAndDropHookManager>();
         scene.Root("MeshReplacementDropper").AddComponent<MeshReplacementDropper>();
         var picking = scene.Root("InteractionManager").AddComponent<InteractionManager>();
         picking.PickingCamera = Ui.Add<Camera>(picking.gameObject, "PickingCamera");
@@ -47,7 +48,21 @@ internal static partial class WorkspaceScene
         Ui.Set(select, "_materialPopupList", AnimList(select.gameObject, Templates.transform.Find("AnimationItem").gameObject));
         Ui.Set(editor, "_materialSelect", select);
         Ui.Set(editor, "_menusFSM", Fsm);
-        Ui.Set(Ui.At(Ui.Button(editor.gameObject, "Hide", "Edit_HideMaterials"), 300f, 100f).AddComponent<HideMaterialEditorOnClick>(), "_materialEditor", editor);
+        GameObject hide = Ui.At(Ui.Button(editor.gameObject, "Hide", "Edit_HideMaterials"), 300f, 100f);
+        Ui.Set(hide.AddComponent<HideMaterialEditorOnClick>(), "_materialEditor", editor);
+        // The hide button is there in Edit mode only.
+        hide.SetActive(false);
+        var modes = editor.gameObject.AddComponent<ActiveByElementMode>();
+        modes.ModeActives = new ActiveByElementMode.ModeActive[3];
+        for (int i = 0; i < 3; i++)
+            modes.ModeActives[i] = new ActiveByElementMode.ModeActive { Mode = (global::Workspace.ElementMode)i, Target = hide, Active = i == (int)global::Workspace.ElementMode.Edit };
+
+        // The edit menu's info: the copy's name and its target (the change-target button's label).
+        var panel = Edit.AddComponent<EditingPanel>();
+        panel.InfoPanel = Ui.At(Ui.Child(Edit, "InfoBox"), 0f, -240f).AddComponent<EditingInfoPanel>();
+        panel.InfoPanel.IdentifierLabel = Ui.Label(panel.InfoPanel.gameObject, "Identifier");
+        panel.InfoPanel.TargetLabel = TargetLabel;
+        panel.TexReplacementDroppers = editor;
 
         Corner.Apply = Corner.gameObject.AddComponent<ApplyButton>();
     }

@@ -50,6 +50,16 @@ internal static partial class WorkspaceScene
         var hydrator = entry.AddComponent<EntityHydrator>();
         hydrator.NameLabel = button.NameLabel;
         hydrator.SelectButton = button;
+        // The selected element's row is highlighted; rows take no clicks while a mesh loads.
+        var highlight = entry.AddComponent<HighlightSelectedElementButton>();
+        highlight.SelectButton = button;
+        highlight.HighlightObject = Ui.Child(entry, "Highlight", false);
+        highlight.HighlightObject.AddComponent<UISprite>().spriteName = "highlight";
+        var loading = entry.AddComponent<DisableButtonWhenLoading>();
+        Ui.Set(loading, "_collider", entry.GetComponent<BoxCollider>());
+        UISprite disabled = Ui.Sprite(entry, "Disabled", "disabled");
+        disabled.enabled = false;
+        Ui.Set(loading, "_disabledSprite", disabled);
         List.EntityTemplate = template;
 
         var display = CategoryPopup.gameObject.AddComponent<DisplayRangePopup>();

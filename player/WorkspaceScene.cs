@@ -147,7 +147,12 @@ internal static partial class WorkspaceScene
         Fsm = Menus.AddComponent<MenusFSM>();
         Ui.Set(Fsm, "_startState", System.Enum.ToObject(typeof(MenusFSM).GetField("_startState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).FieldType, 2));
         Ui.Set(Menus.AddComponent<AddTweenForOrbitCamera>(), "_fsm", Fsm);
-        UILabel feedback = Ui.Label(Ui.At(Ui.Child(Menus, "FeedbackBox"), 0f, -330f), "Feedback");
+        // The feedback line stays below the screen while it is empty and moves up onto it with a text.
+        GameObject feedbackBox = Ui.At(Ui.Child(Menus, "FeedbackBox"), 0f, -390f);
+        UILabel feedback = Ui.Label(feedbackBox, "Feedback");
+        var visibility = feedbackBox.AddComponent<FeedbackLabelVisibility>();
+        visibility.WatchLabel = feedback;
+        visibility.RelativeMovement = new Vector3(0f, 60f, 0f);
         var listener = feedback.gameObject.AddComponent<FeedbackListener>();
         listener.Label = feedback;
         listener.FeedbackTimeout = 5f;
@@ -157,6 +162,7 @@ internal static partial class WorkspaceScene
         Left = Panel("Left", -1000f, -400f, "_leftMenuTween");
         Right = Panel("Right", 1000f, 400f, "_rightMenuTween");
         View = Panel("View", 1000f, 400f, "_viewMenuTween");
+        View.AddComponent<ViewingPanel>();
         Edit = Panel("Edit", 1000f, 400f, "_editMenuTween");
         BuildOptions();
         BuildLists();

@@ -1,35 +1,30 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static PlayerFixture;
 
 /// <summary>
 /// J5 through the player: a character's animations in the view and edit dropdowns, and the controls
 /// that change the current animation and the speed.
 /// </summary>
-public class AnimationTests : IDisposable
+public class AnimationTests : IClassFixture<PlayerFixture>
 {
     const string View = "UI/Menus/View/Animation/Controls/";
     const string Edit = "UI/Menus/Edit/Animation/Controls/";
-    readonly string _dir = Directory.CreateTempSubdirectory("anim").FullName;
+    readonly PlayerFixture _data;
 
-    public void Dispose()
+    public AnimationTests(PlayerFixture data)
     {
-        Directory.Delete(_dir, true);
+        _data = data;
     }
 
-    /// <summary>Starts the player on fresh fake data and loads the character chrId.</summary>
+    /// <summary>Starts the player on the fake data and loads the character chrId.</summary>
     UnityAnimation Load(string chrId)
     {
-        string data = Path.Combine(_dir, "DATA");
-        FakeGameData.Write(data);
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        Player.Command("browse " + data);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        Open(_data.NewFolder(), _data.Data);
         Player.Command("select UI/Menus/Right/CategoryBox/Category Popup_Display_Characters");
         int row = Array.IndexOf(FakeLists.Characters, "/chr/" + chrId + ".chrbnd.dcx");
         Player.Command("click UI/Menus/Right/List/Grid/Entry#" + row);
@@ -40,7 +35,7 @@ public class AnimationTests : IDisposable
 
     static string Value(string list)
     {
-        return Player.FindPath(list + "List/Value").GetComponent<UILabel>().text;
+        return Text(list + "List/Value");
     }
 
     /// <summary>The id of the animation whose Havok handle plays. SetActiveAnimation compared the id
@@ -95,19 +90,12 @@ public class AnimationTests : IDisposable
     [Fact]
     public void J5_CharacterWithoutAnimationsHasEmptyDropdowns()
     {
-        var errors = new StringWriter();
-        TextWriter stderr = Console.Error;
-        Console.SetError(errors);
-        try
+        string errors = Errors(() =>
         {
             UnityAnimation anim = Load(FakeAnim.NoAnimChr);
             Assert.Empty(anim.Animations);
-        }
-        finally
-        {
-            Console.SetError(stderr);
-        }
-        Assert.DoesNotMatch("Havok|ScrollablePopupList|Animation", errors.ToString());
+        });
+        Assert.DoesNotMatch("Havok|ScrollablePopupList|Animation", errors);
         Assert.False(Player.FindPath(View + "List").activeInHierarchy);
         Assert.False(Player.FindPath(Edit + "List").activeInHierarchy);
         foreach (string list in new[] { View, Edit })

@@ -8,31 +8,16 @@ using Xunit;
 /// <summary>
 /// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder.
 /// </summary>
-public class ArchiveTests : IClassFixture<ArchiveTests.Folder>
+public class ArchiveTests : IClassFixture<PlayerFixture>
 {
-    public class Folder : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("archives").FullName;
-
-        public Folder()
-        {
-            FakeGameData.Write(Dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
-        }
-    }
-
     private readonly string _dir;
 
-    public ArchiveTests(Folder folder)
+    public ArchiveTests(PlayerFixture folder)
     {
-        _dir = folder.Dir;
+        _dir = folder.Data;
     }
 
-    private static Bhd5 Mount(string dir, int index)
+    internal static Bhd5 Mount(string dir, int index)
     {
         Assert.True(Bhd5.FromFile(Path.Combine(dir, "dvdbnd" + index), out Bhd5 bhd5));
         return bhd5;

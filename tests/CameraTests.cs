@@ -7,12 +7,12 @@ using Xunit;
 /// J20 and J23 through the player: the cameras from the mouse and keys, focus, the Y axis; the icon
 /// checkboxes on the map and the bounding box of the loaded element.
 /// </summary>
-public class CameraTests : IClassFixture<OptionsTests.Data>
+public class CameraTests : IClassFixture<PlayerFixture>
 {
-    const string Category = "UI/Menus/Right/CategoryBox/Category", Display = OptionsTests.Options + "Display/";
-    readonly OptionsTests.Data _data;
+    const string Display = OptionsTests.Options + "Display/";
+    readonly PlayerFixture _data;
 
-    public CameraTests(OptionsTests.Data data)
+    public CameraTests(PlayerFixture data)
     {
         _data = data;
     }
@@ -20,7 +20,7 @@ public class CameraTests : IClassFixture<OptionsTests.Data>
     /// <summary>Clicks the first row of the category and waits until its meshes are under root.</summary>
     static void LoadFirst(string category, Transform root)
     {
-        Player.Command("select " + Category + " " + category);
+        Player.Command("select " + PlayerFixture.Category + " " + category);
         Player.Command("click UI/Menus/Right/List/Grid/Entry#0");
         Assert.True(Player.FramesUntil(() => root.GetComponentInChildren<SkinnedMeshRenderer>() != null));
         Player.Command("frames 60");
@@ -38,7 +38,7 @@ public class CameraTests : IClassFixture<OptionsTests.Data>
     [Fact]
     public void J20_TheCamerasFollowTheMouseAndKeys()
     {
-        OptionsTests.Load(_data.Dir, "j20");
+        OptionsTests.Load(_data, "j20");
         LoadFirst("Popup_Display_Characters", Workspace.Instance.EntitiesRoot);
         Transform cam = Camera.main.transform, target = Camera.main.GetComponent<EditorCameraController>().Target;
         Vector3 focus = target.position, before = cam.position - focus;
@@ -78,7 +78,7 @@ public class CameraTests : IClassFixture<OptionsTests.Data>
     [Fact]
     public void J23_IconKindsHideAndTheBoxFollowsTheElement()
     {
-        OptionsTests.Load(_data.Dir, "j23");
+        OptionsTests.Load(_data, "j23");
         LoadFirst("Popup_Display_Maps", Workspace.Instance.MapPiecesRoot);
         Transform icons = Workspace.Instance.EntityIconsRoot.parent;
         Assert.True(Workspace.Instance.EntityIconsRoot.childCount > 0 && Workspace.Instance.ObjectIconsRoot.childCount > 0);

@@ -1,34 +1,18 @@
-using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static PlayerFixture;
 
 /// <summary>
 /// J9 through the player: the parts category dresses the doll; the part picker, the presets and
 /// the gender toggle load the parts.
 /// </summary>
-public class DollTests : IClassFixture<DollTests.Data>
+public class DollTests : IClassFixture<PlayerFixture>
 {
-    public class Data : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("doll").FullName;
-
-        public Data()
-        {
-            FakeGameData.Write(Path.Combine(Dir, "DATA"));
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
-        }
-    }
-
     const string Doll = "UI/Menus/Right/Doll/";
-    readonly Data _data;
+    readonly PlayerFixture _data;
 
-    public DollTests(Data data)
+    public DollTests(PlayerFixture data)
     {
         _data = data;
     }
@@ -36,13 +20,7 @@ public class DollTests : IClassFixture<DollTests.Data>
     /// <summary>Starts fresh, loads the workspace from the fake DATA folder and selects the parts category.</summary>
     void Open()
     {
-        string workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
-        if (Directory.Exists(workspace))
-            Directory.Delete(workspace, true);
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data.Dir, Guid.NewGuid().ToString()));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        Player.Command("browse " + Path.Combine(_data.Dir, "DATA"));
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        PlayerFixture.Open(_data.NewFolder(), _data.Data);
         // The language is set in the frames after loading, which selects the category again.
         Player.Command("frames 5");
         Run("select UI/Menus/Right/CategoryBox/Category Popup_Display_Parts");
@@ -65,11 +43,6 @@ public class DollTests : IClassFixture<DollTests.Data>
         }));
     }
 
-    static string Text(string path)
-    {
-        return Player.FindPath(path).GetComponent<UILabel>().text;
-    }
-
     /// <summary>Clicks the row of the open picker whose name is name.</summary>
     static void Pick(string picker, string name)
     {
@@ -89,18 +62,8 @@ public class DollTests : IClassFixture<DollTests.Data>
         Assert.Equal(6, Player.FindPath("Workspace/Cosplay/BD/BD_M_9000/Mesh 0").GetComponent<SkinnedMeshRenderer>().sharedMesh.vertexCount);
 
         // The bare parts have no icon ids (-1): the toggle swaps them without an error.
-        var errors = new StringWriter();
-        TextWriter stderr = Console.Error;
-        Console.SetError(errors);
-        try
-        {
-            Run("click " + Doll + "Gender");
-        }
-        finally
-        {
-            Console.SetError(stderr);
-        }
-        Assert.DoesNotContain("Exception", errors.ToString());
+        string errors = Errors(() => Run("click " + Doll + "Gender"));
+        Assert.DoesNotContain("Exception", errors);
         Assert.Equal("Female", Text(Doll + "Gender/Label"));
         Assert.Equal("HD_F_0000 BD_F_9000 AM_F_9000 LG_F_9000 HR_F_0001 FC_F_9000 - -", Worn());
 

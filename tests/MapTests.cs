@@ -8,13 +8,13 @@ using Xunit;
 /// J7 through the player: view a map (pieces, icons, regions, the region checkbox); and the map
 /// layout reader past the records it skips.
 /// </summary>
-public class MapTests : IDisposable
+public class MapTests : IClassFixture<PlayerFixture>
 {
-    readonly string _dir = Directory.CreateTempSubdirectory("map").FullName;
+    readonly PlayerFixture _data;
 
-    public void Dispose()
+    public MapTests(PlayerFixture data)
     {
-        Directory.Delete(_dir, true);
+        _data = data;
     }
 
     [Fact]
@@ -39,12 +39,7 @@ public class MapTests : IDisposable
     [Fact]
     public void J7_ViewsAMap()
     {
-        string data = Path.Combine(_dir, "DATA");
-        FakeGameData.Write(data);
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        Player.Command("browse " + data);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        PlayerFixture.Open(_data.NewFolder(), _data.Data);
         Player.Command("select UI/Menus/Right/CategoryBox/Category Popup_Display_Maps");
         Assert.Equal("Area 10-00", Player.FindPath("UI/Menus/Right/List/Grid/Entry#0/Name").GetComponent<UILabel>().text);
         Player.Command("click UI/Menus/Right/List/Grid/Entry#0");

@@ -9,43 +9,26 @@ using com.ootii.Messages;
 /// <summary>
 /// Models (FLVER) written and read back, and loaded from the fake game data (J4, J6, J8).
 /// </summary>
-public class ModelTests : IDisposable
+public class ModelTests : IClassFixture<PlayerFixture>
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("models").FullName;
+    private readonly PlayerFixture _data;
 
-    public void Dispose()
+    public ModelTests(PlayerFixture data)
     {
-        Directory.Delete(_dir, true);
+        _data = data;
     }
 
-    /// <summary>Starts the player on fresh fake data, shows the category and clicks the row of the
+    /// <summary>Starts the player on the fake data, shows the category and clicks the row of the
     /// element at path; returns the loaded element's root once its load completed.</summary>
     private GameObject Load(string category, string path, Func<Workspace, Transform> root, string id)
     {
-        string data = Path.Combine(_dir, "DATA");
-        FakeGameData.Write(data);
-        // The workspace keeps the root archives it backed up before; this start copies the ones just written.
-        string workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
-        if (Directory.Exists(workspace))
-        {
-            Directory.Delete(workspace, true);
-        }
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        Player.Command("browse " + data);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        PlayerFixture.Open(_data.NewFolder(), _data.Data);
         var messages = new System.Collections.Generic.List<string>();
         MessageDispatcher.AddListener("ElementLoaded", m => messages.Add(m.Type));
         MessageDispatcher.AddListener("ElementModeChanged", m => messages.Add(m.Type));
         Player.Command("select UI/Menus/Right/CategoryBox/Category " + category);
-        int row;
         // The wheel scrolls the ten rows down until one of them is the element's.
-        for (int scrolls = 0; (row = Enumerable.Range(0, 10).FirstOrDefault(i => Player.FindPath("UI/Menus/Right/List/Grid/Entry#" + i).GetComponent<EntitySelectButton>().MyElement?.FilePath == path, -1)) == -1; scrolls++)
-        {
-            Assert.True(scrolls < 100, path + " is not in the list");
-            Player.Command("scroll UI/Menus/Right/List/Wheel -1");
-        }
-        Player.Command("click UI/Menus/Right/List/Grid/Entry#" + row);
+        Player.Command("click " + PlayerFixture.Row(e => e.FilePath == path));
         Assert.True(Player.FramesUntil(() => UnitySingleton<Workspace>.Instance.LoadedElement != null));
         Assert.Equal(path, UnitySingleton<Workspace>.Instance.LoadedElement.FilePath);
         GameObject go = root(UnitySingleton<Workspace>.Instance).Find(id).gameObject;

@@ -3,51 +3,31 @@ using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 using Xunit;
+using static PlayerFixture;
 
 /// <summary>
 /// J21, J22 and J26 through the player: options kept between starts and reset, the language, the
 /// menus and quit.
 /// </summary>
-public class OptionsTests : IClassFixture<OptionsTests.Data>
+public class OptionsTests : IClassFixture<PlayerFixture>
 {
-    public class Data : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("options").FullName;
-
-        public Data()
-        {
-            FakeGameData.Write(Path.Combine(Dir, "DATA"));
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
-        }
-    }
-
     internal const string Options = "UI/Menus/Left/Options/";
-    readonly Data _data;
+    readonly PlayerFixture _data;
 
-    public OptionsTests(Data data)
+    public OptionsTests(PlayerFixture data)
     {
         _data = data;
     }
 
     /// <summary>Starts (or restarts: the scene before goes, saving the options) with the settings
-    /// folder settings under dir, answers the folder window if it opens, waits for the workspace.</summary>
-    internal static void Load(string dir, string settings)
+    /// folder settings under data's folder, answers the folder window if it opens, waits for the workspace.</summary>
+    internal static void Load(PlayerFixture data, string settings)
     {
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(dir, settings));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
+        Start(Path.Combine(data.Dir, settings));
         if (!PlayerPrefs.HasKey("DkSInstallDir"))
-            Player.Command("browse " + Path.Combine(dir, "DATA"));
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus")?.activeInHierarchy == true));
+            Player.Command("browse " + data.Data);
+        WaitForMenus();
         Player.Command("frames 30");
-    }
-
-    static string Text(string path)
-    {
-        return Player.FindPath(path).GetComponent<UILabel>().text;
     }
 
     static float X(string path)
@@ -58,7 +38,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
     [Fact]
     public void J21_OptionsAreKeptAcrossStartsAndReset()
     {
-        Load(_data.Dir, "j21");
+        Load(_data, "j21");
         Player.Command("select " + Options + "CameraMode Popup_CameraMode_WASD2");
         Player.Command("click " + Options + "LowBox/Low");
         Player.Command("select " + Options + "YAxisBox/YAxis Popup_YAxis_Flipped");
@@ -66,7 +46,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
         Player.Command("toggle " + Options + "Display/IconsEntityBox/IconsEntity off");
         Player.Command("toggle UI/Menus/Right/ClearBox/Clear off");
 
-        Load(_data.Dir, "j21");
+        Load(_data, "j21");
         var orbit = Camera.main.GetComponent<EditorCameraController>();
         var wasd = Camera.main.GetComponent<WASDCameraController>();
         Assert.True(wasd.enabled && !orbit.enabled);
@@ -95,7 +75,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
         PlayerPrefs.SetString("CameraMode", "Popup_CameraMode_WASD1");
         PlayerPrefs.SetInt("EntityIcons", 0);
 
-        Load(_data.Dir, "j21-version");
+        Load(_data, "j21-version");
         Assert.True(Camera.main.GetComponent<EditorCameraController>().enabled);
         Assert.Equal("Popup_CameraMode_Orbit", Player.FindPath(Options + "CameraMode").GetComponent<UIPopupList>().value);
         Assert.True(Player.FindPath("Workspace/Icons/Entity").activeSelf);
@@ -107,7 +87,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
     [Fact]
     public void J22_LanguageRelabelsAndTheCommandLineWins()
     {
-        Load(_data.Dir, "j22");
+        Load(_data, "j22");
         const string Row = "UI/Menus/Right/List/Grid/Entry#0/Name";
         Assert.Equal("Options", Text("UI/Menus/Buttons/Left/Label"));
         Assert.Equal(LanguageManager.GetFor(FakeLists.Maps[0], "English"), Text(Row));
@@ -115,7 +95,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
         Assert.Equal("オプション", Text("UI/Menus/Buttons/Left/Label"));
         Assert.Equal(LanguageManager.GetFor(FakeLists.Maps[0], "日本語"), Text(Row));
 
-        Load(_data.Dir, "j22");
+        Load(_data, "j22");
         Assert.Equal("オプション", Text("UI/Menus/Buttons/Left/Label"));
         Assert.Equal("日本語", Text(Options + "LanguageBox/NameBox/Name"));
         Host.Reset();
@@ -124,12 +104,12 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
         // asked again, so that the input waits for the update check).
         PlayerPrefs.DeleteKey("DkSInstallDir");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { typeof(Player).Assembly.Location, "-lang", "en", "-server", "http://127.0.0.1:1/" })
+        foreach (string arg in new[] { typeof(Player).Assembly.Location, "-lang", "en", "-server", NoServer })
             start.ArgumentList.Add(arg);
         start.Environment["XDG_CONFIG_HOME"] = Path.Combine(_data.Dir, "j22");
         using (Process player = Process.Start(start))
         {
-            player.StandardInput.Write("browse " + Path.Combine(_data.Dir, "DATA") + "\nframes 100\ndump UI/Menus/Buttons/Left\ndump " + Options + "LanguageBox\n");
+            player.StandardInput.Write("browse " + _data.Data + "\nframes 100\ndump UI/Menus/Buttons/Left\ndump " + Options + "LanguageBox\n");
             player.StandardInput.Close();
             string output = player.StandardOutput.ReadToEnd();
             Assert.True(player.WaitForExit(30000));
@@ -141,7 +121,7 @@ public class OptionsTests : IClassFixture<OptionsTests.Data>
     [Fact]
     public void J26_MenusOpenAndCloseAndQuitEnds()
     {
-        Load(_data.Dir, "j26");
+        Load(_data, "j26");
         const string Left = "UI/Menus/Left", Right = "UI/Menus/Right", Buttons = "UI/Menus/Buttons/";
         Assert.Equal((-1000f, 400f), (X(Left), X(Right)));
         Player.Command("click " + Buttons + "Left");

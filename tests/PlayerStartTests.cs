@@ -4,60 +4,41 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static PlayerFixture;
 
 /// <summary>
 /// J1-J3 through the player: find the DATA folder, load the workspace, browse the lists.
 /// </summary>
-public class PlayerStartTests : IClassFixture<PlayerStartTests.Data>
+public class PlayerStartTests : IClassFixture<PlayerStartTests.Both>
 {
-    public class Data : IDisposable
+    public class Both : PlayerFixture
     {
-        public readonly string Dir = Directory.CreateTempSubdirectory("playerstart").FullName;
-        public string Patched { get { return Path.Combine(Dir, "patched", "DATA"); } }
-        public string Unpatched { get { return Path.Combine(Dir, "unpatched", "DATA"); } }
+        public string Patched { get { return Data; } }
 
-        public Data()
+        public Both()
         {
-            FakeGameData.Write(Patched);
             FakeGameData.Write(Unpatched, false);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
         }
     }
 
     const string List = "UI/Menus/Right/List/";
-    const string Category = "UI/Menus/Right/CategoryBox/Category";
-    readonly Data _data;
+    readonly Both _data;
 
-    public PlayerStartTests(Data data)
+    public PlayerStartTests(Both data)
     {
         _data = data;
-    }
-
-    /// <summary>The workspace folder of the tool: three folders above its assembly.</summary>
-    static string WorkspaceDir
-    {
-        get { return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace"); }
     }
 
     /// <summary>Starts the player with its own settings folder (kept across starts under the same name) and no server.</summary>
     void Start(string settings)
     {
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_data.Dir, settings));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
+        PlayerFixture.Start(Path.Combine(_data.Dir, settings));
     }
 
     /// <summary>Starts fresh, answers the folder window with dir and waits until the workspace is loaded.</summary>
     void Load(string dir)
     {
-        if (Directory.Exists(WorkspaceDir))
-            Directory.Delete(WorkspaceDir, true);
-        Start(Guid.NewGuid().ToString());
-        Player.Command("browse " + dir);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        Open(_data.NewFolder(), dir);
     }
 
     static string Row(int i)
@@ -93,8 +74,7 @@ public class PlayerStartTests : IClassFixture<PlayerStartTests.Data>
     [Fact]
     public void J2_LoadsTheWorkspace()
     {
-        if (Directory.Exists(WorkspaceDir))
-            Directory.Delete(WorkspaceDir, true);
+        ClearWorkspace();
         Start("j2");
         Player.Command("browse " + _data.Patched);
         UIFont font = Player.FindPath("UI/Loading/TitleBox/Title").GetComponent<UILabel>().font;

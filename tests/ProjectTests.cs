@@ -3,56 +3,33 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static PlayerFixture;
 
 /// <summary>
 /// J10, J11, J12 and J16 through the player: projects are added, switched and remembered; Edit
 /// makes a user copy of the loaded weapon, armour piece or object; the user lists load the copies
 /// after a restart; a user weapon's target is changed.
 /// </summary>
-public class ProjectTests : IClassFixture<ProjectTests.Data>
+public class ProjectTests : IClassFixture<PlayerFixture>
 {
-    public class Data : IDisposable
-    {
-        public readonly string Dir = Directory.CreateTempSubdirectory("projects").FullName;
-
-        public Data()
-        {
-            FakeGameData.Write(Path.Combine(Dir, "DATA"));
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
-        }
-    }
-
-    const string Popup = "UI/Menus/ProjectBox/Project", Input = "TextInput/Window/Input", Rows = "UI/Menus/Right/List/Grid/Entry#";
-    readonly Data _data;
+    const string Popup = "UI/Menus/ProjectBox/Project", Input = "TextInput/Window/Input";
+    readonly PlayerFixture _data;
     readonly string _config;
 
-    public ProjectTests(Data data)
+    public ProjectTests(PlayerFixture data)
     {
         _data = data;
-        _config = Path.Combine(data.Dir, Guid.NewGuid().ToString());
-        string workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
-        if (Directory.Exists(workspace))
-            Directory.Delete(workspace, true);
+        _config = data.NewFolder();
     }
 
-    /// <summary>Starts the player and waits for the workspace; the first start is told the DATA folder, a restart finds it.</summary>
+    /// <summary>Starts the player and waits for the workspace; the first start, on a fresh workspace, is told the DATA folder, a restart finds it.</summary>
     void Start(bool first = true)
     {
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        if (first)
-            Player.Command("browse " + Path.Combine(_data.Dir, "DATA"));
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        Open(_config, first ? _data.Data : null);
         Player.Command("frames 5");
     }
 
-    static Element Loaded { get { return UnitySingleton<Workspace>.Instance.LoadedElement; } }
     static UserDataService Service { get { return UnitySingleton<UserDataService>.Instance; } }
-    static string Text(string path) { return Player.FindPath(path).GetComponent<UILabel>().text; }
     static bool DialogOpen { get { return Player.FindPath("TextInput/Window").activeSelf; } }
 
     /// <summary>Answers the open name dialog: types the name (none takes the offered one) and clicks OK.</summary>
@@ -77,13 +54,7 @@ public class ProjectTests : IClassFixture<ProjectTests.Data>
         // With a user copy loaded, the tool asks whether to save it first.
         if (Player.FindPath("YesNo/Window").activeSelf)
             Player.Command("click YesNo/Window/No");
-        int row;
-        for (int scrolls = 0; (row = Enumerable.Range(0, 10).FirstOrDefault(i => Player.FindPath(Rows + i).GetComponent<EntitySelectButton>().MyElement is Element e && isIt(e), -1)) < 0; scrolls++)
-        {
-            Assert.True(scrolls < 50, category + ": no such row");
-            Player.Command("scroll UI/Menus/Right/List/Wheel -1");
-        }
-        Player.Command("click " + Rows + row);
+        Player.Command("click " + Row(isIt));
         if (Player.FindPath("YesNo/Window").activeSelf)
             Player.Command("click YesNo/Window/No");
         Assert.True(Player.FramesUntil(() => Loaded != null && isIt(Loaded) && Loaded.DynamicData != null));

@@ -3,26 +3,26 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static ArchiveTests;
+using static PlayerFixture;
 
 /// <summary>
 /// J17, J18, J19 through the player on a copy of the fake DATA folder: Save and Quick Save write the
 /// user's weapon copy into the game's archives, Restore copies the workspace's archives back, Launch
 /// hands the game's URL on; and the faults they rest on.
 /// </summary>
-public class SaveTests : IClassFixture<SaveTests.Data>, IDisposable
+public class SaveTests : IClassFixture<SaveTests.Games>, IDisposable
 {
-    public class Data : IDisposable
+    /// <summary>The fake DATA folder, patched and unpatched, each with an unlisted entry.</summary>
+    public class Games : PlayerFixture
     {
-        public readonly string Dir = Directory.CreateTempSubdirectory("save").FullName;
-
-        public Data()
+        public Games()
         {
             string file = Path.Combine(Dir, "unlisted");
             File.WriteAllBytes(file, FakeGameData.Bnd(Dir, (1, "a", new byte[] { 1, 2, 3 })));
-            foreach (bool patched in new[] { true, false })
+            FakeGameData.Write(Unpatched, false);
+            foreach (string data in new[] { Data, Unpatched })
             {
-                string data = Path.Combine(Dir, patched.ToString());
-                FakeGameData.Write(data, patched);
                 // A compressed entry whose name the name table doesn't know: the tool reads its name
                 // as its decimal hash.
                 Bhd5 archive = Mount(data, 1);
@@ -34,23 +34,17 @@ public class SaveTests : IClassFixture<SaveTests.Data>, IDisposable
                     File.Move(Path.Combine(Dir, "dvdbnd1" + ext), Path.Combine(data, "dvdbnd1" + ext), true);
             }
         }
-
-        public void Dispose()
-        {
-            Directory.Delete(Dir, true);
-        }
     }
 
-    const string Unlisted = "/unlisted/save.bnd.dcx", Corner = "select UI/Menus/CornerBox/Corner ", Rows = "UI/Menus/Right/List/Grid/Entry#";
-    readonly Data _gold;
-    readonly string _dir = Directory.CreateTempSubdirectory("save").FullName, _data, _workspace;
+    const string Unlisted = "/unlisted/save.bnd.dcx", Corner = "select UI/Menus/CornerBox/Corner ";
+    readonly Games _gold;
+    readonly string _dir = Directory.CreateTempSubdirectory("save").FullName, _data, _workspace = WorkspaceDir;
     int _archives;
 
-    public SaveTests(Data data)
+    public SaveTests(Games data)
     {
         _gold = data;
         _data = Path.Combine(_dir, "DATA");
-        _workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
     }
 
     /// <summary>Starts the player on a fresh copy of the fake DATA folder and a fresh workspace.</summary>
@@ -58,14 +52,9 @@ public class SaveTests : IClassFixture<SaveTests.Data>, IDisposable
     {
         _archives = patched ? 4 : 2;
         Directory.CreateDirectory(_data);
-        foreach (string file in Directory.GetFiles(Path.Combine(_gold.Dir, patched.ToString())))
+        foreach (string file in Directory.GetFiles(patched ? _gold.Data : _gold.Unpatched))
             File.Copy(file, Path.Combine(_data, Path.GetFileName(file)));
-        if (Directory.Exists(_workspace))
-            Directory.Delete(_workspace, true);
-        System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
-        Player.Start(new[] { "-server", "http://127.0.0.1:1/" });
-        Player.Command("browse " + _data);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus").activeInHierarchy));
+        Open(Path.Combine(_dir, "config"), _data);
         Player.Command("frames 5");
     }
 
@@ -82,10 +71,7 @@ public class SaveTests : IClassFixture<SaveTests.Data>, IDisposable
     static string CopyWeapon()
     {
         Player.Command("select UI/Menus/Right/CategoryBox/Category Popup_Display_Weapons");
-        int row;
-        while ((row = Enumerable.Range(0, 10).FirstOrDefault(i => Player.FindPath(Rows + i).GetComponent<EntitySelectButton>().MyElement?.FilePath == FakeModels.WeaponBnd, -1)) < 0)
-            Player.Command("scroll UI/Menus/Right/List/Wheel -1");
-        Player.Command("click " + Rows + row);
+        Player.Command("click " + Row(e => e.FilePath == FakeModels.WeaponBnd));
         Assert.True(Player.FramesUntil(() => UnitySingleton<Workspace>.Instance.LoadedElement?.DynamicData != null));
         Player.Command("click UI/Menus/View/EditBox/Edit");
         Player.Command("click TextInput/Window/Ok");
@@ -108,12 +94,6 @@ public class SaveTests : IClassFixture<SaveTests.Data>, IDisposable
         Assert.True(Player.FramesUntil(() => !Busy, 30));
         Player.Command("frames 2");
         return Feedback.text;
-    }
-
-    static Bhd5 Mount(string dir, int i)
-    {
-        Assert.True(Bhd5.FromFile(Path.Combine(dir, "dvdbnd" + i), out Bhd5 bhd5));
-        return bhd5;
     }
 
     /// <summary>The game's archives hold the user's FLVER in the weapon's BND, every other entry as the

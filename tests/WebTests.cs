@@ -8,15 +8,17 @@ using Xunit;
 /// <summary>
 /// The update check (J25) and the bug report (J24) against the web server stand-in on a free loopback port.
 /// </summary>
-public class WebTests : IDisposable
+public class WebTests : IClassFixture<PlayerFixture>, IDisposable
 {
     const string Corner = "UI/Menus/CornerBox/Corner";
     readonly string _dir = Directory.CreateTempSubdirectory("web").FullName;
     readonly string _url;
     readonly WebServer _server;
+    readonly PlayerFixture _data;
 
-    public WebTests()
+    public WebTests(PlayerFixture data)
     {
+        _data = data;
         System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
         _url = "http://127.0.0.1:" + FreePort() + "/";
         _server = new WebServer(new Uri(_url).Port, _dir);
@@ -98,14 +100,10 @@ public class WebTests : IDisposable
     public void BugReportArrivesAtTheServer()
     {
         Serve("1.0");
-        string data = Path.Combine(_dir, "DATA");
-        FakeGameData.Write(data);
-        string workspace = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Path.GetDirectoryName(typeof(Workspace).Assembly.Location))), "Workspace");
-        if (Directory.Exists(workspace))
-            Directory.Delete(workspace, true);
+        PlayerFixture.ClearWorkspace();
         Player.Start(new[] { "-server", _url });
-        Player.Command("browse " + data);
-        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/Menus") is GameObject m && m.activeInHierarchy, 60));
+        Player.Command("browse " + _data.Data);
+        PlayerFixture.WaitForMenus(60);
         const string form = "UI/Menus/BugReport/Form";
         Player.Command("select " + Corner + " Menu_ReportBug");
         Player.Command("type " + form + "/Attempting open a map");

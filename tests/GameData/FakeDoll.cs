@@ -84,11 +84,11 @@ public static class FakeDoll
         EditBnd(entries, stage, patched ? "/paramdef/paramdef.paramdefbnd.dcx" : "/param/paramdef.paramdefbnd.dcx", files =>
         {
             Paramdef weapon = Read<Paramdef>(files[12]);
-            weapon.Columns = Append(weapon.Columns, Column("weaponCategory", 1));
+            weapon.Columns = Append(weapon.Columns, FakeLists.Column("weaponCategory", 1));
             files[12] = weapon.GetSerializingBytes();
-            files[36] = Def("CHARACTER_INIT_PARAM", ("npcPlayerType", 1), ("npcPlayerSex", 1), ("npcPlayerFaceGenId", 4), ("equip_Wep_Right", 4),
+            files[36] = FakeLists.Paramdef("CHARACTER_INIT_PARAM", ("npcPlayerType", 1), ("npcPlayerSex", 1), ("npcPlayerFaceGenId", 4), ("equip_Wep_Right", 4),
                 ("equip_Wep_Left", 4), ("equip_Helm", 4), ("equip_Armer", 4), ("equip_Gaunt", 4), ("equip_Leg", 4));
-            files[37] = Def("FACE_PARAM_ST", ("hairStyle", 1));
+            files[37] = FakeLists.Paramdef("FACE_PARAM_ST", ("hairStyle", 1));
         });
         EditBnd(entries, stage, "/param/GameParam/GameParam.parambnd.dcx", files =>
         {
@@ -97,18 +97,18 @@ public static class FakeDoll
             foreach (ParamRow row in weapons.Rows)
                 rows.Add(new ParamRow { ID = row.ID, Name = row.Name, Data = Append(row.Data, (byte)0) });
             foreach (var w in Weapons)
-                rows.Add(Row(w.id, string.Empty, b => { b.Write(w.model); b.Write(w.icon); b.Write(w.category); }));
-            files[0] = Param(weapons.Name, rows.ToArray());
+                rows.Add(FakeLists.Row(w.id, string.Empty, b => { b.Write(w.model); b.Write(w.icon); b.Write(w.category); }));
+            files[0] = FakeLists.Param(weapons.Name, rows.ToArray());
             Param armour = Read<Param>(files[1]);
             rows = new List<ParamRow>(armour.Rows);
             foreach (var a in Armour)
-                rows.Add(Row(a.id, string.Empty, b => { b.Write(a.category); b.Write(a.gender); b.Write(a.model); b.Write(a.iconM); b.Write(a.iconF); }));
-            files[1] = Param(armour.Name, rows.ToArray());
+                rows.Add(FakeLists.Row(a.id, string.Empty, b => { b.Write(a.category); b.Write(a.gender); b.Write(a.model); b.Write(a.iconM); b.Write(a.iconF); }));
+            files[1] = FakeLists.Param(armour.Name, rows.ToArray());
             rows.Clear();
             foreach (var p in Presets)
-                rows.Add(Row(p.id, p.name, b => { b.Write(p.type); b.Write(p.sex); b.Write(0); foreach (int e in p.equip) b.Write(e); }));
-            files[25] = Param("CHARACTER_INIT_PARAM", rows.ToArray());
-            files[26] = Param("FACE_PARAM_ST", new[] { Row(0, string.Empty, b => b.Write((byte)1)) });
+                rows.Add(FakeLists.Row(p.id, p.name, b => { b.Write(p.type); b.Write(p.sex); b.Write(0); foreach (int e in p.equip) b.Write(e); }));
+            files[25] = FakeLists.Param("CHARACTER_INIT_PARAM", rows.ToArray());
+            files[26] = FakeLists.Param("FACE_PARAM_ST", new[] { FakeLists.Row(0, string.Empty, b => b.Write((byte)1)) });
         });
         foreach (bool english in new[] { true, false })
         {
@@ -119,8 +119,8 @@ public static class FakeDoll
                     weapons.Strings[w.id] = english ? w.en : w.jp;
                 foreach (var a in Armour)
                     armour.Strings[a.id] = english ? a.en : a.jp;
-                files[11] = Fmg(weapons.Strings);
-                files[12] = Fmg(armour.Strings);
+                files[11] = FakeLists.Fmg(weapons.Strings);
+                files[12] = FakeLists.Fmg(armour.Strings);
             });
         }
     }
@@ -162,68 +162,6 @@ public static class FakeDoll
         items.CopyTo(all, 0);
         all[items.Length] = item;
         return all;
-    }
-
-    static ParamdefColumn Column(string name, int size)
-    {
-        return new ParamdefColumn { NameJP = string.Empty, TypeName = size == 1 ? "u8" : "s32", StrFormat = "%d", Size = size, Description = string.Empty, TypeName2 = string.Empty, NameEN = name, MaxValue = 65535f };
-    }
-
-    static byte[] Def(string name, params (string name, int size)[] columns)
-    {
-        var def = new Paramdef { Name = name, Columns = new ParamdefColumn[columns.Length] };
-        for (int i = 0; i < columns.Length; i++)
-            def.Columns[i] = Column(columns[i].name, columns[i].size);
-        return def.GetSerializingBytes();
-    }
-
-    static ParamRow Row(int id, string name, Action<BinaryWriter> data)
-    {
-        var ms = new MemoryStream();
-        data(new BinaryWriter(ms));
-        return new ParamRow { ID = id, Data = ms.ToArray(), Name = name };
-    }
-
-    /// <summary>Param.GetSerializingBytes with the header's size fields set for these rows, as the reader divides them.</summary>
-    static byte[] Param(string name, ParamRow[] rows)
-    {
-        byte[] bytes = new Param { Name = name, Rows = rows }.GetSerializingBytes();
-        int dataStart = 0x30 + rows.Length * 12;
-        BitConverter.GetBytes(dataStart + rows.Length * rows[0].Data.Length).CopyTo(bytes, 0);
-        BitConverter.GetBytes((short)dataStart).CopyTo(bytes, 4);
-        return bytes;
-    }
-
-    /// <summary>A text table as Fmg's reader reads it: header, one id group per string, string offsets, UTF-16 strings.</summary>
-    static byte[] Fmg(Dictionary<int, string> strings)
-    {
-        var ids = new List<int>(strings.Keys);
-        ids.Sort();
-        var ms = new MemoryStream();
-        var w = new BinaryWriter(ms);
-        int count = ids.Count, offsets = 0x1C + count * 12, text = offsets + count * 4;
-        w.Write(0x10000);
-        w.Write(0);
-        w.Write(1);
-        w.Write(count);
-        w.Write(count);
-        w.Write(offsets);
-        w.Write(0);
-        for (int i = 0; i < count; i++)
-        {
-            w.Write(i);
-            w.Write(ids[i]);
-            w.Write(ids[i]);
-        }
-        var chars = new MemoryStream();
-        foreach (int id in ids)
-        {
-            w.Write(text + (int)chars.Length);
-            byte[] s = System.Text.Encoding.Unicode.GetBytes(strings[id] + "\0");
-            chars.Write(s, 0, s.Length);
-        }
-        chars.WriteTo(ms);
-        return ms.ToArray();
     }
 
     /// <summary>menu.drb as Drb's reader reads it: a 16-byte header, then 16-byte aligned blocks

@@ -43,10 +43,10 @@ public static class FakeLists
             FakeGameData.Bnd(stage, (12, "EquipParamWeapon.paramdef", weaponDef), (13, "EquipParamProtector.paramdef", armourDef));
         var weaponRows = new ParamRow[Weapons.Length];
         for (int i = 0; i < Weapons.Length; i++)
-            weaponRows[i] = Row(Weapons[i].id, w => { w.Write(Weapons[i].model); w.Write((ushort)i); });
+            weaponRows[i] = Row(Weapons[i].id, string.Empty, w => { w.Write(Weapons[i].model); w.Write((ushort)i); });
         var armourRows = new ParamRow[Armour.Length];
         for (int i = 0; i < Armour.Length; i++)
-            armourRows[i] = Row(Armour[i].id, w => { w.Write(ArmourCategory[i]); w.Write((byte)1); w.Write(Armour[i].model); w.Write((ushort)i); w.Write((ushort)i); });
+            armourRows[i] = Row(Armour[i].id, string.Empty, w => { w.Write(ArmourCategory[i]); w.Write((byte)1); w.Write(Armour[i].model); w.Write((ushort)i); w.Write((ushort)i); });
         entries["/param/GameParam/GameParam.parambnd.dcx"] = FakeGameData.Bnd(stage,
             (0, "EquipParamWeapon.param", Param("EQUIP_PARAM_WEAPON_ST", weaponRows)), (1, "EquipParamProtector.param", Param("EQUIP_PARAM_PROTECTOR_ST", armourRows)));
 
@@ -99,27 +99,33 @@ public static class FakeLists
         return FakeGameData.Texture(name, 512, 512, (x, y) => x % 24 < 20 && y % 24 < 20 ? new Color32(255, 255, 255, 255) : new Color32(0, 0, 0, 0), Dds.PixelFormat.RGBA);
     }
 
-    static byte[] Paramdef(string name, params (string name, int size)[] columns)
+    internal static byte[] Paramdef(string name, params (string name, int size)[] columns)
     {
         var def = new Paramdef { Name = name, Columns = new ParamdefColumn[columns.Length] };
         for (int i = 0; i < columns.Length; i++)
-            def.Columns[i] = new ParamdefColumn
-            {
-                NameJP = string.Empty, TypeName = columns[i].size == 1 ? "u8" : "u16", StrFormat = "%d", Size = columns[i].size,
-                Description = string.Empty, TypeName2 = string.Empty, NameEN = columns[i].name, MaxValue = 65535f,
-            };
+            def.Columns[i] = Column(columns[i].name, columns[i].size);
         return def.GetSerializingBytes();
     }
 
-    static ParamRow Row(int id, System.Action<BinaryWriter> data)
+    /// <summary>An unsigned column of 1 or 2 bytes, a signed one of 4.</summary>
+    internal static ParamdefColumn Column(string name, int size)
+    {
+        return new ParamdefColumn
+        {
+            NameJP = string.Empty, TypeName = size == 1 ? "u8" : size == 2 ? "u16" : "s32", StrFormat = "%d", Size = size,
+            Description = string.Empty, TypeName2 = string.Empty, NameEN = name, MaxValue = 65535f,
+        };
+    }
+
+    internal static ParamRow Row(int id, string name, System.Action<BinaryWriter> data)
     {
         var ms = new MemoryStream();
         data(new BinaryWriter(ms));
-        return new ParamRow { ID = id, Data = ms.ToArray(), Name = string.Empty };
+        return new ParamRow { ID = id, Data = ms.ToArray(), Name = name };
     }
 
     /// <summary>Param.GetSerializingBytes with the header's size fields set for these rows, as the reader divides them.</summary>
-    static byte[] Param(string name, ParamRow[] rows)
+    internal static byte[] Param(string name, ParamRow[] rows)
     {
         byte[] bytes = new Param { Name = name, Rows = rows }.GetSerializingBytes();
         int dataStart = 0x30 + rows.Length * 12;
@@ -128,35 +134,44 @@ public static class FakeLists
         return bytes;
     }
 
-    /// <summary>Item names, written after Fmg's reader: header, one id group per item, string offsets, UTF-16
-    /// strings. The menu tables hold the names under the next id.</summary>
+    /// <summary>Item names; the menu tables hold them under the next id.</summary>
     static byte[] Fmg((int id, ushort model, string en, string jp)[] items, bool english, bool menu = false)
     {
+        var strings = new Dictionary<int, string>();
+        foreach (var item in items)
+            strings[menu ? item.id + 1 : item.id] = english ? item.en : item.jp;
+        return Fmg(strings);
+    }
+
+    /// <summary>A text table as Fmg's reader reads it: header, one id group per string, string offsets, UTF-16 strings.</summary>
+    internal static byte[] Fmg(Dictionary<int, string> strings)
+    {
+        var ids = new List<int>(strings.Keys);
+        ids.Sort();
         var ms = new MemoryStream();
         var w = new BinaryWriter(ms);
-        int stringsAt = 0x1C + items.Length * 16;
+        int count = ids.Count, offsets = 0x1C + count * 12, text = offsets + count * 4;
         w.Write(0x10000);
         w.Write(0);
         w.Write(1);
-        w.Write(items.Length);
-        w.Write(items.Length);
-        w.Write(0x1C + items.Length * 12);
+        w.Write(count);
+        w.Write(count);
+        w.Write(offsets);
         w.Write(0);
-        for (int i = 0; i < items.Length; i++)
+        for (int i = 0; i < count; i++)
         {
-            int id = menu ? items[i].id + 1 : items[i].id;
             w.Write(i);
-            w.Write(id);
-            w.Write(id);
+            w.Write(ids[i]);
+            w.Write(ids[i]);
         }
-        var text = new MemoryStream();
-        foreach (var item in items)
+        var chars = new MemoryStream();
+        foreach (int id in ids)
         {
-            w.Write(stringsAt + (int)text.Length);
-            byte[] s = System.Text.Encoding.Unicode.GetBytes((english ? item.en : item.jp) + "\0");
-            text.Write(s, 0, s.Length);
+            w.Write(text + (int)chars.Length);
+            byte[] s = System.Text.Encoding.Unicode.GetBytes(strings[id] + "\0");
+            chars.Write(s, 0, s.Length);
         }
-        text.WriteTo(ms);
+        chars.WriteTo(ms);
         return ms.ToArray();
     }
 }

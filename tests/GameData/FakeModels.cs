@@ -75,7 +75,11 @@ public static class FakeModels
         FakeGameData.AddEntry(entries, ArmourBnd, FakeGameData.Bnd(stage,
             (100, "HD_M_0012.tpf", FakeGameData.Tpf(Texture("HD_M_0012"))),
             (200, "HD_M_0012.flver", Bytes(Model(ArmourBones, ArmourMeshes)))));
-        FakeGameData.AddEntry(entries, MtdBnd, FakeGameData.Bnd(stage, (0, Mtd, MtdBytes(Mtd, "g_Diffuse", "g_Bumpmap"))));
+        FakeGameData.AddEntry(entries, MtdBnd, FakeGameData.Bnd(stage, (0, Mtd, MtdBytes(Mtd, "g_Diffuse", "g_Bumpmap")),
+            // The .mtd names a COLLADA import gives its meshes, so an applied copy loads back.
+            (1, "M[D].mtd", MtdBytes("M[D].mtd", "g_Diffuse")), (2, "M[DB].mtd", MtdBytes("M[DB].mtd", "g_Diffuse", "g_Bumpmap")),
+            (3, "M_4Stone[DS].mtd", MtdBytes("M_4Stone[DS].mtd", "g_Diffuse", "g_Specular")),
+            (4, "M_4Stone[DSB].mtd", MtdBytes("M_4Stone[DSB].mtd", "g_Diffuse", "g_Specular", "g_Bumpmap"))));
     }
 
     /// <summary>A texture of TextureSizes: DXT5 with a colour from its name, DXT1 (_U_V) for a "_n" name.</summary>

@@ -29,10 +29,17 @@ public class UICamera : MonoBehaviour
         else go.SendMessage(funcName, obj, SendMessageOptions.DontRequireReceiver);
     }
 
-    /// <summary>The host's pointer is on go (fallThrough when null) while the event is delivered; the hover state is kept.</summary>
+    /// <summary>What the pointer on go hits: go, or fallThrough when go is null or its collider is disabled.</summary>
+    static GameObject Hit(GameObject go)
+    {
+        Collider c = go == null ? null : go.GetComponent<Collider>();
+        return go == null || c != null && !c.enabled ? fallThrough : go;
+    }
+
+    /// <summary>The host's pointer is on go (see Hit) while the event is delivered; the hover state is kept.</summary>
     static void Deliver(GameObject go, string funcName, object obj)
     {
-        if (go == null) go = fallThrough;
+        go = Hit(go);
         GameObject before = hoveredObject;
         hoveredObject = go;
         try { Notify(go, funcName, obj); }
@@ -48,7 +55,7 @@ public class UICamera : MonoBehaviour
     /// <summary>Hovering on makes go the hovered object until the host hovers off it.</summary>
     public static void Hover(GameObject go, bool isOver)
     {
-        if (go == null) go = fallThrough;
+        go = Hit(go);
         if (isOver) hoveredObject = go;
         Notify(go, "OnHover", isOver);
         if (!isOver && hoveredObject == go) hoveredObject = null;
