@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return _gameObject.GetComponent<T>(); }
 
-        public Component GetComponent(Type type) { return _gameObject.GetComponent(type); }
-
         public T[] GetComponents<T>() { return _gameObject.GetComponents<T>(); }
 
         public T GetComponentInChildren<T>() { return _gameObject.GetComponentInChildren<T>(); }
@@ -27,8 +25,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() { return _gameObject.GetComponentsInChildren<T>(); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return _gameObject.GetComponentsInChildren<T>(includeInactive); }
-
-        public void SendMessage(string methodName) { _gameObject.SendMessage(methodName); }
     }
 
     public class Behaviour : Component

@@ -48,25 +48,11 @@ namespace UnityEngine
 
         // Game side.
         public static float GetAxis(string axisName) { return _axes.TryGetValue(axisName, out float v) ? v : 0f; }
-        public static float GetAxisRaw(string axisName) { return GetAxis(axisName); }
         public static bool GetButton(string buttonName) { return _held.Contains(buttonName); }
         public static bool GetButtonDown(string buttonName) { return _down.Contains(buttonName); }
-        public static bool GetButtonUp(string buttonName) { return _up.Contains(buttonName); }
         public static bool GetKey(KeyCode key) { return _held.Contains(key); }
         public static bool GetKeyDown(KeyCode key) { return _down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return _up.Contains(key); }
-        public static bool GetKey(string name) { return GetKey(Key(name)); }
-        public static bool GetKeyDown(string name) { return GetKeyDown(Key(name)); }
-        public static bool GetKeyUp(string name) { return GetKeyUp(Key(name)); }
         public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
-        public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
-        public static bool anyKey { get { return _held.Count > 0; } }
-        public static bool anyKeyDown { get { return _down.Count > 0; } }
-
-        static KeyCode Key(string name)
-        {
-            return Enum.TryParse(name.Replace(" ", ""), true, out KeyCode k) ? k : throw new ArgumentException("Input Key named: " + name + " is unknown");
-        }
     }
 }

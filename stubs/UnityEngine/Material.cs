@@ -21,13 +21,6 @@ namespace UnityEngine
 
         public Material(Shader shader) { this.shader = shader; }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            _props = new Dictionary<string, object>(source._props);
-        }
-
         public Shader shader { get; set; }
 
         /// <summary>The texture properties of this material (for the player's dump).</summary>
@@ -43,8 +36,6 @@ namespace UnityEngine
 
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-
         /// <summary>True when the property has been set on this material.</summary>
         public bool HasProperty(string propertyName) { return _props.ContainsKey(propertyName); }
 
@@ -55,13 +46,7 @@ namespace UnityEngine
         public void SetColor(string propertyName, Color color) { _props[propertyName] = color; }
         public Color GetColor(string propertyName) { return Get<Color>(propertyName); }
         public void SetVector(string propertyName, Vector4 vector) { _props[propertyName] = vector; }
-        public Vector4 GetVector(string propertyName) { return Get<Vector4>(propertyName); }
         public void SetFloat(string propertyName, float value) { _props[propertyName] = value; }
-        public float GetFloat(string propertyName) { return Get<float>(propertyName); }
-        public void SetInt(string propertyName, int value) { SetFloat(propertyName, value); }
-        public int GetInt(string propertyName) { return (int)GetFloat(propertyName); }
-        public void SetMatrix(string propertyName, Matrix4x4 matrix) { _props[propertyName] = matrix; }
-        public Matrix4x4 GetMatrix(string propertyName) { return Get<Matrix4x4>(propertyName); }
 
         internal override void OnCloned()
         {

@@ -102,7 +102,5 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 }

@@ -9,11 +9,7 @@ namespace UnityEngine
     {
         readonly byte[] _bytes;
 
-        public TextAsset(string text) { _bytes = Encoding.UTF8.GetBytes(text ?? ""); }
-
         internal TextAsset(byte[] bytes) { _bytes = bytes; }
-
-        public byte[] bytes { get { return (byte[])_bytes.Clone(); } }
 
         public string text
         {

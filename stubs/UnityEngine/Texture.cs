@@ -32,7 +32,6 @@ namespace UnityEngine
         public override int width { get { return _width; } set { throw new InvalidOperationException("Texture2D size cannot be set"); } }
         public override int height { get { return _height; } set { throw new InvalidOperationException("Texture2D size cannot be set"); } }
         public TextureFormat format { get; private set; }
-        public int mipmapCount { get { return _mips.Length; } }
 
         int MipW(int m) { return Math.Max(1, _width >> m); }
         int MipH(int m) { return Math.Max(1, _height >> m); }
@@ -169,12 +168,6 @@ namespace UnityEngine
         public int depth { get; set; }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer) { return new RenderTexture(width, height, depthBuffer); }
-
-        public static void ReleaseTemporary(RenderTexture temp) { temp.Release(); }
-
-        public bool Create() { Ensure(); return true; }
-
-        public void Release() { _pixels = null; _depth = null; }
 
         internal void Ensure()
         {

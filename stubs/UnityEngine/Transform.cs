@@ -116,8 +116,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) { return b == 0f ? a : a / b; }
 
-        public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
-
         public int childCount { get { return _children.Count; } }
 
         public Transform GetChild(int index) { return _children[index]; }

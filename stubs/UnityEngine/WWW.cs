@@ -19,8 +19,6 @@ namespace UnityEngine
             _data.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? ""));
         }
 
-        public void AddField(string fieldName, int i) { AddField(fieldName, i.ToString()); }
-
         public byte[] data { get { return Encoding.UTF8.GetBytes(_data.ToString()); } }
 
         public Dictionary<string, string> headers
@@ -82,7 +80,6 @@ namespace UnityEngine
             }
         }
 
-        public string url { get { return _url; } }
         public bool isDone { get { return _done; } }
         public float progress { get { return _done ? 1f : 0f; } }
         public string error { get { return _done ? _error : null; } }

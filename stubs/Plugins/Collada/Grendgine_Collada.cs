@@ -8,7 +8,6 @@ namespace grendgine_collada
     [XmlRoot(ElementName = "COLLADA", Namespace = "http://www.collada.org/2005/11/COLLADASchema", IsNullable = false)]
     public class Grendgine_Collada
     {
-        [XmlAttribute("version")] public string Collada_Version;
         [XmlElement("library_controllers")] public Grendgine_Collada_Library_Controllers Library_Controllers;
         [XmlElement("library_effects")] public Grendgine_Collada_Library_Effects Library_Effects;
         [XmlElement("library_geometries")] public Grendgine_Collada_Library_Geometries Library_Geometries;
@@ -69,6 +68,5 @@ namespace grendgine_collada
     /// <summary>An <c>extra</c> element; its content is not read.</summary>
     public class Grendgine_Collada_Extra
     {
-        [XmlAttribute("id")] public string ID;
     }
 }

@@ -61,7 +61,6 @@ namespace grendgine_collada
     public class Grendgine_Collada_Texture
     {
         [XmlAttribute("texture")] public string Texture;
-        [XmlAttribute("texcoord")] public string TexCoord;
     }
 
     public class Grendgine_Collada_Image
@@ -80,8 +79,6 @@ namespace grendgine_collada
 
     public class Grendgine_Collada_Curve
     {
-        [XmlAttribute("sid")] public string sID;
-        [XmlAttribute("name")] public string Name;
     }
 
     public enum Grendgine_Collada_Surface_Type_Enum

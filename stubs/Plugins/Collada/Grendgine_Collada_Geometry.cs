@@ -97,7 +97,6 @@ namespace grendgine_collada
 
     public class Grendgine_Collada_Param
     {
-        [XmlAttribute("name")] public string Name;
     }
 
     /// <summary>Element text holding whitespace-separated values, parsed on each Value() call.</summary>

@@ -46,7 +46,6 @@ namespace grendgine_collada
     public class Grendgine_Collada_Instance_Controller
     {
         [XmlAttribute("url")] public string URL;
-        [XmlElement("skeleton")] public string[] Skeleton;
         [XmlElement("bind_material")] public Grendgine_Collada_Bind_Material[] Bind_Material;
     }
 

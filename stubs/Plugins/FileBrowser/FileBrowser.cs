@@ -21,7 +21,6 @@ public class FileBrowser
 
     public string Path { get; private set; }
     public string Title { get; private set; }
-    public bool ShowFiles { get; private set; }
 
     public void SetPath(string path)
     {
@@ -35,7 +34,6 @@ public class FileBrowser
 
     public void OpenFolderWindow(bool showFiles, Action<string> onSelect)
     {
-        ShowFiles = showFiles;
         _onSelect = onSelect;
     }
 

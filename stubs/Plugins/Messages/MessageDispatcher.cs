@@ -10,7 +10,6 @@ namespace com.ootii.Messages
     public interface IMessage
     {
         string Type { get; set; }
-        object Sender { get; set; }
         object Data { get; set; }
         float Delay { get; set; }
     }
@@ -18,7 +17,6 @@ namespace com.ootii.Messages
     public class Message : IMessage
     {
         public string Type { get; set; }
-        public object Sender { get; set; }
         public object Data { get; set; }
         public float Delay { get; set; }
     }
@@ -51,7 +49,7 @@ namespace com.ootii.Messages
 
         public static void SendMessage(object rSender, string rType, object rData, float rDelay)
         {
-            SendMessage(new Message { Sender = rSender, Type = rType, Data = rData, Delay = rDelay });
+            SendMessage(new Message { Type = rType, Data = rData, Delay = rDelay });
         }
 
         public static void SendMessage(IMessage rMessage)

@@ -25,13 +25,11 @@ public class UIAtlas : MonoBehaviour
 public class UISpriteData
 {
     public string name = "Sprite";
-    public int x, y, width, height;
+    public int width, height;
     public int paddingLeft, paddingRight, paddingTop, paddingBottom;
 
     public void SetRect(int x, int y, int width, int height)
     {
-        this.x = x;
-        this.y = y;
         this.width = width;
         this.height = height;
     }

@@ -47,5 +47,5 @@ public class BMFont
 [System.Serializable]
 public class BMGlyph
 {
-    public int index, x, y, width, height, offsetX, offsetY, advance, channel;
+    public int index, x, y, width, height, offsetX, offsetY, advance;
 }

@@ -1,5 +1,5 @@
-// Stand-in for Vectrosity's VectorLine (namespace Vectrosity): lines keep their points, colour
-// and active state; nothing is drawn.
+// Stand-in for Vectrosity's VectorLine (namespace Vectrosity): lines keep their points and
+// active state; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,7 +10,6 @@ namespace Vectrosity
         private static Canvas _canvas;
 
         public List<Vector3> points3;
-        public Color color;
         public bool active = true;
 
         /// <summary>The canvas lines are drawn on, made on first use.</summary>
@@ -31,7 +30,7 @@ namespace Vectrosity
 
         public static VectorLine SetLine(Color color, params Vector3[] points)
         {
-            return new VectorLine { color = color, points3 = new List<Vector3>(points) };
+            return new VectorLine { points3 = new List<Vector3>(points) };
         }
 
         /// <summary>Nothing is drawn headless.</summary>

@@ -10,12 +10,10 @@ public class XCopy
     private const int ChunkSize = 1 << 20;
 
     public string Source { get; private set; }
-    public string Destination { get; private set; }
 
     private XCopy(string source, string destination)
     {
         Source = source;
-        Destination = destination;
     }
 
     /// <summary>nobuffering is an OS cache hint and changes nothing here.</summary>
