@@ -1,4 +1,4 @@
-// Stand-in for NGUI's UIGrid: lays its children out in cells, row by row or column by column.
+// Stand-in for NGUI's UIGrid: lays its active children out in cells, row by row or column by column.
 using UnityEngine;
 
 public class UIGrid : MonoBehaviour
@@ -9,7 +9,6 @@ public class UIGrid : MonoBehaviour
     public int maxPerLine;
     public float cellWidth = 200f;
     public float cellHeight = 200f;
-    public bool hideInactive = true;
     public bool repositionNow;
 
     public void Start() { Reposition(); }
@@ -28,7 +27,7 @@ public class UIGrid : MonoBehaviour
         for (int i = 0; i < transform.childCount; ++i)
         {
             Transform t = transform.GetChild(i);
-            if (hideInactive && !t.gameObject.activeSelf) continue;
+            if (!t.gameObject.activeSelf) continue;
             float depth = t.localPosition.z;
             t.localPosition = arrangement == Arrangement.Horizontal
                 ? new Vector3(cellWidth * x, -cellHeight * y, depth)

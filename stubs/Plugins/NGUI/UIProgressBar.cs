@@ -6,7 +6,6 @@ public class UIProgressBar : MonoBehaviour
 {
     public static UIProgressBar current;
 
-    public int numberOfSteps;
     public List<EventDelegate> onChange = new List<EventDelegate>();
     [SerializeField] protected UIWidget mBG;
     [SerializeField] protected UIWidget mFG;
@@ -17,19 +16,14 @@ public class UIProgressBar : MonoBehaviour
 
     public float value
     {
-        get
-        {
-            if (numberOfSteps > 1) return Mathf.Round(mValue * (numberOfSteps - 1)) / (numberOfSteps - 1);
-            return mValue;
-        }
+        get { return mValue; }
         set
         {
             float val = Mathf.Clamp01(value);
             if (mValue == val) return;
-            float before = this.value;
             mValue = val;
             // As NGUI does, only an active bar announces the change; it announces its value again on Start.
-            if (before != this.value && current == null && enabled && gameObject.activeInHierarchy) Notify();
+            if (current == null && enabled && gameObject.activeInHierarchy) Notify();
         }
     }
 

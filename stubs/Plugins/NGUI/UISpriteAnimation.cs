@@ -6,13 +6,10 @@ public class UISpriteAnimation : MonoBehaviour
 {
     [SerializeField] protected int mFPS = 30;
     [SerializeField] protected string mPrefix = "";
-    [SerializeField] protected bool mLoop = true;
-    [SerializeField] protected bool mSnap = true;
 
     protected UISprite mSprite;
     protected float mDelta;
     protected int mIndex;
-    protected bool mActive = true;
     protected List<string> mSpriteNames = new List<string>();
 
     public int framesPerSecond { get { return mFPS; } set { mFPS = value; } }
@@ -22,21 +19,14 @@ public class UISpriteAnimation : MonoBehaviour
 
     public void Update()
     {
-        if (!mActive || mSpriteNames.Count <= 1 || mFPS <= 0) return;
+        if (mSpriteNames.Count <= 1 || mFPS <= 0) return;
         mDelta += Time.deltaTime;
         float rate = 1f / mFPS;
         if (rate >= mDelta) return;
         mDelta = rate > 0f ? mDelta - rate : 0f;
-        if (++mIndex >= mSpriteNames.Count)
-        {
-            mIndex = 0;
-            mActive = mLoop;
-        }
-        if (mActive)
-        {
-            mSprite.spriteName = mSpriteNames[mIndex];
-            if (mSnap) mSprite.MakePixelPerfect();
-        }
+        if (++mIndex >= mSpriteNames.Count) mIndex = 0;
+        mSprite.spriteName = mSpriteNames[mIndex];
+        mSprite.MakePixelPerfect();
     }
 
     public void RebuildSpriteList()

@@ -11,7 +11,6 @@ public class UIWidget : MonoBehaviour
     [SerializeField] protected int mHeight = 100;
 
     public Color color { get { return mColor; } set { mColor = value; } }
-    public float alpha { get { return mColor.a; } set { mColor.a = value; } }
     public Pivot pivot { get { return mPivot; } set { mPivot = value; } }
     public virtual int width { get { return mWidth; } set { mWidth = Mathf.Max(value, 2); } }
     public virtual int height { get { return mHeight; } set { mHeight = Mathf.Max(value, 2); } }
