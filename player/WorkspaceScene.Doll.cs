@@ -163,14 +163,9 @@ internal static partial class WorkspaceScene
     static void BuildPartSelect(GameObject ui)
     {
         var select = Ui.Add<PartSelect>(ui, "PartSelect");
-        select.RootOfDialog = Ui.Child(select.gameObject, "Window", false);
-        select.MessageLabel = Ui.Label(select.RootOfDialog, "Message");
-        select.CancelButton = Ui.Button(select.RootOfDialog, "Cancel", "Cancel").AddComponent<UIButtonCallback>();
-        GameObject listGo = Ui.Child(select.RootOfDialog, "List");
+        GameObject listGo = PickerWindow(select.gameObject, out select.RootOfDialog, out select.MessageLabel, out select.CancelButton);
         var list = select.ListPopulator = listGo.AddComponent<ModalPartListPopulator>();
-        list.EntityListBoundaries = Ui.Add<UIWidget>(listGo, "Bounds");
-        list.EntityGrid = Grid(listGo);
-        list.Scrollbar = Ui.Bar<UIScrollBar>(Ui.At(Ui.Child(listGo, "ScrollBox"), 180f, 0f), "ScrollBar", 0f);
+        PickerList(listGo, out list.EntityListBoundaries, out list.EntityGrid, out list.Scrollbar);
 
         GameObject entry = Ui.Child(list.EntryTemplate = Ui.Child(Templates, "Part", false), "Entry");
         entry.AddComponent<BoxCollider>();
@@ -185,14 +180,9 @@ internal static partial class WorkspaceScene
     static void BuildCharInitSelect(GameObject ui)
     {
         var select = Ui.Add<CharInitSelect>(ui, "CharInitSelect");
-        select.RootOfDialog = Ui.Child(select.gameObject, "Window", false);
-        select.MessageLabel = Ui.Label(select.RootOfDialog, "Message");
-        select.CancelButton = Ui.Button(select.RootOfDialog, "Cancel", "Cancel").AddComponent<UIButtonCallback>();
-        GameObject listGo = Ui.Child(select.RootOfDialog, "List");
+        GameObject listGo = PickerWindow(select.gameObject, out select.RootOfDialog, out select.MessageLabel, out select.CancelButton);
         var list = select.ListPopulator = listGo.AddComponent<ModalCharInitListPopulator>();
-        list.EntityListBoundaries = Ui.Add<UIWidget>(listGo, "Bounds");
-        list.EntityGrid = Grid(listGo);
-        list.Scrollbar = Ui.Bar<UIScrollBar>(Ui.At(Ui.Child(listGo, "ScrollBox"), 180f, 0f), "ScrollBar", 0f);
+        PickerList(listGo, out list.EntityListBoundaries, out list.EntityGrid, out list.Scrollbar);
 
         GameObject entry = Ui.Child(list.EntryTemplate = Ui.Child(Templates, "CharInit", false), "Entry");
         entry.AddComponent<BoxCollider>();
@@ -202,12 +192,23 @@ internal static partial class WorkspaceScene
         hydrator.SelectButton = button;
     }
 
-    static UIGrid Grid(GameObject list)
+    /// <summary>A picker's inactive window with its message and cancel button; returns the list object under it.</summary>
+    static GameObject PickerWindow(GameObject picker, out GameObject window, out UILabel message, out UIButtonCallback cancel)
     {
-        var grid = Ui.Add<UIGrid>(list, "Grid");
+        window = Ui.Child(picker, "Window", false);
+        message = Ui.Label(window, "Message");
+        cancel = Ui.Button(window, "Cancel", "Cancel").AddComponent<UIButtonCallback>();
+        return Ui.Child(window, "List");
+    }
+
+    /// <summary>A picker list's bounds, ten-row grid and scroll bar.</summary>
+    static void PickerList(GameObject list, out UIWidget bounds, out UIGrid grid, out UIScrollBar bar)
+    {
+        bounds = Ui.Add<UIWidget>(list, "Bounds");
+        grid = Ui.Add<UIGrid>(list, "Grid");
         grid.arrangement = UIGrid.Arrangement.Vertical;
         grid.cellHeight = 36f;
-        return grid;
+        bar = Ui.Bar<UIScrollBar>(Ui.At(Ui.Child(list, "ScrollBox"), 180f, 0f), "ScrollBar", 0f);
     }
 
     /// <summary>Adds a category to the popup and DisplayRangePopup: shows show and hides hide while it is selected.</summary>

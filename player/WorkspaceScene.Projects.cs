@@ -34,15 +34,10 @@ internal static partial class WorkspaceScene
         change.TargetLabel = TargetLabel = Ui.Label(Ui.At(Ui.Child(targetBox, "TargetBox"), 0f, -30f), "Target");
 
         var select = Ui.Add<ElementSelect>(Menus.transform.parent.gameObject, "ElementSelect");
-        select.RootOfDialog = Ui.Child(select.gameObject, "Window", false);
-        select.MessageLabel = Ui.Label(select.RootOfDialog, "Message");
-        select.CancelButton = Ui.Button(select.RootOfDialog, "Cancel", "Cancel").AddComponent<UIButtonCallback>();
-        GameObject listGo = Ui.Child(select.RootOfDialog, "List");
+        GameObject listGo = PickerWindow(select.gameObject, out select.RootOfDialog, out select.MessageLabel, out select.CancelButton);
         var list = select.ListPopulator = listGo.AddComponent<ModalEntityListPopulator>();
-        list.EntityListBoundaries = Ui.Add<UIWidget>(listGo, "Bounds");
+        PickerList(listGo, out list.EntityListBoundaries, out list.EntityGrid, out list.Scrollbar);
         Ui.Child(listGo, "Wheel").AddComponent<BoxCollider>().gameObject.AddComponent<ModalScrollVirtualList>();
-        list.EntityGrid = Grid(listGo);
-        list.Scrollbar = Ui.Bar<UIScrollBar>(Ui.At(Ui.Child(listGo, "ScrollBox"), 180f, 0f), "ScrollBar", 0f);
 
         GameObject entry = Ui.Child(list.EntityTemplate = Ui.Child(Templates, "ModalEntity", false), "Entry");
         entry.AddComponent<BoxCollider>();
