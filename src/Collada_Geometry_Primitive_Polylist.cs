@@ -73,13 +73,6 @@ public class Collada_Geometry_Primitive_Polylist : Collada_Geometry_Primitive_Ba
 			}
 		}
 
-		if(_vert_Normals!=null&&_vert_UVs!=null)
-		{
-			// Tangents are generated from the untriangulated index list, which is read three at a
-			// time. They are only correct when every polygon is a triangle.
-			GenerateTangents(finalTangents, finalNormals, tempIndices, finalPositions, finalUVs);
-		}
-
 		List<int> finalIndices=new List<int>();
         int pos = 0;
         for (int i = 0; i < _vert_IndexCounts.Length; i++)
@@ -103,6 +96,12 @@ public class Collada_Geometry_Primitive_Polylist : Collada_Geometry_Primitive_Ba
                 b = c;
             }
             pos += IndexCount;
+		}
+
+		if(_vert_Normals!=null&&_vert_UVs!=null)
+		{
+			// Tangents are generated from the fan-triangulated indices.
+			GenerateTangents(finalTangents, finalNormals, finalIndices.ToArray(), finalPositions, finalUVs);
 		}
 
 		// store populated data

@@ -56,6 +56,12 @@ public class UserArmourElement : UserElement
 
     internal override void ApplyChanges()
     {
+        object[] results;
+        UnitySingleton<UnityMeshInterop>.Instance.ApplyUnityMeshToFlver(_dynamicData, _files.Mesh, out results);
+        _files.Mesh = results[0] as Flver;
+        _files.Textures = results[1] as Tpf;
+        _files.ExtTpfbhds.Clear();
+        _files.ExtTpfs.Clear();
     }
 
     /// <summary>

@@ -578,11 +578,15 @@ internal class UserDataService : UnitySingleton<UserDataService> {
 		// Ensures a real project is active before the change, so the default project is never
 		// modified.
 		EnsureActiveProjectIsEditable();
-		_activeProject.ChangeReplacement(existingDsPath, newDsPath);
-		// A weapon's left-hand twin, recorded with it by SelectTarget, moves with it.
-		string lExistingDsPath = existingDsPath.Insert(existingDsPath.IndexOf(".partsbnd"), "_L");
+		// A weapon and its left-hand twin, recorded together by SelectTarget, move together from
+		// either row, and the user lists are rebuilt as SelectTarget does.
+		string rExistingDsPath = existingDsPath.Replace("_L.partsbnd", ".partsbnd");
+		_activeProject.ChangeReplacement(rExistingDsPath, newDsPath);
+		string lExistingDsPath = rExistingDsPath.Insert(rExistingDsPath.IndexOf(".partsbnd"), "_L");
 		if (_activeProject.HasReplacement(lExistingDsPath))
 			_activeProject.ChangeReplacement(lExistingDsPath, newDsPath.Insert(newDsPath.IndexOf(".partsbnd"), "_L"));
+		EntityPopulator.RefreshUserEntryLists();
+		EntityPopulator.HighlightElement(UnitySingleton<Workspace>.Instance.LoadedElement);
 	}
 
     internal string[] GetAllProjectNames()

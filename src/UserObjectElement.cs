@@ -60,7 +60,12 @@ public class UserObjectElement : UserElement
 
     internal override void ApplyChanges()
     {
-        // This method is intentionally left blank.
+        object[] results;
+        UnitySingleton<UnityMeshInterop>.Instance.ApplyUnityMeshToFlver(_dynamicData, _files.Mesh, out results);
+        _files.Mesh = results[0] as Flver;
+        _files.Textures = results[1] as Tpf;
+        _files.ExtTpfbhds.Clear();
+        _files.ExtTpfs.Clear();
     }
 
     /// <summary>

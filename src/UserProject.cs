@@ -129,9 +129,9 @@ internal class UserProject
             {
                 writer.Write((int)pair.Value.EntryType);
                 writer.Write(pair.Key);
-                // The directory and extension are dropped. Deserialize rebuilds the path from the
+                // The directory is dropped. Deserialize rebuilds the path from the
                 // name alone.
-                writer.Write(Path.GetFileNameWithoutExtension(pair.Value.FullPath));
+                writer.Write(Path.GetFileName(pair.Value.FullPath));
             }
         }
     }

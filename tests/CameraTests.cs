@@ -65,8 +65,14 @@ public class CameraTests : IClassFixture<PlayerFixture>
         Player.Command("click UI/Menus/Buttons/Focus");
         Assert.Equal(focus, target.position);
 
+        // From a turned and tilted orbit camera, WASD1 keeps the heading and drops the tilt.
+        Drag("mouse1", "Mouse X", 2f);
+        Drag("mouse1", "Mouse Y", 1f);
+        float heading = cam.rotation.eulerAngles.y;
         Player.Command("select " + OptionsTests.Options + "CameraMode Popup_CameraMode_WASD1");
         Assert.True(Camera.main.GetComponent<WASDCameraController>().enabled);
+        Assert.Equal(heading, cam.rotation.eulerAngles.y, 3);
+        Assert.Equal(0f, cam.forward.y, 5);
         Vector3 start = cam.position, forward = cam.forward;
         Player.Command("button mouse1 down");
         Player.Command("button Camera W down");

@@ -62,22 +62,22 @@ public class ProjectTests : IClassFixture<PlayerFixture>
 
     static Func<Element, bool> Game(string path) { return e => e is ConcreteElement && e.FilePath == path; }
 
-    /// <summary>Loads a game element, presses Edit and accepts the offered name: returns the user copy's name.</summary>
-    static string Copy(string category, string path)
+    /// <summary>Loads a game element, presses Edit and gives the name (none accepts the offered one): returns the user copy's name.</summary>
+    static string Copy(string category, string path, string name = null)
     {
         Load(category, Game(path));
-        return Edit();
+        return Edit(name);
     }
 
-    /// <summary>Presses Edit and accepts the offered name: returns the user copy's name.</summary>
-    static string Edit()
+    /// <summary>Presses Edit and gives the name (none accepts the offered one): returns the user copy's name.</summary>
+    static string Edit(string name = null)
     {
         string path = Loaded.FilePath;
         Assert.True(Player.FindPath("UI/Menus/View/EditBox/Edit").activeInHierarchy);
         Player.Command("click UI/Menus/View/EditBox/Edit");
         Assert.True(DialogOpen);
-        string name = Text(Input + "/Label");
-        Answer(null);
+        name = name ?? Text(Input + "/Label");
+        Answer(name);
         Assert.False(DialogOpen);
         Assert.True(Loaded is UserElement && Loaded.DisplayName == name && Loaded.FilePath == path);
         return name;
@@ -163,7 +163,8 @@ public class ProjectTests : IClassFixture<PlayerFixture>
     public void J12_AfterARestartTheUserListsLoadTheCopiesFromTheirFiles()
     {
         Start();
-        Copy("Popup_Display_Weapons", FakeModels.WeaponBnd);
+        // A name may hold a dot.
+        Copy("Popup_Display_Weapons", FakeModels.WeaponBnd, "Blade.v2");
         Copy("Popup_Display_Armour", FakeModels.ArmourBnd);
         Copy("Popup_Display_Objects", FakeModels.ObjBnd);
         Start(false);
@@ -178,6 +179,7 @@ public class ProjectTests : IClassFixture<PlayerFixture>
         foreach (var copy in copies)
         {
             Load(copy.category, e => e is UserElement && e.FilePath == copy.path);
+            Assert.Equal(copy.path == FakeModels.WeaponBnd ? "Blade.v2" : "MyData_0", Loaded.DisplayName);
             Assert.Equal(Workspace.ElementMode.Edit, UnitySingleton<Workspace>.Instance.Mode);
             Transform go = copy.root(UnitySingleton<Workspace>.Instance).Find(Loaded.DisplayName);
             Assert.Equal(copy.meshes.Select(m => m.VertexCount), go.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.sharedMesh.vertexCount));
@@ -210,5 +212,18 @@ public class ProjectTests : IClassFixture<PlayerFixture>
         Assert.Equal(expected, Replaced("MyData_0"));
         Start(false);
         Assert.Equal(expected, Replaced("MyData_0"));
+
+        // From the twin row the pair moves too, and both rows show and load the new target at once.
+        Load("Popup_Display_UserWeapons", e => e is UserWeaponElement && e.FilePath == expected[1]);
+        Player.Command("click UI/Menus/Edit/TargetBox/ChangeTarget");
+        Player.Command(Row(FakeModels.WeaponBnd));
+        string[] back = { FakeModels.WeaponBnd, "/parts/WP_A_0100_L.partsbnd.dcx" };
+        Assert.Equal(back, Replaced("MyData_0"));
+        Assert.Equal(back, Enumerable.Range(0, 2).Select(i => Player.FindPath(Rows + i).GetComponent<EntitySelectButton>().MyElement.FilePath).OrderBy(p => p, StringComparer.Ordinal));
+        foreach (string path in back)
+        {
+            Load("Popup_Display_UserWeapons", e => e is UserWeaponElement && e.FilePath == path);
+            Assert.Equal(Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(path)), Text("UI/Menus/Edit/TargetBox/TargetBox/Target"));
+        }
     }
 }
