@@ -88,5 +88,10 @@ public class MapTests : IClassFixture<PlayerFixture>
         Assert.Contains("Sphere(Clone) [MeshFilter mesh 6 v 8 t 1 sub] [MeshRenderer off", Player.Command("dump Workspace/Icons/Point/Sphere region"));
         Player.Command("toggle UI/Menus/Right/RegionBox/Regions on");
         Assert.Equal(2, Shapes().Count(r => r.enabled));
+
+        // A map of another area, with the textures it borrows from m10's packs: the same pieces and meshes.
+        Player.Command("click " + PlayerFixture.Row(e => e.FilePath == FakeLists.Maps[4]));
+        Assert.True(Player.FramesUntil(() => PlayerFixture.Loaded?.FilePath == FakeLists.Maps[4]));
+        Assert.Equal(pieceParts.Sum(p => FakeMap.Pieces[FakeMap.Models[p.model].name].Length), pieces.GetComponentsInChildren<SkinnedMeshRenderer>().Length);
     }
 }

@@ -80,6 +80,9 @@ public class ModelTests : IClassFixture<PlayerFixture>
     {
         GameObject go = Load("Popup_Display_Objects", FakeModels.ObjBnd, w => w.ObjectsRoot, "o1000");
         AssertModel(go, FakeModels.ObjBones, FakeModels.ObjMeshes);
+        // Every listed object has o1000's model and textures.
+        go = Load("Popup_Display_Objects", FakeLists.Objects[2], w => w.ObjectsRoot, "o1020");
+        AssertModel(go, FakeModels.ObjBones, FakeModels.ObjMeshes);
     }
 
     [Fact]

@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 
 /// <summary>
-/// The map of the fake game data (J7): m10_00_00_00's layout (.msb written byte by byte after Msb's
-/// reader: four sections, each table ending with a link to the next section), its map pieces'
-/// FLVERs (FakeModels) and the m10 area's textures (_9999.tpf and four .tpfbhd/.tpfbdt packs).
+/// The maps of the fake game data (J7): m10_00_00_00's layout (.msb written byte by byte after Msb's
+/// reader: four sections, each table ending with a link to the next section), which every listed map
+/// shares, its map pieces' FLVERs (FakeModels) and each area's textures (_9999.tpf and four
+/// .tpfbhd/.tpfbdt packs).
 /// Each table holds one record the reader skips (empty name, or a zero first int for an event).
 /// </summary>
 public static class FakeMap
@@ -54,32 +57,72 @@ public static class FakeMap
         { "m0001B0", new[] { ("m10_floor", 4), ("m10_stone", 5) } },
     };
 
-    public static string FlverPath(string model)
+    public static string FlverPath(string map, string model)
     {
-        return "/map/" + Id + "/" + model + "A10.flver";
+        return "/map/" + map + "/" + model + "A" + map.Substring(1, 2) + ".flver";
     }
 
-    /// <summary>The map's entries: layout, piece FLVERs, area textures.</summary>
+    /// <summary>The maps' entries: layout, piece FLVERs of each listed map (all share this layout), and
+    /// the textures of each listed area and of the packs the listed maps borrow from (DSFiles' exception
+    /// lists): m10's are Textures, the others' one small texture per pack entry.</summary>
     internal static void Add(Dictionary<string, byte[]> entries, string stage)
     {
         FakeGameData.AddEntry(entries, MsbPath, Msb());
+        var flvers = new Dictionary<string, byte[]>();
         foreach (var piece in Pieces)
         {
             var meshes = new List<FakeModels.MeshSpec>();
             foreach (var (diffuse, vertices) in piece.Value)
                 meshes.Add(new FakeModels.MeshSpec { Material = diffuse, Mtd = FakeModels.Mtd, Diffuse = diffuse, Bump = diffuse + "_n", UsedBones = new[] { 0 }, VertexCount = vertices });
-            FakeGameData.AddEntry(entries, FlverPath(piece.Key), FakeModels.Bytes(FakeModels.Model(new[] { piece.Key }, meshes.ToArray())));
+            flvers[piece.Key] = FakeModels.Bytes(FakeModels.Model(new[] { piece.Key }, meshes.ToArray()));
         }
-        FakeGameData.AddEntry(entries, "/map/m10/m10_9999.tpf", Tpf(-1));
-        for (int j = 0; j < 4; j++)
+        // Pack ("m12_0002") to the entries borrowed from it; an area borrowed whole reads its _9999.tpf.
+        var packs = new SortedDictionary<string, List<string>>();
+        void Area(string area)
         {
-            var bhd = new Bhd();
-            bhd.Files.Add(new Bhd_BytesEntry("m10_tex_" + j + ".tpf", Tpf(j)));
-            string file = Path.Combine(stage, "m10_000" + j);
-            bhd.Serialize(file, "tpf");
-            FakeGameData.AddEntry(entries, "/map/m10/m10_000" + j + ".tpfbhd", File.ReadAllBytes(file + ".tpfbhd"));
-            FakeGameData.AddEntry(entries, "/map/m10/m10_000" + j + ".tpfbdt", File.ReadAllBytes(file + ".tpfbdt"));
+            for (int j = 0; j < 4; j++)
+                packs.TryAdd(area + "_000" + j, new List<string>());
         }
+        foreach (string path in FakeLists.Maps)
+        {
+            string map = Path.GetFileNameWithoutExtension(path);
+            foreach (var piece in flvers)
+                FakeGameData.AddEntry(entries, FlverPath(map, piece.Key), piece.Value);
+            Area(map.Substring(0, 3));
+            foreach (var borrowed in DSFiles.Instance.GetMapExceptionData(map).OfType<ExceptionTexture_Map>())
+            {
+                Area(Field<string>(borrowed, "_zoneId"));
+                if (Field<string>(borrowed, "_mapId") is string pack)
+                    packs[pack].AddRange(Field<string[]>(borrowed, "_textureNames"));
+            }
+        }
+        foreach (var pack in packs)
+        {
+            string area = pack.Key.Substring(0, 3), dir = "/map/" + area + "/";
+            int j = pack.Key[7] - '0';
+            if (j == 0)
+                FakeGameData.AddEntry(entries, dir + area + "_9999.tpf", area == "m10" ? Tpf(-1) : Tpf(area + "_9999"));
+            var bhd = new Bhd();
+            bhd.Files.Add(new Bhd_BytesEntry(area + "_tex_" + j + ".tpf", area == "m10" ? Tpf(j) : Tpf(pack.Key)));
+            foreach (string name in pack.Value.Distinct())
+                bhd.Files.Add(new Bhd_BytesEntry(name, Tpf(Path.GetFileNameWithoutExtension(name.TrimStart('\\')))));
+            string file = Path.Combine(stage, pack.Key);
+            bhd.Serialize(file, "tpf");
+            FakeGameData.AddEntry(entries, dir + pack.Key + ".tpfbhd", File.ReadAllBytes(file + ".tpfbhd"));
+            FakeGameData.AddEntry(entries, dir + pack.Key + ".tpfbdt", File.ReadAllBytes(file + ".tpfbdt"));
+        }
+    }
+
+    /// <summary>A TPF of one 4x4 texture of that name.</summary>
+    static byte[] Tpf(string name)
+    {
+        return FakeGameData.Tpf(FakeGameData.Texture(name, 4, 4, (x, y) => new Color32(128, 128, 128, 255), name.EndsWith("_n") ? Dds.PixelFormat._U_V : Dds.PixelFormat.RGBA));
+    }
+
+    /// <summary>A private field of the tool's object, as the tool set it.</summary>
+    static T Field<T>(object target, string name)
+    {
+        return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
     }
 
     static byte[] Tpf(int pack)

@@ -62,13 +62,17 @@ public static class FakeModels
         return new[] { (200, dir + "c2300.flver", Bytes(Model(ChrBones, ChrMeshes))), (800, dir + "c2300.chrtpfbhd", File.ReadAllBytes(file + ".chrtpfbhd")) };
     }
 
-    /// <summary>Adds the object (its zone's map texture packs, m10, come from FakeMap), the weapon,
-    /// the armour piece and Mtd.mtdbnd.</summary>
+    /// <summary>Adds the objects (each listed one with o1000's model and textures; their zone's map
+    /// texture packs, m10, come from FakeMap), the weapon, the armour piece and Mtd.mtdbnd.</summary>
     public static void Add(Dictionary<string, byte[]> entries, string stage)
     {
-        FakeGameData.AddEntry(entries, ObjBnd, FakeGameData.Bnd(stage,
-            (100, "o1000.tpf", FakeGameData.Tpf(Texture("o1000_stone"), Texture("o1000_stone_n"), Texture("o1000_wood"))),
-            (200, "o1000.flver", Bytes(Model(ObjBones, ObjMeshes)))));
+        byte[] objTpf = FakeGameData.Tpf(Texture("o1000_stone"), Texture("o1000_stone_n"), Texture("o1000_wood"));
+        byte[] objFlver = Bytes(Model(ObjBones, ObjMeshes));
+        foreach (string obj in FakeLists.Objects)
+        {
+            string id = obj.Substring(5, 5);
+            FakeGameData.AddEntry(entries, obj, FakeGameData.Bnd(stage, (100, id + ".tpf", objTpf), (200, id + ".flver", objFlver)));
+        }
         FakeGameData.AddEntry(entries, WeaponBnd, FakeGameData.Bnd(stage,
             (100, "WP_A_0100.tpf", FakeGameData.Tpf(Texture("WP_A_0100"), Texture("WP_A_0100_n"))),
             (200, "WP_A_0100.flver", Bytes(Model(WeaponBones, WeaponMeshes)))));
