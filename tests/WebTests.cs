@@ -78,7 +78,8 @@ public class WebTests : IClassFixture<PlayerFixture>, IDisposable
         Serve("1.1", name);
         Player.Start(new[] { "-server", _url });
         Assert.True(Player.FramesUntil(() => Player.FindPath("YesNo/Window").activeInHierarchy));
-        Assert.Contains("[UILabel \"Fixed the fake bug\"]", Player.Command("dump UI/VersionCheck/Changelog"));
+        // The changelog downloads beside the update location and may show a frame or more after the window.
+        Assert.True(Player.FramesUntil(() => Player.FindPath("UI/VersionCheck/Changelog/Text").GetComponent<UILabel>().text.Contains("Fixed the fake bug")));
         Player.Command("click YesNo/Window/Yes");
         // The download then opens Windows' file manager: here that throws, which ends the check.
         Assert.True(CheckFinished());
