@@ -189,12 +189,11 @@ public class DisplayRangePopup : MonoBehaviour
                 }
 			}
 
-            // Entered when selecting OR deselecting
-			if (_prevSelection == entry.PopupName || !entry.Init)
+            // Entered when deselecting
+			if ((_prevSelection == entry.PopupName || !entry.Init) && _popupList.value != entry.PopupName)
 			{
-                // Runs for the previous selection and for every entry not yet initialised, and
-                // after the selected branch, so when the same entry is chosen again its deselected
-                // state is applied last.
+                // Runs for the previous selection and for every entry not yet initialised, but not
+                // for the selected entry, so choosing the same entry again keeps it selected.
                 entry.Init = true;
                 
 				// Activate When Deselected

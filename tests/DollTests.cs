@@ -87,6 +87,16 @@ public class DollTests : IClassFixture<PlayerFixture>
         Assert.Equal("EquIcon_0023", Player.FindPath(Doll + "Body/Icon").GetComponent<UISprite>().spriteName);
     }
 
+    /// <summary>Choosing the doll again applied its deselected state last: the doll hid behind the list.</summary>
+    [Fact]
+    public void J9_ChoosingTheDollAgainKeepsItShown()
+    {
+        Open();
+        Run("select UI/Menus/Right/CategoryBox/Category Popup_Display_Parts");
+        Assert.True(Player.FindPath(Doll.TrimEnd('/')).activeInHierarchy);
+        Assert.False(Player.FindPath("UI/Menus/Right/List").activeInHierarchy);
+    }
+
     [Fact]
     public void J9_WeaponsGoToTheirHandBones()
     {
