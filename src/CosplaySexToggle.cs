@@ -39,10 +39,22 @@ public class CosplaySexToggle : MonoBehaviour
     #endregion
 
     private int _partsToComplete;
+    /// <summary>
+    /// Set while TriggerReEquip runs, so a click then does not start a second one on the same parts.
+    /// </summary>
+    private bool _isReEquipping;
 
     public void Awake()
     {
         MessageDispatcher.AddListener("LanguageSet", HandleLanguageSet);
+    }
+
+    /// <summary>
+    /// Deactivating stops TriggerReEquip, so the next click may start it again.
+    /// </summary>
+    public void OnDisable()
+    {
+        _isReEquipping = false;
     }
 
     void HandleLanguageSet(IMessage message)
@@ -54,6 +66,9 @@ public class CosplaySexToggle : MonoBehaviour
 	#region NGUI Event Spawned
 	public void OnClick()
 	{
+		if (_isReEquipping)
+			return;
+
 		if (SelectedGender == GenderType.Female)
 		{
 			SetGender(GenderType.Male);
@@ -88,6 +103,7 @@ public class CosplaySexToggle : MonoBehaviour
         Workspace.Instance.CosplayRoot.gameObject.SetActive(false);
         #endif
         
+        _isReEquipping = true;
         _partsToComplete = 6; // 4 body parts, face, and hair
 
         yield return StartCoroutine(ReEquipPart(_cosplayHeadRoot, _platterSpriteHead, _iconGenderInfoHead, ModalPartListPopulator.ElementListType.Head));
@@ -100,6 +116,7 @@ public class CosplaySexToggle : MonoBehaviour
         #if !UNITY_EDITOR
         Workspace.Instance.CosplayRoot.gameObject.SetActive(true);
         #endif
+        _isReEquipping = false;
     }
 
     IEnumerator ReEquipPart(Transform rootGo, UISprite platterSprite, IconGenderInfo iconGenderInfo, ModalPartListPopulator.ElementListType listType)

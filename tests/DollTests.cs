@@ -97,6 +97,18 @@ public class DollTests : IClassFixture<PlayerFixture>
         Assert.False(Player.FindPath("UI/Menus/Right/List").activeInHierarchy);
     }
 
+    /// <summary>A click while the parts change started a second change beside the first: every part
+    /// flipped back and the count of loaded parts went wrong.</summary>
+    [Fact]
+    public void J9_AClickWhileTheGenderChangesIsIgnored()
+    {
+        Open();
+        Player.Command("click " + Doll + "Gender");
+        Run("click " + Doll + "Gender");
+        Assert.Equal("Female", Text(Doll + "Gender/Label"));
+        Assert.Equal("HD_F_0000 BD_F_9000 AM_F_9000 LG_F_9000 HR_F_0001 FC_F_9000 - -", Worn());
+    }
+
     [Fact]
     public void J9_WeaponsGoToTheirHandBones()
     {
