@@ -107,8 +107,7 @@ public class EntityListPopulator : MonoBehaviour, IScrollableVirtualList
 
     private void HandleLanguageSet(IMessage m)
     {
-        // Only archive lists carry localized names; user entries keep their file names, and armour
-        // names are not refreshed here.
+        // Only archive lists carry localized names; user entries keep their file names.
         for (int i = 0; i < _allElements.Length; i++)
         {
             ElementListType type = (ElementListType) i;
@@ -127,9 +126,10 @@ public class EntityListPopulator : MonoBehaviour, IScrollableVirtualList
                     break;
                 }
                 case ElementListType.Weapon:
+                case ElementListType.Armour:
                 {
-                    // Weapon names come from part display data rather than the localization table,
-                    // so they are fetched again for the new language.
+                    // Weapon and armour names come from part display data rather than the
+                    // localization table, so they are fetched again for the new language.
                     PartNameLookup lookup = new PartNameLookup();
 
                     for (int j = 0; j < elements.Count; j++)
@@ -402,6 +402,16 @@ public class EntityListPopulator : MonoBehaviour, IScrollableVirtualList
             {
                 popupValue = "Popup_Display_Objects";
                 activeList = _allElements[(int)ElementListType.Object];
+            }
+            else if (element is WeaponElement)
+            {
+                popupValue = "Popup_Display_Weapons";
+                activeList = _allElements[(int)ElementListType.Weapon];
+            }
+            else if (element is ArmourElement)
+            {
+                popupValue = "Popup_Display_Armour";
+                activeList = _allElements[(int)ElementListType.Armour];
             }
             else if (element is UserCharacterElement)
             {

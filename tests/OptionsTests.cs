@@ -94,6 +94,9 @@ public class OptionsTests : IClassFixture<PlayerFixture>
         Player.Command("select " + Options + "LanguageBox/Language 日本語");
         Assert.Equal("オプション", Text("UI/Menus/Buttons/Left/Label"));
         Assert.Equal(LanguageManager.GetFor(FakeLists.Maps[0], "日本語"), Text(Row));
+        // Armour names come from the parts' display data, as weapon names do.
+        Player.Command("select " + Category + " Popup_Display_Armour");
+        PlayerFixture.Row(e => e.DisplayName == FakeLists.Armour[0].jp);
 
         Load(_data, "j22");
         Assert.Equal("オプション", Text("UI/Menus/Buttons/Left/Label"));
