@@ -37,11 +37,23 @@ public class ModalEntityListPopulator : MonoBehaviour, IScrollableVirtualList {
 
     /* Methods **/
     private void HandleLanguageSet(com.ootii.Messages.IMessage m) {
-        // Display names are re-read from localization keyed by file path, so a language change
-        // re-sorts the list and scrolls back to the top.
+        // Nothing is listed before the first Hydrate.
+        if (_elements == null) {
+            return;
+        }
+
+        // Display names are re-read as Hydrate reads them: weapons from part display data, others
+        // from localization keyed by file path, while user entries keep their file names; a
+        // language change then re-sorts the list and scrolls back to the top.
+        var lookup = new PartNameLookup();
         for (int i = 0; i < _elements.Count; i++) {
             Element element = _elements[i];
-            element.DisplayName = Localization.Get(element.FilePath);
+            PartDisplayData displayData;
+            if (element is WeaponElement && lookup.GetDisplayDataForEntry(element.FilePath, out displayData)) {
+                element.DisplayName = Localization.language == "English" ? displayData.NameEN : displayData.NameJP;
+            } else if (!(element is UserElement)) {
+                element.DisplayName = Localization.Get(element.FilePath);
+            }
         }
 
         _elements.Sort(_elementComparer);

@@ -193,6 +193,10 @@ public class ProjectTests : IClassFixture<PlayerFixture>
         Copy("Popup_Display_Weapons", FakeModels.WeaponBnd);
         Player.Command("click UI/Menus/Edit/TargetBox/ChangeTarget");
         Assert.True(Player.FindPath("UI/ElementSelect/Window").activeSelf);
+        // A language change names the weapons from their display data, not by their paths.
+        Player.Command("select " + OptionsTests.Options + "LanguageBox/Language 日本語");
+        Assert.Contains(FakeLists.Weapons[0].jp, Enumerable.Range(0, 10).Select(i => Text("UI/ElementSelect/Window/List/Grid/Entry#" + i + "/Name")));
+        Player.Command("select " + OptionsTests.Options + "LanguageBox/Language English");
         string Row(string path)
         {
             int row = Enumerable.Range(0, 10).First(i => Player.FindPath("UI/ElementSelect/Window/List/Grid/Entry#" + i).GetComponent<ModalEntitySelectButton>().MyElement?.FilePath == path);
