@@ -52,12 +52,14 @@ public class TextureDrop : MonoBehaviour
         {
             var aspect = (float)currentTexture.height / currentTexture.width;
             int newHeight = Mathf.FloorToInt(aspect * _maxWidth);
+            CurrentTexture.width = _maxWidth;
             CurrentTexture.height = newHeight;
         }
         else
         {
             var aspect = (float)currentTexture.width / currentTexture.height;
             int newWidth = Mathf.FloorToInt(aspect * _maxHeight);
+            CurrentTexture.height = _maxHeight;
             CurrentTexture.width = newWidth;
         }
     }
