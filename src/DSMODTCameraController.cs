@@ -39,6 +39,7 @@ public abstract class DSMODTCameraController : MonoBehaviour
 	/// </summary>
 	public virtual void LateUpdate()
 	{
+		WheelDelta = 0;
 		if (UICamera.hoveredObject == null)
 		{
 			if (Input.GetMouseButtonDown(0)) IsLmbDown = true;

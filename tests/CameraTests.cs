@@ -59,6 +59,14 @@ public class CameraTests : IClassFixture<PlayerFixture>
         Player.Command("axis Mouse ScrollWheel 5");
         Player.Command("frames 60");
         Assert.True(Vector3.Distance(cam.position, focus) < before.magnitude - 0.3f);
+        // A wheel turn zooms once, also when the cursor then moves onto the menus.
+        var orbit = Camera.main.GetComponent<EditorCameraController>();
+        Player.Command("axis Mouse ScrollWheel -1");
+        float zoomed = orbit.DesiredDistance;
+        Player.Command("hover UI/Menus/Buttons/Focus on");
+        Player.Command("frames 10");
+        Player.Command("hover UI/Menus/Buttons/Focus off");
+        Assert.Equal(zoomed, orbit.DesiredDistance);
 
         Drag("mouse2", "Mouse X", 5f);
         Assert.True(Vector3.Distance(target.position, focus) > 0.2f);
