@@ -20,9 +20,8 @@ public class OrientationVisualizerCamera : MonoBehaviour
 		var camController = UnitySingleton<CameraManager>.Instance.CameraController;
 		var orbitPoint = camController.GetFocalPoint();
 		var cameraOrientVector = (camController.transform.position - orbitPoint);
-		// Puts the camera _maintainDistance from the world origin; this matches orbiting the
-		// target only when the target is at the origin.
-		_trans.position = (_target.position + cameraOrientVector).normalized * _maintainDistance;
+		// Puts the camera _maintainDistance from the target, on the side the main camera orbits it.
+		_trans.position = _target.position + cameraOrientVector.normalized * _maintainDistance;
 		_trans.LookAt(_target);
 	}
 }

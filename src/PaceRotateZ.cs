@@ -16,8 +16,8 @@ public class PaceRotateZ : MonoBehaviour
     /// </summary>
     private void FixedUpdate()
     {
-        // The x and y taken from the quaternion are its components, not Euler angles. The Z angle
-        // swings between StartAngle - Sweep and StartAngle + Sweep.
-        transform.localRotation = Quaternion.Euler(new Vector3(transform.localRotation.x, transform.localRotation.y, StartAngle + Mathf.Sin(Time.time * Speed) * Sweep));
+        // The X and Y angles are kept. The Z angle swings between StartAngle - Sweep and
+        // StartAngle + Sweep.
+        transform.localRotation = Quaternion.Euler(new Vector3(transform.localEulerAngles.x, transform.localEulerAngles.y, StartAngle + Mathf.Sin(Time.time * Speed) * Sweep));
     }
 } // End of Class

@@ -37,9 +37,10 @@ public class TransformMimic : MonoBehaviour
     private bool _mimicScale = true;
 
     /// <summary>
-    /// Values that are cached to see if they have changed
+    /// Values that are cached to see if they have changed; the position starts as one no target
+    /// has, so the first Update places the mimic even at the origin
     /// </summary>
-    private Vector3 _prevPos;
+    private Vector3 _prevPos = new Vector3(float.NaN, float.NaN, float.NaN);
     private Quaternion _prevRot;
     private Vector3 _prevScl;
 
