@@ -166,9 +166,13 @@ public class AnimationListController : MonoBehaviour
         EditAnimationListDropdown.SimulateSelect(index);
 
 		_currentIndex = index;
+        // Index -1 stops playback: the dropdowns show no selection and the animation is no longer
+        // stepped each frame.
+        _currentAnimation.enabled = _currentIndex != -1;
         // The dropdown text is the animation key, so it must parse as an int for
         // SetActiveAnimation.
-        _currentAnimation.SetActiveAnimation(int.Parse(ViewAnimationListDropdown.GetValueAt( _currentIndex)) , true);
+        if (_currentIndex != -1)
+            _currentAnimation.SetActiveAnimation(int.Parse(ViewAnimationListDropdown.GetValueAt( _currentIndex)) , true);
     }
 
     internal bool HasAnimId(string animId)

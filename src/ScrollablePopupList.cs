@@ -260,10 +260,12 @@ public class ScrollablePopupList : MonoBehaviour
         }
         else
         {
-            // The selected index becomes the top row, and selecting it fires OnSelect.
-            _currentTopIdx = initSelectedIndex;
+            // The selected index becomes the top row, clamped so the window never runs past the
+            // last item (with no selection, -1, the first row), and selecting it fires OnSelect.
+            _currentTopIdx = Mathf.Clamp(initSelectedIndex, 0, GetMaxTopItem());
             RefreshUI();
-            string text = GetValueAt(_currentTopIdx);
+            RefreshScrollbar();
+            string text = GetValueAt(initSelectedIndex);
             HandleItemSelect(text);
         }
     }
