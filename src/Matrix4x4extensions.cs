@@ -5,11 +5,11 @@ using UnityEngine;
 
 public static class Matrix4x4Extensions {
     /// <summary>
-    /// Matrix4x4 is a struct passed by value, so SetColumn here changes only the local copy.
+    /// The Set methods take the matrix by reference, so they change the caller's matrix.
     /// </summary>
-    public static void SetLocalPosition(this Matrix4x4 m, Vector3 pos) {
+    public static void SetLocalPosition(this ref Matrix4x4 m, Vector3 pos) {
         Debug.LogWarning("Untested method: Matrix4x4.SetLocalPosition()");
-        m.SetColumn(3, pos);
+        m.SetColumn(3, new Vector4(pos.x, pos.y, pos.z, 1f));
     }
 
     public static Vector3 GetLocalPosition(this Matrix4x4 m) {
@@ -17,10 +17,12 @@ public static class Matrix4x4Extensions {
         return m.GetColumn(3);
     }
     
-    public static void SetLocalRotation(this Matrix4x4 m, Quaternion rot) {
+    public static void SetLocalRotation(this ref Matrix4x4 m, Quaternion rot) {
         Debug.LogWarning("Untested method: Matrix4x4.SetLocalRotation()");
-        m.SetColumn(2, rot * Vector3.forward);
-        m.SetColumn(1, rot * Vector3.up);
+        var scale = m.GetLocalScale();
+        m.SetColumn(2, rot * Vector3.forward * scale.z);
+        m.SetColumn(1, rot * Vector3.up * scale.y);
+        m.SetColumn(0, rot * Vector3.right * scale.x);
     }
     
     public static Quaternion GetLocalRotation(this Matrix4x4 m) {
@@ -28,7 +30,7 @@ public static class Matrix4x4Extensions {
         return Quaternion.LookRotation(m.GetColumn(2), m.GetColumn(1));
     }
     
-    public static void SetLocalScale(this Matrix4x4 m, Vector3 scale) {
+    public static void SetLocalScale(this ref Matrix4x4 m, Vector3 scale) {
         Debug.LogWarning("Untested method: Matrix4x4.SetLocalScale()");
         var pos = m.GetLocalPosition();
         var rot = m.GetLocalRotation();
