@@ -45,40 +45,41 @@ public class FlipMeshOnBonesOnClick : MonoBehaviour
 
 				// Same as above for normal but skip bind for now (unsure what to do with it.
 				var normal = normals[i];
-				// Normals and tangents go through TransformPoint like positions, so the object's
-				// translation is applied to them too.
-				var worldNormal = current.TransformPoint(normal);
+				// Normals and tangents are directions: they are turned but not moved or scaled.
+				var worldNormal = current.TransformDirection(normal);
 				var mirrorNormal = Vector3.Reflect(worldNormal, _applyFlipPlaneNormal);
-				var localNormal = current.InverseTransformPoint(mirrorNormal);
+				var localNormal = current.InverseTransformDirection(mirrorNormal);
 				normals[i] = localNormal;
 
-				// The tangent's w component is dropped by the Vector3 conversion, so the assigned
-				// tangent ends with w of zero.
+				// The mirror flips the tangent's handedness, so its w changes sign.
 				var tangent = tangents[i];
-				var worldTangent = current.TransformPoint(tangent);
+				var worldTangent = current.TransformDirection(tangent);
 				var mirrorTangent = Vector3.Reflect(worldTangent, _applyFlipPlaneNormal);
-				var localTangent = current.InverseTransformPoint(mirrorTangent);
-				tangents[i] = localTangent;
+				var localTangent = current.InverseTransformDirection(mirrorTangent);
+				tangents[i] = new Vector4(localTangent.x, localTangent.y, localTangent.z, -tangent.w);
 			}
 
 			rend.sharedMesh.vertices = verts;
 			rend.sharedMesh.normals = normals;
 			rend.sharedMesh.tangents = tangents;
 
-			// Only submesh 0 has its winding swapped; other submeshes keep their original order.
-			var tris = rend.sharedMesh.GetTriangles(0);
-
-			// Swap triangle facing to match correct mirrored normals.
-			for (int i = 0; i + 2 < tris.Length; i+=3)
+			// Every submesh has its winding swapped.
+			for (int s = 0; s < rend.sharedMesh.subMeshCount; ++s)
 			{
-				// Swapping the second and third index reverses each triangle, e.g. (0,1,2) becomes
-				// (0,2,1), because a mirror flips handedness.
-				var temp = tris[i + 1];
-				tris[i + 1] = tris[i + 2];
-				tris[i + 2] = temp;
-			}
+				var tris = rend.sharedMesh.GetTriangles(s);
 
-			rend.sharedMesh.SetTriangles(tris, 0);
+				// Swap triangle facing to match correct mirrored normals.
+				for (int i = 0; i + 2 < tris.Length; i+=3)
+				{
+					// Swapping the second and third index reverses each triangle, e.g. (0,1,2) becomes
+					// (0,2,1), because a mirror flips handedness.
+					var temp = tris[i + 1];
+					tris[i + 1] = tris[i + 2];
+					tris[i + 2] = temp;
+				}
+
+				rend.sharedMesh.SetTriangles(tris, s);
+			}
 		}
 	}
 }

@@ -47,18 +47,18 @@ public class RotateMeshOnBonesOnClick : MonoBehaviour
 
 				// Same as above for normal but skip bind for now (unsure what to do with it.
 				var normal = normals[i];
-				// Normals and tangents go through TransformPoint like positions, so the object's
-				// translation is applied to them too.
-				var worldNormal = current.TransformPoint(normal);
+				// Normals and tangents are directions: they are turned but not moved or scaled.
+				var worldNormal = current.TransformDirection(normal);
 				var newNormal = quat * (worldNormal);
-				var localNormal = current.InverseTransformPoint(newNormal);
+				var localNormal = current.InverseTransformDirection(newNormal);
 				normals[i] = localNormal;
 
+				// The tangent keeps its handedness in w.
 				var tangent = tangents[i];
-				var worldTangent = current.TransformPoint(tangent);
+				var worldTangent = current.TransformDirection(tangent);
 				var newTangent = quat * (worldTangent);
-				var localTangent = current.InverseTransformPoint(newTangent);
-				tangents[i] = localTangent;
+				var localTangent = current.InverseTransformDirection(newTangent);
+				tangents[i] = new Vector4(localTangent.x, localTangent.y, localTangent.z, tangent.w);
 			}
 
 			// Rotation keeps handedness, so unlike the mirror no triangle winding swap is needed.
