@@ -56,9 +56,9 @@ public static class GameObjectExtensions {
                 var childRender = child.GetComponent<Renderer>();
                 if (childRender != null) {
                     if (childRender is SkinnedMeshRenderer) {
-                        // localBounds is in the renderer's local space, while the other bounds are
-                        // in world space.
-                        bounds.Encapsulate((childRender as SkinnedMeshRenderer).localBounds);
+                        // bounds, not localBounds: localBounds is in the root bone's space, while
+                        // the other bounds are in world space.
+                        bounds.Encapsulate((childRender as SkinnedMeshRenderer).bounds);
                     } else {
                         bounds.Encapsulate(childRender.bounds);
                     }
