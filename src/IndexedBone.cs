@@ -70,7 +70,7 @@ public class IndexedBone : MonoBehaviour
 
         // Rebuilds the lines when the hierarchy changes, since the point count differs between one
         // and two bone ancestors.
-        if (((this._trans.parent != null) != this._hasParent) || (this._trans.parent != null && (this._trans.parent.parent != null) != this._hasGrandparent))
+        if (((this._trans.parent != null && this._trans.parent.GetComponent<IndexedBone>() != null) != this._hasParent) || (this._trans.parent != null && (this._trans.parent.parent != null && this._trans.parent.parent.GetComponent<IndexedBone>() != null) != this._hasGrandparent))
         {
             this.SetupVectors();
         }

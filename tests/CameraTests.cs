@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -110,6 +111,13 @@ public class CameraTests : IClassFixture<PlayerFixture>
         foreach (SkinnedMeshRenderer r in Workspace.Instance.GetComponentsInChildren<SkinnedMeshRenderer>())
             expected.Encapsulate(r.bounds);
         Assert.Equal(expected.center.x.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), Box().Split(' ')[2].Split(',')[0]);
+
+        // A bone under the root bone makes its lines once, not again every frame.
+        IndexedBone bone = Workspace.Instance.EntitiesRoot.GetComponentsInChildren<IndexedBone>().First(b => b.transform.parent.GetComponent<IndexedBone>() != null);
+        var lines = typeof(IndexedBone).GetField("_lengthLines", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        object made = lines.GetValue(bone);
+        Player.Command("frames 2");
+        Assert.Same(made, lines.GetValue(bone));
     }
 
     /// <summary>The bounding box as the dump shows it.</summary>
