@@ -136,7 +136,7 @@ public class ColladaLoader : MonoBehaviour
         idxBone.BoneIndex = boneIndex++;
 
         // Captured before the bone is parented, so these local values equal the world values set
-        // just above.
+        // just above; a child bone's are taken again once it hangs under its parent.
         idxBone.BindPoseLocalPosition = t.localPosition;
         idxBone.BindPoseLocalRotation = t.localRotation;
         idxBone.BindPoseLocalScale = t.localScale;
@@ -157,6 +157,10 @@ public class ColladaLoader : MonoBehaviour
                 nodes2Bones[childBoneNode] = childBone;
 
                 childBone.SetParent(t, true);
+                IndexedBone childIdxBone = childBone.GetComponent<IndexedBone>();
+                childIdxBone.BindPoseLocalPosition = childBone.localPosition;
+                childIdxBone.BindPoseLocalRotation = childBone.localRotation;
+                childIdxBone.BindPoseLocalScale = childBone.localScale;
             }
 
         newBone = t;
@@ -393,9 +397,8 @@ public class ColladaLoader : MonoBehaviour
             for (int i = 0; i < node.Rotate.Length; i++)
             {
                 float[] rawVals = node.Rotate[i].Value();
-                // Rotate values are taken directly as quaternion components x, y, z, w, not as an
-                // axis-angle.
-                retNode.Rotation *= new Quaternion(rawVals[0], rawVals[1], rawVals[2], rawVals[3]);
+                // Rotate values are an axis x, y, z and an angle in degrees.
+                retNode.Rotation *= Quaternion.AngleAxis(rawVals[3], new Vector3(rawVals[0], rawVals[1], rawVals[2]));
             }
 
         if (node.Scale != null)
@@ -416,8 +419,8 @@ public class ColladaLoader : MonoBehaviour
             }
 
         // Make relative to parent, since parent is being transformed in its real location
-        retNode.Position += parentAbsPos;
-        retNode.Rotation *= parentAbsRot;
+        retNode.Position = parentAbsPos + parentAbsRot * Vector3.Scale(parentAbsScale, retNode.Position);
+        retNode.Rotation = parentAbsRot * retNode.Rotation;
         retNode.Scale = new Vector3(retNode.Scale.x * parentAbsScale.x, retNode.Scale.y * parentAbsScale.y, retNode.Scale.z * parentAbsScale.z);
 
         List<Collada_Node> dummyBones = new List<Collada_Node>();
@@ -460,7 +463,8 @@ public class ColladaLoader : MonoBehaviour
                     Collada_Controller retController = new Collada_Controller();
                     retNode.Controllers[i] = retController;
 
-                    retController.Geometry = this.LookupGeometryInLibrary(dae, node.Instance_Geometry[i].URL);
+                    // Parsed anew for each instance, since its primitives take this node's dummy weights
+                    retController.Geometry = this.ParseGeometry(dae, node.Instance_Geometry[i].URL.Substring(1));
                     retController.Position = dummyBindPose.GetLocalPosition();
                     retController.Rotation = dummyBindPose.GetLocalRotation();
                     retController.Scale = dummyBindPose.GetLocalScale();
@@ -482,7 +486,7 @@ public class ColladaLoader : MonoBehaviour
 
                         // Select instance_material for this primitive only
                         newBindMaterial[0].Technique_Common = new Grendgine_Collada_Technique_Common_Bind_Material();
-                        newBindMaterial[0].Technique_Common.Instance_Material = node.Instance_Geometry[i].Bind_Material[0].Technique_Common.Instance_Material;
+                        newBindMaterial[0].Technique_Common.Instance_Material = node.Instance_Geometry[i].Bind_Material != null ? node.Instance_Geometry[i].Bind_Material[0].Technique_Common.Instance_Material : new Grendgine_Collada_Instance_Material_Geometry[0];
 
                         BindMaterials(rootDir, dae, newBindMaterial, retController);
                     }

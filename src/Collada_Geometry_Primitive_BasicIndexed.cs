@@ -129,7 +129,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 		Vector3[] finalNormals=new Vector3[_vert_Count];
 		Vector2[] finalUVs=new Vector2[_vert_Count];
 		Vector4[] finalTangents=new Vector4[_vert_Count];
-		int[] finalIndices=new int[_vert_Indices.Length];
+		int[] finalIndices=new int[_vert_Indices.Length/_vert_IndicesStride];
 
 		// iterate over indices
 		for(int srcIdx=0, dstIdx=0; srcIdx<_vert_Indices.Length; srcIdx+=_vert_IndicesStride, dstIdx++)
