@@ -67,7 +67,8 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
                     bones[i].localScale = bone.Scale;
                 }
 
-                var indexedBone = bones[i].gameObject.GetComponent<IndexedBone>() ?? bones[i].gameObject.AddComponent<IndexedBone>();
+                var indexedBone = bones[i].gameObject.GetComponent<IndexedBone>();
+                if (indexedBone == null) indexedBone = bones[i].gameObject.AddComponent<IndexedBone>();
                 indexedBone.BoneIndex = bone.Index;
                 indexedBone.BindPoseLocalPosition = bones[i].localPosition;
                 indexedBone.BindPoseLocalRotation = bones[i].localRotation;
@@ -368,7 +369,7 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
 
         var myIndexedBones = myGameObject.GetComponentsInChildren<IndexedBone>();
         // Bones are sorted by their original index, so the resulting bone list and the ParentId
-        // values (positions in this sorted array) follow the file's order.
+        // values (positions in that list) follow the file's order.
         Array.Sort(myIndexedBones, CompareIndexedBones);
 
         var bones = new List<Flver_Bone>();
@@ -393,19 +394,19 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
             myBone.BindPoseLocalRotation = Quaternion.Euler(new Vector3(0.0f, yRot, 0.0f)) * Quaternion.Euler(new Vector3(0.0f, 0.0f, zRot)) * Quaternion.Euler(new Vector3(xRot, 0.0f, 0.0f));
 
 
-            if (existingBone != null)
+            if (existingBone != null && !bones.Contains(existingBone))
             {
                 existingBone.Translation = myBone.BindPoseLocalPosition;
                 existingBone.EulerRadians = UnmultiplyQuaternion(myBone.BindPoseLocalRotation);
                 existingBone.Scale = myBone.BindPoseLocalScale;
                 // The bone becomes a root (65535) if it hangs directly under the object, is a nub,
-                // or is parented to "master". Otherwise ParentId is its parent's position in the
-                // sorted array.
-                existingBone.ParentId = t.parent == parentTransform || (existingBone.IsNub == 1) || (t.parent.name.ToLower() == "master") ? (ushort)65535 : (ushort)Array.IndexOf(myIndexedBones, t.parent.GetComponent<IndexedBone>());
+                // or is parented to "master". Otherwise ParentId is the position of its parent's
+                // bone in the list. A bone mapped to one already in the list is not added again.
+                existingBone.ParentId = t.parent == parentTransform || (existingBone.IsNub == 1) || (t.parent.name.ToLower() == "master") ? (ushort)65535 : (ushort)bones.IndexOf(FindFlverBone(bones, t.parent.name));
 
                 bones.Add(existingBone);
             }
-            else
+            else if (existingBone == null)
             {
                 Debug.LogError("Unable to find existingBone when applying to FLVER!");
             }
@@ -645,7 +646,7 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
 
             string fileNameBump = null;
             Texture2D bumpTex = null;
-            if (material.HasProperty("_BumpMap"))
+            if (material.HasProperty("_BumpMap") && material.GetTexture("_BumpMap") != null)
             {
                 fileNameBump = string.Format("DSMODT_{0}_{1}", myGameObject.name, tTextureData.Count);
                 bumpTex = material.GetTexture("_BumpMap") as Texture2D;
@@ -666,7 +667,7 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
             }
 
             string fileNameSpec = null;
-            if (material.HasProperty("_SpecMap"))
+            if (material.HasProperty("_SpecMap") && material.GetTexture("_SpecMap") != null)
             {
                 fileNameSpec = string.Format("DSMODT_{0}_{1}", myGameObject.name, tTextureData.Count);
                 var specTex = material.GetTexture("_SpecMap") as Texture2D;
@@ -674,7 +675,7 @@ public class UnityMeshInterop : UnitySingleton<UnityMeshInterop>
             }
 
             string fileNameLightmap = null;
-            if (material.HasProperty("_LightMap"))
+            if (material.HasProperty("_LightMap") && material.GetTexture("_LightMap") != null)
             {
                 fileNameLightmap = string.Format("DSMODT_{0}_{1}", myGameObject.name, tTextureData.Count);
                 var lightmapTexture = material.GetTexture("_LightMap") as Texture2D;
