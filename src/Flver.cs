@@ -428,10 +428,12 @@ public class Flver
 
 				// Write the facesets
 				int facesetBufferOffset = 0;
+				List<long> facesetLocations = new List<long>();
 				for(int i = 0; i < Facesets.Length; ++i)
 				{
+					facesetLocations.Add(stream.Position);
 					// Each faceset's index buffer offset is advanced by its index bytes, rounded
-					// up to 16.
+					// up to 16; its mesh's WriteIndicesAndVertices patches in where it writes them.
 					Facesets[i].Serialize(writer, ref facesetBufferOffset);
 				}
 
@@ -583,7 +585,7 @@ public class Flver
 				long beginningOfVertAndIndexData = stream.Position;
 				for(int i = 0; i < Meshes.Length; ++i)
 				{
-					Meshes[i].WriteIndicesAndVertices(writer, i, vertInfoLocations, beginningOfVertAndIndexData, this);
+					Meshes[i].WriteIndicesAndVertices(writer, i, vertInfoLocations, facesetLocations, beginningOfVertAndIndexData, this);
 				}
 				long endOfVertAndIndexData = stream.Position;
 				// The length is cast to int, so buffers of 2 GB or more would overflow this value.

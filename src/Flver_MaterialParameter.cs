@@ -11,7 +11,7 @@ public class Flver_MaterialParameter
   private uint _unknown1;
   private uint _unknown2;
   private uint _unknown3;
-  private byte[] _unknown4;
+  private byte[] _unknown4 = new byte[0xC];
 
   public string Name;
   public string Value = string.Empty;

@@ -115,7 +115,7 @@ public class Flver_Mesh
     writer.Write(_unknown1);
 
     //DefaultBoneIndex
-    writer.Write((int)0);
+    writer.Write(DefaultBoneIndex);
 
     writer.Write(UsedBoneIndexCount);
 
@@ -136,16 +136,17 @@ public class Flver_Mesh
   }
 
   /// <summary>
-  /// Writes the face indices and then this mesh's vertex buffer, patching the buffer offset and
+  /// Writes this mesh's face indices, patching each buffer offset into its faceset header written
+  /// earlier at fsLateData, and then this mesh's vertex buffer, patching the buffer offset and
   /// size into the vertex info header written earlier at viLateData[meshIndex].
   /// </summary>
-  internal void WriteIndicesAndVertices(BinaryWriter writer, int meshIndex, List<long> viLateData, long startDataOffset,
+  internal void WriteIndicesAndVertices(BinaryWriter writer, int meshIndex, List<long> viLateData, List<long> fsLateData, long startDataOffset,
     Flver flver)
   {
     // Cycle through every Faceset in this Mesh
-    for (int fi = 0; fi < flver.Facesets.Length; fi++)
+    for (uint fi = FirstFacesetIndex; fi < FirstFacesetIndex + FacesetIndexCount; fi++)
     {
-      var curFaceset = flver.Facesets[fi];
+      var curFaceset = flver.Facesets[flver.FacesetIndices[fi]];
       var indicesBytes = new byte[curFaceset.Indices.Length * 2];
 
       for (int ii = 0; ii < curFaceset.Indices.Length; ii++)
@@ -155,6 +156,13 @@ public class Flver_Mesh
         indicesBytes[ii * 2] = (byte)(curFaceset.Indices[ii] & 0xFF);
         indicesBytes[ii * 2 + 1] = (byte)((curFaceset.Indices[ii] >> 8) & 0xFF);
       }
+
+      // Offset 12 in the faceset record is the index buffer offset, stored relative to
+      // startDataOffset.
+      long indicesPosition = writer.BaseStream.Position;
+      writer.BaseStream.Position = fsLateData[(int)flver.FacesetIndices[fi]] + 12;
+      writer.Write((int)(indicesPosition - startDataOffset));
+      writer.BaseStream.Position = indicesPosition;
 
       // Write the indices byte array
       writer.Write(indicesBytes);

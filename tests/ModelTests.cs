@@ -114,8 +114,15 @@ public class ModelTests : IClassFixture<PlayerFixture>
     public void FlverWrittenByTheToolReadsBackEqual()
     {
         Flver written = FakeModels.Model(new[] { "Master", "Spine", "Arm", "Hand" }, Meshes);
+        // A parameter made with the public constructor, and a default bone other than 0.
+        written.MaterialParameters[3] = new Flver_MaterialParameter { Name = "g_Bumpmap", Value = "b_n.tga" };
+        written.Meshes[1].DefaultBoneIndex = 3;
         byte[] bytes = FakeModels.Bytes(written);
         Flver read = Flver.FromStream(new MemoryStream(bytes), bytes.Length);
+        // The data block holds each mesh's own index buffer (6 and 9 indices, padded to 16 bytes)
+        // and its vertices (40 and 48 bytes each) once.
+        Assert.Equal(16 + 6 * 40 + 32 + 9 * 48, BitConverter.ToInt32(bytes, 16));
+        Assert.Equal(written.MaterialParameters.Select(p => (p.Name, p.Value)), read.MaterialParameters.Select(p => (p.Name, p.Value)));
 
         Assert.Equal(written.Bones.Select(b => (b.Name, b.ParentId)), read.Bones.Select(b => (b.Name, b.ParentId)));
         Assert.Equal(written.Materials.Select(m => (m.Name, m.MtdName, m.GetDiffuse1TexName(written))), read.Materials.Select(m => (m.Name, m.MtdName, m.GetDiffuse1TexName(read))));
@@ -124,6 +131,7 @@ public class ModelTests : IClassFixture<PlayerFixture>
         {
             Flver_Mesh w = written.Meshes[m], r = read.Meshes[m];
             Assert.Equal(written.Facesets[w.FirstFacesetIndex].Indices, read.Facesets[r.FirstFacesetIndex].Indices);
+            Assert.Equal(w.DefaultBoneIndex, r.DefaultBoneIndex);
             Assert.Equal(w.VertexPositions, r.VertexPositions);
             Assert.Equal(w.VertexUV1s, r.VertexUV1s);
             Assert.Equal(w.VertexUV2s, r.VertexUV2s);
