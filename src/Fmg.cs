@@ -118,21 +118,25 @@ public class Fmg
       {
         writer.Write(strings.Count);
         writer.Write(group.Key);
-        // This writes start + count as the end id, but the reader treats the end as inclusive.
-        writer.Write(group.Key + group.Value.Count);
+        // The end id is inclusive, as the reader takes it.
+        writer.Write(group.Key + group.Value.Count - 1);
         strings.AddRange(group.Value);
       }
 
       // Update the idGroupPtrs address
       long tempPtr = writer.BaseStream.Position;
       writer.BaseStream.Position = idGroupPtrsPtr;
-      // The string pointer slot is filled with the position where the strings begin.
+      // The string pointer slot is filled with the position where the string addresses begin.
       writer.Write((int)tempPtr);
 
-      // And write the strings
-      writer.BaseStream.Position = tempPtr;
+      // And write the strings after their addresses, filling in each address
+      writer.BaseStream.Position = tempPtr + strings.Count * 4;
       for (int i = 0; i < strings.Count; i++)
       {
+        long stringPtr = writer.BaseStream.Position;
+        writer.BaseStream.Position = tempPtr + i * 4;
+        writer.Write((int)stringPtr);
+        writer.BaseStream.Position = stringPtr;
         writer.Write(GetNullTerminatedBytes(strings[i]));
       }
 

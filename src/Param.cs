@@ -76,11 +76,12 @@ public class Param
         using (var writer = new BinaryWriter(ms))
         {
             long headerSavePos = writer.BaseStream.Position;
-            // Placeholder for the file size, patched once the end is known.
+            // Placeholder for where the names begin, patched once that is known.
             writer.Write(0);
-            // These writes mirror ReadStream's header: headerSize, the four bytes the reader
+            // These writes mirror ReadStream's header: headerSize (where the row data begins,
+            // after this 48-byte header and the 12-byte entries), the four bytes the reader
             // skips, then the row count, for 48 bytes in all.
-            writer.Write((short)3936);
+            writer.Write((short)(0x30 + Rows.Length * 12));
             writer.Write((short)1);
             writer.Write((short)2);
             writer.Write((short)Rows.Length);
@@ -108,6 +109,7 @@ public class Param
             }
             
             // All data blocks come first, then all names, each in row order.
+            long namesStart = writer.BaseStream.Position;
             for (int i = 0; i < saveList.Length; i++)
             {
                 var saveGroup = saveList[i];
@@ -120,7 +122,7 @@ public class Param
             
             long fileEnd = writer.BaseStream.Position;
             writer.BaseStream.Position = headerSavePos;
-            writer.Write((int) fileEnd);
+            writer.Write((int) namesStart);
             writer.BaseStream.Position = fileEnd;
 
             return ms.ToArray();
@@ -130,18 +132,18 @@ public class Param
     private byte[] GetFixedLengthBytes(string str, int length)
     {
         var bytes = new byte[length];
-        byte[] strBytes = System.Text.Encoding.ASCII.GetBytes(str);
-        // Names longer than 32 bytes are cut and shorter ones are zero-padded. Non-ASCII
-        // characters are written as '?'.
+        byte[] strBytes = System.Text.Encoding.GetEncoding(932).GetBytes(str);
+        // Names longer than 32 bytes are cut and shorter ones are zero-padded, in Shift-JIS as
+        // ReadStream reads them.
         System.Array.Copy(strBytes, bytes, System.Math.Min(strBytes.Length, length));
         return bytes;
     }
     
     private byte[] GetNullTerminatedBytes(string str)
     {
-        // ASCII gives one byte per character, so str.Length + 1 leaves exactly one trailing zero.
-        byte[] bytes = new byte[str.Length + 1];
-        byte[] strBytes = System.Text.Encoding.ASCII.GetBytes(str);
+        // Shift-JIS, as ParamRow.Read reads names; one byte more leaves the trailing zero.
+        byte[] bytes = new byte[System.Text.Encoding.GetEncoding(932).GetByteCount(str) + 1];
+        byte[] strBytes = System.Text.Encoding.GetEncoding(932).GetBytes(str);
         System.Array.Copy(strBytes, bytes, strBytes.Length);
         bytes[bytes.Length - 1] = 0x00;
         return bytes;

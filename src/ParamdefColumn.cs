@@ -91,12 +91,12 @@ public class ParamdefColumn
 
     /// <summary>
     /// Pads the string with zeros up to length. A string that encodes longer than length makes
-    /// Array.Copy throw. ASCII is used here even for NameJP, which is read as Shift-JIS.
+    /// Array.Copy throw. Shift-JIS is used, as Read reads NameJP; it keeps ASCII text as it is.
     /// </summary>
     private byte[] GetFixedLengthBytes(string str, int length)
     {
         byte[] bytes = new byte[length];
-        var valBytes = Encoding.ASCII.GetBytes(str);
+        var valBytes = Encoding.GetEncoding(932).GetBytes(str);
         Array.Copy(valBytes, bytes, valBytes.Length);
 
         return bytes;

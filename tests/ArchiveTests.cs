@@ -6,7 +6,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder.
+/// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder; text tables, params
+/// and paramdefs written by the tool and read back.
 /// </summary>
 public class ArchiveTests : IClassFixture<PlayerFixture>
 {
@@ -112,5 +113,26 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         var read = new MemoryStream();
         bnd.SerializeEntry(12, read);
         Assert.Equal(data, read.ToArray());
+    }
+
+    [Fact]
+    public void TextTableWrittenByTheToolReadsBackEqual()
+    {
+        var strings = new Dictionary<int, string> { { 1, "one" }, { 2, "two" }, { 3, "three" }, { 7, "seven" } };
+        byte[] bytes = new Fmg { Strings = strings }.GetSerializingBytes();
+        Assert.Equal(strings, Fmg.FromStream(new MemoryStream(bytes), bytes.Length).Strings);
+    }
+
+    [Fact]
+    public void ParamTablesWrittenByTheToolReadBackEqual()
+    {
+        var rows = new[] { new ParamRow { ID = 1000, Name = "テストの剣", Data = new byte[] { 100, 0 } }, new ParamRow { ID = 2000, Name = "Axe", Data = new byte[] { 200, 0 } } };
+        byte[] bytes = new Param { Name = "EQUIP_PARAM_WEAPON_ST", Rows = rows }.GetSerializingBytes();
+        Param param = Param.FromStream(new MemoryStream(bytes), bytes.Length);
+        Assert.Equal(rows.Select(r => (r.ID, r.Name, r.Data)), param.Rows.Select(r => (r.ID, r.Name, r.Data)));
+
+        var column = new ParamdefColumn { NameJP = "装備モデル番号", TypeName = "u16", StrFormat = "%d", Size = 2, Description = string.Empty, TypeName2 = string.Empty, NameEN = "equipModelId" };
+        bytes = new Paramdef { Name = "EQUIP_PARAM_WEAPON_ST", Columns = new[] { column } }.GetSerializingBytes();
+        Assert.Equal(column.NameJP, Paramdef.FromStream(new MemoryStream(bytes), bytes.Length).Columns[0].NameJP);
     }
 }

@@ -124,14 +124,9 @@ public static class FakeLists
         return new ParamRow { ID = id, Data = ms.ToArray(), Name = name };
     }
 
-    /// <summary>Param.GetSerializingBytes with the header's size fields set for these rows, as the reader divides them.</summary>
     internal static byte[] Param(string name, ParamRow[] rows)
     {
-        byte[] bytes = new Param { Name = name, Rows = rows }.GetSerializingBytes();
-        int dataStart = 0x30 + rows.Length * 12;
-        System.BitConverter.GetBytes(dataStart + rows.Length * rows[0].Data.Length).CopyTo(bytes, 0);
-        System.BitConverter.GetBytes((short)dataStart).CopyTo(bytes, 4);
-        return bytes;
+        return new Param { Name = name, Rows = rows }.GetSerializingBytes();
     }
 
     /// <summary>Item names; the menu tables hold them under the next id.</summary>
