@@ -123,13 +123,13 @@ public class Paramdef
     }
 
     /// <summary>
-    /// Writes str.Length + 1 bytes with a trailing zero. ASCII gives one byte per char, so the
-    /// sizes agree; a null str throws.
+    /// Writes str in Shift-JIS, as ParamdefColumn reads descriptions, with a trailing zero; a null
+    /// str throws.
     /// </summary>
     private byte[] GetNullTerminatedBytes(string str)
     {
-        byte[] bytes = new byte[str.Length + 1];
-        var valBytes = Encoding.ASCII.GetBytes(str);
+        byte[] bytes = new byte[Encoding.GetEncoding(932).GetByteCount(str) + 1];
+        var valBytes = Encoding.GetEncoding(932).GetBytes(str);
         Array.Copy(valBytes, bytes, valBytes.Length);
         bytes[bytes.Length - 1] = 0;
 

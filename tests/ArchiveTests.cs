@@ -131,8 +131,9 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         Param param = Param.FromStream(new MemoryStream(bytes), bytes.Length);
         Assert.Equal(rows.Select(r => (r.ID, r.Name, r.Data)), param.Rows.Select(r => (r.ID, r.Name, r.Data)));
 
-        var column = new ParamdefColumn { NameJP = "装備モデル番号", TypeName = "u16", StrFormat = "%d", Size = 2, Description = string.Empty, TypeName2 = string.Empty, NameEN = "equipModelId" };
+        var column = new ParamdefColumn { NameJP = "装備モデル番号", TypeName = "u16", StrFormat = "%d", Size = 2, Description = "見た目", TypeName2 = string.Empty, NameEN = "equipModelId" };
         bytes = new Paramdef { Name = "EQUIP_PARAM_WEAPON_ST", Columns = new[] { column } }.GetSerializingBytes();
-        Assert.Equal(column.NameJP, Paramdef.FromStream(new MemoryStream(bytes), bytes.Length).Columns[0].NameJP);
+        ParamdefColumn read = Paramdef.FromStream(new MemoryStream(bytes), bytes.Length).Columns[0];
+        Assert.Equal((column.NameJP, column.Description), (read.NameJP, read.Description));
     }
 }
