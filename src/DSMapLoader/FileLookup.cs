@@ -103,10 +103,9 @@ namespace DSMapLoader {
         internal const string CONST_talkscriptpatch = "talkscriptpatch";
         internal const string CONST_texture = "texture";
         /// <summary>
-        /// This key is the data directory itself, so a path beginning with that directory is
-        /// treated as a table key and rewritten to the same value.
+        /// The "system" drive, which "game" chains to, is the data directory itself.
         /// </summary>
-        internal static readonly string CONST_system = Environment.Instance.DarkSoulsDataDir;
+        internal static readonly string CONST_system = "system";
 
         /// <summary>
         /// Values may themselves start with another key and drive, so Lookup resolves them
@@ -114,7 +113,8 @@ namespace DSMapLoader {
         /// archive 0. A chain that led back to its own key would recurse without end.
         /// </summary>
         private static Dictionary<string, string> _lookupTable = new Dictionary<string, string>() {
-            {CONST_system, Environment.Instance.DarkSoulsDataDir},
+            // The leading colon is an empty drive for Lookup to strip, so the data directory keeps its own drive.
+            {CONST_system, ":" + Environment.Instance.DarkSoulsDataDir + "/"},
             {CONST_animation,"dvdroot:/testdata/"},
             {CONST_breakobj,"dvdbnd0:/map/breakobj/"},
             {CONST_breakobj_dlc,"breakobj:/"},
@@ -191,7 +191,7 @@ namespace DSMapLoader {
             {CONST_other,"dvdbnd1:/other/"},
             {CONST_other_dlc,"other:/"},
             {CONST_param,!Environment.Instance.DarkSoulsUnpatched ? "dvdbnd3:/param/" : "dvdbnd1:/param/"},
-            {CONST_paramdef,!Environment.Instance.DarkSoulsUnpatched ? "dvdbnd3:/paramdef/" : "dvdbnd1:/param/"},
+            {CONST_paramdef,!Environment.Instance.DarkSoulsUnpatched ? "dvdbnd3:/paramdef/" : "dvdbnd1:/paramdef/"},
             {CONST_parampatch,!Environment.Instance.DarkSoulsUnpatched ? "dvdbnd3:/param/" : "dvdbnd1:/param/"},
             {CONST_parts,"dvdbnd1:/parts/"},
             {CONST_remo,"dvdbnd0:/remo/"},

@@ -57,7 +57,7 @@ public static class FakeDoll
         yield return Shield;
     }
 
-    internal static void Add(Dictionary<string, byte[]> entries, string stage, bool patched)
+    internal static void Add(Dictionary<string, byte[]> entries, string stage)
     {
         foreach (string id in PartIds())
         {
@@ -81,7 +81,7 @@ public static class FakeDoll
         FakeGameData.AddEntry(entries, "/menu/menu_4.tpf.dcx", FakeGameData.Tpf(Flat("Icon_Other", 16, 16, 240)));
         FakeGameData.AddEntry(entries, "/menu/menu.drb", Drb());
 
-        EditBnd(entries, stage, patched ? "/paramdef/paramdef.paramdefbnd.dcx" : "/param/paramdef.paramdefbnd.dcx", files =>
+        EditBnd(entries, stage, "/paramdef/paramdef.paramdefbnd.dcx", files =>
         {
             Paramdef weapon = Read<Paramdef>(files[12]);
             weapon.Columns = Append(weapon.Columns, FakeLists.Column("weaponCategory", 1));

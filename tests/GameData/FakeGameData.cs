@@ -48,8 +48,8 @@ public static class FakeGameData
             FakeMap.Add(entries, stage);
             FakeModels.Add(entries, stage);
             FakeAnim.Add(entries, stage);
-            FakeLists.Add(entries, stage, patched);
-            FakeDoll.Add(entries, stage, patched);
+            FakeLists.Add(entries, stage);
+            FakeDoll.Add(entries, stage);
 
             var archives = new Bhd5[patched ? 4 : 2];
             foreach (var kv in entries)

@@ -29,7 +29,7 @@ public static class FakeLists
     }
 
     /// <summary>Adds the entries; names another part of the fake data already holds keep their content.</summary>
-    public static void Add(Dictionary<string, byte[]> entries, string stage, bool patched)
+    public static void Add(Dictionary<string, byte[]> entries, string stage)
     {
         entries["/font/english/DSFont24.ccm"] = Ccm();
         entries["/font/english/DSFont24.tpf"] = FakeGameData.Tpf(
@@ -39,7 +39,7 @@ public static class FakeLists
 
         var weaponDef = Paramdef("EQUIP_PARAM_WEAPON_ST", ("equipModelId", 2), ("iconId", 2));
         var armourDef = Paramdef("EQUIP_PARAM_PROTECTOR_ST", ("equipModelCategory", 1), ("equipModelGender", 1), ("equipModelId", 2), ("iconIdM", 2), ("iconIdF", 2));
-        entries[patched ? "/paramdef/paramdef.paramdefbnd.dcx" : "/param/paramdef.paramdefbnd.dcx"] =
+        entries["/paramdef/paramdef.paramdefbnd.dcx"] =
             FakeGameData.Bnd(stage, (12, "EquipParamWeapon.paramdef", weaponDef), (13, "EquipParamProtector.paramdef", armourDef));
         var weaponRows = new ParamRow[Weapons.Length];
         for (int i = 0; i < Weapons.Length; i++)
