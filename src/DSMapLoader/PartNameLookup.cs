@@ -81,9 +81,9 @@ namespace DSMapLoader {
                     FemaleArmourIconId = femaleIconId
                 };
 
-                // Add throws if two armour rows build the same filename, because no duplicate
-                // check comes first.
-                if(equipModelId != 0)
+                // The first armour row for a model keeps the entry, as for weapons below; later
+                // rows with the same filename, such as variants of one piece, are skipped.
+                if(equipModelId != 0 && !_nameLookup.ContainsKey( paramParsedName ))
                     _nameLookup.Add( paramParsedName, displayData );
             }
 

@@ -15,10 +15,11 @@ public static class FakeLists
     public static readonly string[] Objects = Names("/obj/o{0}.objbnd.dcx", "1000", "1010", "1020");
     public static readonly string[] Parts = Names("/parts/{0}.partsbnd.dcx", "WP_A_0100", "WP_A_0200", "HD_M_0012", "BD_M_0012");
 
-    /// <summary>(name id, model id, English, Japanese) of the weapon rows, then of the armour rows.</summary>
+    /// <summary>(name id, model id, English, Japanese) of the weapon rows, then of the armour rows (3001:
+    /// a variant of the helm, same model and name).</summary>
     public static readonly (int id, ushort model, string en, string jp)[] Weapons = { (1000, 100, "Test Sword", "テストの剣"), (2000, 200, "Test Axe", "テストの斧") };
-    public static readonly (int id, ushort model, string en, string jp)[] Armour = { (3000, 12, "Test Helm", "テストの兜"), (4000, 12, "Test Armour", "テストの鎧") };
-    static readonly byte[] ArmourCategory = { 5, 2 }; // HD, BD
+    public static readonly (int id, ushort model, string en, string jp)[] Armour = { (3000, 12, "Test Helm", "テストの兜"), (4000, 12, "Test Armour", "テストの鎧"), (3001, 12, "Test Helm", "テストの兜") };
+    static readonly byte[] ArmourCategory = { 5, 2, 5 }; // HD, BD, HD
 
     static string[] Names(string format, params string[] ids)
     {
