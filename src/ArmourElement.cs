@@ -100,9 +100,9 @@ public class ArmourElement : ConcreteElement
             if (entry.Id == 200)
             {
                 sourceBaseFileId = Path.GetFileNameWithoutExtension(entry.Name);
-                // The loop only breaks when the entry name ended in ".dcx"; otherwise it keeps
-                // scanning and a later entry 200 would overwrite the id.
-                if (Path.GetExtension(sourceBaseFileId).ToLower() == ".dcx")
+                // A packed name such as "x.flver.dcx" loses both extensions, and the loop breaks;
+                // otherwise it keeps scanning and a later entry 200 would overwrite the id.
+                if (Path.GetExtension(entry.Name).ToLower() == ".dcx")
                 {
                     sourceBaseFileId = Path.GetFileNameWithoutExtension(sourceBaseFileId);
                     break;

@@ -100,9 +100,9 @@ public class ExceptionTexture_Map : ExceptionTexture
                     tFilename = Path.GetFileNameWithoutExtension(tFilename);
                 ExtractAliases(t, tFilename, dir);
 
-                // ".tpf" is appended to the full name, so a name already ending in .tpf or .dcx
-                // keeps that ending too.
-                t.Serialize(System.IO.Path.Combine(dir, string.Format("{0}.tpf", Path.GetFileName(_textureNames[i]))));
+                // Saved under the name its alias copy takes after "aliases_", a leading backslash
+                // dropped as ExtractAliases drops it.
+                t.Serialize(System.IO.Path.Combine(dir, tFilename.TrimStart('\\')));
             }
         }
     }

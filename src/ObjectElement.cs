@@ -99,7 +99,7 @@ public class ObjectElement : ConcreteElement
 				continue;
 			}
 			originalBaseName = Path.GetFileNameWithoutExtension (e.Name);
-			if (Path.GetExtension (originalBaseName).ToLower () == ".dcx")
+			if (Path.GetExtension (e.Name).ToLower () == ".dcx")
 			{
 				originalBaseName = Path.GetFileNameWithoutExtension (originalBaseName);
 				break;

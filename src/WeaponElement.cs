@@ -94,7 +94,7 @@ public class WeaponElement : ConcreteElement
             if (entry.Id == 200)
             {
                 baseName = Path.GetFileNameWithoutExtension(entry.Name);
-                var extension = Path.GetExtension(baseName).ToLower();
+                var extension = Path.GetExtension(entry.Name).ToLower();
                 if (extension == ".dcx")
                 {
                     baseName = Path.GetFileNameWithoutExtension(baseName);

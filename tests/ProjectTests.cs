@@ -160,6 +160,24 @@ public class ProjectTests : IClassFixture<PlayerFixture>
     }
 
     [Fact]
+    public void J11_CopiesOfPackedModelsAndBorrowedPacksTakePlainNames()
+    {
+        Start();
+        // The axe, the body armour and o2251 name their model "*.flver.dcx"; o2251 borrows two packs
+        // of m10_0003 named "\*.tpf".
+        Copy("Popup_Display_Weapons", FakeLists.Parts[1], "Axe");
+        Copy("Popup_Display_Armour", FakeLists.Parts[3], "Mail");
+        Copy("Popup_Display_Objects", FakeLists.Objects[3], "Tools");
+        string[] files =
+        {
+            "part/Axe/part/Axe.flver", "part/Axe/part/Axe.tpf", "part/Mail/part/Mail.flver", "part/Mail/part/Mail.tpf",
+            "obj/Tools/obj/Tools.flver", "obj/Tools/obj/Tools.tpf", "obj/Tools/ext/m10_smith_tools_03.tpf", "obj/Tools/ext/m10_smith_tools_03_n.tpf",
+        };
+        string data = UnitySingleton<Workspace>.Instance.WorkspaceCustomDataPath;
+        Assert.All(files, f => Assert.True(File.Exists(Path.Combine(data, f)), f));
+    }
+
+    [Fact]
     public void J12_AfterARestartTheUserListsLoadTheCopiesFromTheirFiles()
     {
         Start();

@@ -12,7 +12,7 @@ public static class FakeLists
     public static readonly string[] Maps = Names("/map/MapStudio/m{0}.msb", "10_00_00_00", "10_01_00_00", "10_02_00_00", "11_00_00_00",
         "12_00_00_00", "12_01_00_00", "13_00_00_00", "13_01_00_00", "13_02_00_00", "14_00_00_00", "14_01_00_00", "15_00_00_00");
     public static readonly string[] Characters = Names("/chr/c{0}.chrbnd.dcx", "2300", "2310", "2320", "2330", "2340", "2350", "2360", "2370", "2380", "2390");
-    public static readonly string[] Objects = Names("/obj/o{0}.objbnd.dcx", "1000", "1010", "1020");
+    public static readonly string[] Objects = Names("/obj/o{0}.objbnd.dcx", "1000", "1010", "1020", "2251");
     public static readonly string[] Parts = Names("/parts/{0}.partsbnd.dcx", "WP_A_0100", "WP_A_0200", "HD_M_0012", "BD_M_0012");
 
     /// <summary>(name id, model id, English, Japanese) of the weapon rows, then of the armour rows (3001:

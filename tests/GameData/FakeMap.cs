@@ -63,8 +63,8 @@ public static class FakeMap
     }
 
     /// <summary>The maps' entries: layout, piece FLVERs of each listed map (all share this layout), and
-    /// the textures of each listed area and of the packs the listed maps borrow from (DSFiles' exception
-    /// lists): m10's are Textures, the others' one small texture per pack entry.</summary>
+    /// the textures of each listed area and of the packs the listed maps and objects borrow from (DSFiles'
+    /// exception lists): m10's are Textures, the others' one small texture per pack entry.</summary>
     internal static void Add(Dictionary<string, byte[]> entries, string stage)
     {
         FakeGameData.AddEntry(entries, MsbPath, Msb());
@@ -83,19 +83,26 @@ public static class FakeMap
             for (int j = 0; j < 4; j++)
                 packs.TryAdd(area + "_000" + j, new List<string>());
         }
-        foreach (string path in FakeLists.Maps)
+        void Borrow(IEnumerable<ExceptionTexture> exceptions)
         {
-            string map = Path.GetFileNameWithoutExtension(path);
-            foreach (var piece in flvers)
-                FakeGameData.AddEntry(entries, FlverPath(map, piece.Key), piece.Value);
-            Area(map.Substring(0, 3));
-            foreach (var borrowed in DSFiles.Instance.GetMapExceptionData(map).OfType<ExceptionTexture_Map>())
+            foreach (var borrowed in exceptions.OfType<ExceptionTexture_Map>())
             {
                 Area(Field<string>(borrowed, "_zoneId"));
                 if (Field<string>(borrowed, "_mapId") is string pack)
                     packs[pack].AddRange(Field<string[]>(borrowed, "_textureNames"));
             }
         }
+        foreach (string path in FakeLists.Maps)
+        {
+            string map = Path.GetFileNameWithoutExtension(path);
+            foreach (var piece in flvers)
+                FakeGameData.AddEntry(entries, FlverPath(map, piece.Key), piece.Value);
+            Area(map.Substring(0, 3));
+            Borrow(DSFiles.Instance.GetMapExceptionData(map));
+        }
+        // The listed objects borrow too (o2251 entries of m10_0003).
+        foreach (string obj in FakeLists.Objects)
+            Borrow(DSFiles.Instance.GetObjExceptionData(obj.Substring(5, 5), null));
         foreach (var pack in packs)
         {
             string area = pack.Key.Substring(0, 3), dir = "/map/" + area + "/";

@@ -63,7 +63,8 @@ public static class FakeModels
     }
 
     /// <summary>Adds the objects (each listed one with o1000's model and textures; their zone's map
-    /// texture packs, m10, come from FakeMap), the weapon, the armour piece and Mtd.mtdbnd.</summary>
+    /// texture packs, m10, come from FakeMap), the weapon, the armour piece and Mtd.mtdbnd. o2251,
+    /// the axe and the body armour name their model "*.flver.dcx", as a packed entry is named.</summary>
     public static void Add(Dictionary<string, byte[]> entries, string stage)
     {
         byte[] objTpf = FakeGameData.Tpf(Texture("o1000_stone"), Texture("o1000_stone_n"), Texture("o1000_wood"));
@@ -71,8 +72,11 @@ public static class FakeModels
         foreach (string obj in FakeLists.Objects)
         {
             string id = obj.Substring(5, 5);
-            FakeGameData.AddEntry(entries, obj, FakeGameData.Bnd(stage, (100, id + ".tpf", objTpf), (200, id + ".flver", objFlver)));
+            FakeGameData.AddEntry(entries, obj, FakeGameData.Bnd(stage, (100, id + ".tpf", objTpf), (200, id + (id == "o2251" ? ".flver.dcx" : ".flver"), objFlver)));
         }
+        foreach (var (part, bones, meshes) in new[] { ("WP_A_0200", WeaponBones, WeaponMeshes), ("BD_M_0012", ArmourBones, ArmourMeshes) })
+            FakeGameData.AddEntry(entries, "/parts/" + part + ".partsbnd.dcx", FakeGameData.Bnd(stage,
+                (100, part + ".tpf", FakeGameData.Tpf(Texture("HD_M_0012"))), (200, part + ".flver.dcx", Bytes(Model(bones, meshes)))));
         FakeGameData.AddEntry(entries, WeaponBnd, FakeGameData.Bnd(stage,
             (100, "WP_A_0100.tpf", FakeGameData.Tpf(Texture("WP_A_0100"), Texture("WP_A_0100_n"))),
             (200, "WP_A_0100.flver", Bytes(Model(WeaponBones, WeaponMeshes)))));
