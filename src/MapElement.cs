@@ -157,8 +157,9 @@ public class MapElement : ConcreteElement
 							yield return Workspace.Instance.Feedback (feedback);
 							Messages.SendFeedback (feedback);
 
-							// The flag is cleared for the duration of each load and set again
-							// afterwards; it is cleared for good once all parts are done.
+							// The flag is cleared only so that LoadUnityMesh, which refuses to start
+							// while it is set, loads this piece; it sets the flag itself for the
+							// load. Set again between pieces, it is cleared once all parts are done.
 							UnitySingleton<UnityMeshInterop>.Instance.IsCurrentlyLoadingMesh = false;
 							yield return Workspace.Instance.StartCoroutine (
 								Workspace.Instance.MeshInterop.LoadUnityMesh (partFlver, Workspace.Instance.RootArchives, go, null, false, false));
