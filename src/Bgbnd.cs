@@ -119,8 +119,7 @@ public class Bhd {
             throw new ArgumentNullException("entry");
         }
 
-        // Rejects in-memory entries here, because GetData is routed only through the stream/bdt
-        // path.
+        // Rejects in-memory entries here; only the lookup by name reads their held bytes.
         if (entry is Bhd_BytesEntry) {
             throw new NotImplementedException("BytesEntry data retrieval unsupported at this time");
         }
@@ -192,9 +191,10 @@ public class Bhd {
 
                 for (int i = 0; i < _files.Count; i++) {
                     Bhd_StreamEntry entry;
-                    var isCompressed = GetEntry(_files[i].Name, out entry);
+                    GetEntry(_files[i].Name, out entry);
 
-                    var writerBytes = entry.Serialize(writer, i, isCompressed, _bdt);
+                    // Entries are written as stored, a ".dcx" one still compressed, to match its name and size.
+                    var writerBytes = entry.Serialize(writer, i, false, _bdt);
                     bytes.Add(writerBytes);
 
                     var curPos = stream.Position;
@@ -249,12 +249,14 @@ public class Bhd {
 
 internal class Bhd_BytesEntry : Bhd_StreamEntry {
     private byte[] _data;
+    private readonly byte[] _uncompressedData;
 
     /// <summary>
     /// Data for a ".dcx" path is stored already compressed, so Serialize emits it as is.
     /// </summary>
     internal Bhd_BytesEntry(string dsPath, byte[] data) {
         Name = dsPath;
+        _uncompressedData = data;
         if (Path.GetExtension(dsPath).ToLower() == ".dcx") {
             _data = Compress(data);
         } else {
@@ -326,8 +328,9 @@ internal class Bhd_BytesEntry : Bhd_StreamEntry {
         }
     }
 
-    protected virtual Stream GetDataStream() {
-        return new MemoryStream(_data);
+    protected override Stream GetDataStream(bool isCompressed, Bhd5_FileStreamEntry bdt, out int dataLength) {
+        dataLength = _uncompressedData.Length;
+        return new MemoryStream(_uncompressedData);
     }
 
     /// <summary>
@@ -362,8 +365,8 @@ internal class Bhd_StreamEntry : Bhd_EntryBase {
     public int Offset;
 
     /// <summary>
-    /// T must expose a public static FromStream(Stream, int). It is given the stored _size1, not
-    /// the decompressed length.
+    /// T must expose a public static FromStream(Stream, int). It is given the length of the data
+    /// in the stream, decompressed if need be.
     /// </summary>
     public T GetData<T>(bool isCompressed, Bhd5_FileStreamEntry bdt) where T : class {
         object ret = null;
@@ -378,7 +381,7 @@ internal class Bhd_StreamEntry : Bhd_EntryBase {
             // T or a base type.
             if (method != null && method.ReturnType.IsAssignableFrom(type)) {
                 try {
-                    ret = method.Invoke(null, new object[] { dataStream, _size1 });
+                    ret = method.Invoke(null, new object[] { dataStream, dataLength });
                 } catch (Exception ex) {
                     if (ex is TargetInvocationException) {
                         // Rethrows the real exception from FromStream instead of the reflection

@@ -6,7 +6,8 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder.
+/// Root archives (Bhd5), BND, texture packs (Bhd), TPF and DDS read back from the fake game folder,
+/// from files the tool writes, or from DDS bytes laid out by hand after the format.
 /// </summary>
 public class ArchiveTests : IClassFixture<PlayerFixture>
 {
@@ -112,5 +113,31 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         var read = new MemoryStream();
         bnd.SerializeEntry(12, read);
         Assert.Equal(data, read.ToArray());
+    }
+
+    [Fact]
+    public void BhdPackReadsHeldAndStoredEntriesAndRewritesThemAsStored()
+    {
+        string dir = Directory.CreateTempSubdirectory("bhd").FullName;
+        byte[] data = Enumerable.Range(0, 200).Select(i => (byte)i).ToArray();
+        Bhd Read(string name)
+        {
+            Bhd read = Bhd.FromFile(Path.Combine(dir, name + ".tpfbhd"));
+            read.PairWithBinary(new Bhd5_FileStreamEntry { SourceDataFile = Path.Combine(dir, name + ".tpfbdt") });
+            return read;
+        }
+        var bhd = new Bhd();
+        bhd.Files.Add(new Bhd_BytesEntry("a.hkx.dcx", data));
+        bhd.Files.Add(new Bhd_BytesEntry("b.hkx", data));
+        // Entries built in memory read their own bytes, with no data file behind them.
+        bhd.PairWithBinary(new Bhd5_FileStreamEntry());
+        Assert.Equal(data, bhd.GetFile<Hkx>("a.hkx.dcx").GetData());
+        Assert.Equal(data, bhd.GetFile<Hkx>("b.hkx").GetData());
+        bhd.Serialize(Path.Combine(dir, "first"), "tpf");
+        // The parser is given the inflated length, and a pack read from disk saves its entries as stored.
+        Assert.Equal(data, Read("first").GetFile<Hkx>("a.hkx.dcx").GetData());
+        Read("first").Serialize(Path.Combine(dir, "second"), "tpf");
+        Assert.Equal(data, Read("second").GetFile<Hkx>("a.hkx.dcx").GetData());
+        Directory.Delete(dir, true);
     }
 }
