@@ -225,8 +225,8 @@ public class Tpf
 
     internal void Serialize(string path)
     {
-        // OpenOrCreate does not truncate, so an existing longer file keeps its old trailing bytes.
-        using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write))
+        // Create truncates, so an existing longer file keeps none of its old trailing bytes.
+        using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write))
         {
             Serialize(fs);
         }

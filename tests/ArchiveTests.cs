@@ -140,4 +140,16 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         Assert.Equal(data, Read("second").GetFile<Hkx>("a.hkx.dcx").GetData());
         Directory.Delete(dir, true);
     }
+
+    [Fact]
+    public void TpfSavedOverALongerFileLeavesNoOldBytes()
+    {
+        string file = Path.GetTempFileName();
+        var expected = new MemoryStream();
+        new Tpf().Serialize(expected);
+        File.WriteAllBytes(file, new byte[256]);
+        new Tpf().Serialize(file);
+        Assert.Equal(expected.ToArray(), File.ReadAllBytes(file));
+        File.Delete(file);
+    }
 }
