@@ -34,7 +34,7 @@ public class Bhd {
         Debug.Log(String.Format("Parsing {0}", bhdFilename));
 
         try {
-            using(var stream = new FileStream(bhdFilename, FileMode.Open)) {
+            using(var stream = new FileStream(bhdFilename, FileMode.Open, FileAccess.Read)) {
                 // The size argument is passed along, but FromStream ignores it.
                 return FromStream(stream, (int)new FileInfo(bhdFilename).Length);
             }

@@ -78,7 +78,7 @@ public class Bnd
 
         try
         {
-            using (var stream = new FileStream(filename, FileMode.Open))
+            using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 // The file length is cast to int, so files of 2 GB or more overflow.
                 return FromStream(stream, (int)(new FileInfo(filename).Length));

@@ -34,7 +34,7 @@ public class Dds
 
         try
         {
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 // Parse returns null only for a missing file; every other I/O or format error
                 // propagates to the caller.

@@ -40,7 +40,7 @@ public class Msb
 		// the caller.
 		try
 		{
-			using(var stream = new FileStream(filename, FileMode.Open))
+			using(var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
 			{
 				return FromStream(stream, (int)(new FileInfo(filename)).Length);
 			}

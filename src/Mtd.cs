@@ -23,7 +23,7 @@ public class Mtd
 		Debug.Log($"Parsing {filename}");
 		try
 		{
-			using(var stream = new FileStream(filename, FileMode.Open))
+			using(var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
 			{
 				return FromStream(stream, (int)(new FileInfo(filename)).Length);
 			}

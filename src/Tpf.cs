@@ -148,7 +148,7 @@ public class Tpf
 
         try
         {
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return FromStream(fs, (int)new FileInfo(filename).Length);
             }

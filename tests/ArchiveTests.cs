@@ -152,4 +152,31 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         Assert.Equal(expected.ToArray(), File.ReadAllBytes(file));
         File.Delete(file);
     }
+
+    [Fact]
+    public void ParsesFilesWithoutWritePermission()
+    {
+        string dir = Directory.CreateTempSubdirectory("readonly").FullName;
+        string ReadOnly(string name, byte[] bytes = null)
+        {
+            string file = Path.Combine(dir, name);
+            if (bytes != null)
+                File.WriteAllBytes(file, bytes);
+            File.SetUnixFileMode(file, UnixFileMode.UserRead);
+            return file;
+        }
+        // Root may open them for writing anyway: the case shows the fault when run as a user.
+        var tpf = new MemoryStream();
+        new Tpf().Serialize(tpf);
+        var mtd = new MemoryStream();
+        Mount(_dir, 1).GetFile<Bnd>(FakeModels.MtdBnd).SerializeEntry(0, mtd);
+        new Bhd().Serialize(Path.Combine(dir, "pack"), "tpf");
+        Assert.NotNull(Bhd.FromFile(ReadOnly("pack.tpfbhd")));
+        Assert.NotNull(Tpf.FromFile(ReadOnly("a.tpf", tpf.ToArray())));
+        Assert.NotNull(Bnd.Parse(ReadOnly("a.bnd", FakeGameData.Bnd(dir))));
+        Assert.NotNull(Msb.FromFile(ReadOnly("a.msb", FakeMap.Msb())));
+        Assert.NotNull(Mtd.FromFile(ReadOnly("a.mtd", mtd.ToArray())));
+        Assert.NotNull(Dds.Parse(ReadOnly("a.dds", Dds.GetSerializingBytes(new Texture2D(4, 4), Dds.PixelFormat.RGBA)), Dds.PixelFormat.RGBA));
+        Directory.Delete(dir, true);
+    }
 }
