@@ -101,7 +101,7 @@ public class Msb
 				// Unknown
 				reader.BaseStream.Seek(4, SeekOrigin.Current);
 				
-				model.Filename = reader.ReadStrFromAddress(reader.BaseStream.Position);
+				model.Filename = reader.ReadStrFromAddress(initialPosition + modelPointer);
 				
 				// Unknown
 				reader.BaseStream.Seek(4, SeekOrigin.Current);

@@ -144,8 +144,7 @@ public static class FakeMap
         long link = Section(w, -1, "MODEL_PARAM_ST", Models.Length, i =>
         {
             byte[] name = Str(Encoding.ASCII, Models[i].name);
-            // The file name's offset counts from its own field (12).
-            Ints(w, 20, Models[i].type, 0, 8 + name.Length, 0);
+            Ints(w, 20, Models[i].type, 0, 20 + name.Length, 0);
             w.Write(name);
             w.Write(Str(Encoding.ASCII, Models[i].name + ".sib"));
         });
