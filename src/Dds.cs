@@ -173,8 +173,8 @@ public class Dds
                     for (int level = 0; level != mipcount; ++level)
                     {
                         // DXT1 har 8 bytes per block
-                        CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, imgWidth / 4) * Math.Max(1, imgHeight / 4) * divisor);
-                        int bufferSize = (int)(Math.Max(1f, (float)imgWidth / 4f) * Math.Max(1f, (float)imgHeight / 4f) * divisor);
+                        CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
+                        int bufferSize = (int)(Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
                         byte[] pixelData = reader.ReadBytes(bufferSize);
 
                         using (System.IO.MemoryStream tempStream = new System.IO.MemoryStream(pixelData))
@@ -208,8 +208,8 @@ public class Dds
                                     }
                                 }
 
-                                imgWidth = Math.Max(1, (uint)Math.Ceiling((float)imgWidth / 2));
-                                imgHeight = Math.Max(1, (uint)Math.Ceiling((float)imgHeight / 2));
+                                imgWidth = Math.Max(1, imgWidth / 2);
+                                imgHeight = Math.Max(1, imgHeight / 2);
                             }
                         }
                     }
@@ -225,8 +225,8 @@ public class Dds
                         for (int level = 0; level != mipcount; ++level)
                         {
                             // DXT3 och DXT5 har 16 bytes per block
-                            CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, imgWidth / 4) * Math.Max(1, imgHeight / 4) * divisor);
-                            int bufferSize = (int)(Math.Max(1, imgWidth / 4) * Math.Max(1, imgHeight / 4) * divisor);
+                            CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
+                            int bufferSize = (int)(Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
                             byte[] pixelData = reader.ReadBytes(bufferSize);
 
                             using (System.IO.MemoryStream tempStream = new System.IO.MemoryStream(pixelData))
@@ -275,8 +275,8 @@ public class Dds
                         for (int level = 0; level != mipcount; ++level)
                         {
                             // DXT3 och DXT5 har 16 bytes per block
-                            CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, imgWidth / 4) * Math.Max(1, imgHeight / 4) * divisor);
-                            int bufferSize = (int)(Math.Max(1, imgWidth / 4) * Math.Max(1, imgHeight / 4) * divisor);
+                            CheckLevelSize(reader, imgWidth, imgHeight, (long)Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
+                            int bufferSize = (int)(Math.Max(1, (imgWidth + 3) / 4) * Math.Max(1, (imgHeight + 3) / 4) * divisor);
                             byte[] pixelData = reader.ReadBytes(bufferSize);
 
                             using (System.IO.MemoryStream tempStream = new System.IO.MemoryStream(pixelData))
@@ -384,6 +384,7 @@ public class Dds
 
                             imgWidth = Math.Max(1, imgWidth / 2);
                             imgHeight = Math.Max(1, imgHeight / 2);
+                            bufferSize = (int)(imgWidth * imgHeight * bytesPerPixel);
                         }
                     }
                 }
@@ -464,7 +465,7 @@ public class Dds
 
         uint offsets = reader.ReadUInt32();
         // Clamping the loop to 4 keeps blocks for 1, 2 or 3 pixel tall levels inside the level.
-        // The (x + i) < width check below does the same for columns of a partial block.
+        // The (x + i) < width and (y + j) < height check below does the same for a partial block.
         for (int j = 0; j < Math.Min(4, height); ++j)
         {
             for (int i = 0; i < Math.Min(4, width); ++i)
@@ -515,7 +516,7 @@ public class Dds
                     }
                 }
 
-                if ((x + i) < width)
+                if ((x + i) < width && (y + j) < height)
                 {
                     // Vänd upp och ned på denna explita textur/bild
                     int pixelIndex = ((height - 1 - (y + j)) * width + (x + i));
@@ -533,6 +534,8 @@ public class Dds
 
     private static void DecompressBlockDXT3(int x, int y, int width, int height, BinaryReader reader, Dds_Level level, PixelFormat format)
     {
+        // The 64 bits of alpha come first, then the colour block as in DXT1.
+        UInt64 alphas = reader.ReadUInt64();
         ushort colour0 = reader.ReadUInt16();
         ushort colour1 = reader.ReadUInt16();
 
@@ -554,7 +557,6 @@ public class Dds
         temp = (colour1 & 0x001F) * 255 + 16;
         byte b1 = (byte)((temp / 32 + temp) / 32);
 
-        UInt64 alphas = reader.ReadUInt64();
         uint offsets = reader.ReadUInt32();
         for (int j = 0; j < Math.Min(4, height); ++j)
         {
@@ -562,8 +564,8 @@ public class Dds
             {
                 Color32 final = (Color32)Color.clear;
                 // DXT3 stores 4 bits of alpha per pixel in the 64-bit word, with pixel (i, j) at
-                // bits 4 * (4j + i).
-                byte alpha = (byte)((alphas >> (4 * (4 * j + i))) & 0x0fL);
+                // bits 4 * (4j + i), scaled from 0..15 to 0..255.
+                byte alpha = (byte)(((alphas >> (4 * (4 * j + i))) & 0x0fL) * 17);
 
                 uint index = (offsets >> (2 * (4 * j + i))) & 0x03;
                 if (colour0 > colour1)
@@ -586,24 +588,25 @@ public class Dds
                 }
                 else
                 {
+                    // DXT3 always has four colours and its stored alpha, whichever endpoint is larger.
                     switch (index)
                     {
                         case 0:
-                            final = PackRGBA(r0, g0, b0, 255, format);
+                            final = PackRGBA(r0, g0, b0, alpha, format);
                             break;
                         case 1:
-                            final = PackRGBA(r1, g1, b1, 255, format);
+                            final = PackRGBA(r1, g1, b1, alpha, format);
                             break;
                         case 2:
-                            final = PackRGBA((byte)((r0 + r1) / 2), (byte)((g0 + g1) / 2), (byte)((b0 + b1) / 2), 255, format);
+                            final = PackRGBA((byte)((2 * r0 + r1) / 3), (byte)((2 * g0 + g1) / 3), (byte)((2 * b0 + b1) / 3), alpha, format);
                             break;
                         case 3:
-                            final = PackRGBA((byte)(0x00000000 >> 24 & 0xFF), (byte)(0x00000000 >> 16 & 0xFF), (byte)(0x00000000 >> 8 & 0xFF), (byte)(0x00000000 >> 0 & 0xFF), format);
+                            final = PackRGBA((byte)((r0 + 2 * r1) / 3), (byte)((g0 + 2 * g1) / 3), (byte)((b0 + 2 * b1) / 3), alpha, format);
                             break;
                     }
                 }
 
-                if ((x + i) < width)
+                if ((x + i) < width && (y + j) < height)
                 {
                     level.Pixels[((height - 1 - (y + j)) * width + (x + i))] = final;
                 }
@@ -715,7 +718,7 @@ public class Dds
                         break;
                 }
 
-                if ((x + i) < width)
+                if ((x + i) < width && (y + j) < height)
                 {
                     level.Pixels[((height - 1 - (y + j)) * width + (x + i))] = final;
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -178,5 +179,63 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         Assert.NotNull(Mtd.FromFile(ReadOnly("a.mtd", mtd.ToArray())));
         Assert.NotNull(Dds.Parse(ReadOnly("a.dds", Dds.GetSerializingBytes(new Texture2D(4, 4), Dds.PixelFormat.RGBA)), Dds.PixelFormat.RGBA));
         Directory.Delete(dir, true);
+    }
+
+    /// <summary>Reads a DDS file as its header lays it out: size, mip count, fourCC (null: 32-bit
+    /// pixels, bytes r g b a), then the levels' bytes.</summary>
+    private static Texture2D ReadDds(int width, int height, int mips, string fourCC, params byte[][] levels)
+    {
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write(Encoding.ASCII.GetBytes("DDS "));
+        foreach (int v in new[] { 124, 0, height, width, 0, 0, mips }.Concat(new int[11]).Concat(new[] { 32, 0 }))
+            w.Write(v);
+        w.Write(Encoding.ASCII.GetBytes(fourCC ?? "\0\0\0\0"));
+        foreach (int v in new[] { 32, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0, 0, 0 })
+            w.Write(v);
+        foreach (byte[] level in levels)
+            w.Write(level);
+        w.BaseStream.Position = 0;
+        return Dds.ParseStream(w.BaseStream, Dds.PixelFormat.RGBA).Texture;
+    }
+
+    private static byte[] Repeat(int count, params byte[] bytes)
+    {
+        return Enumerable.Repeat(bytes, count).SelectMany(b => b).ToArray();
+    }
+
+    private static readonly Color32 White = new Color32(255, 255, 255, 255);
+
+    [Fact]
+    public void DdsReadsEachLevelOfUncompressedPixels()
+    {
+        Texture2D t = ReadDds(4, 4, 3, null, Repeat(64, 10), Repeat(16, 20), Repeat(4, 30));
+        Assert.Equal(new Color32(30, 30, 30, 30), t.GetPixels32(2)[0]);
+    }
+
+    [Fact]
+    public void DdsDxt1LevelsHalveDownAsTheTexturesMipChain()
+    {
+        // 3x3, then 1x1: the second level's only pixel is its block's top left one (code 0), not the one below it (code 1).
+        Texture2D t = ReadDds(3, 3, 2, "DXT1", new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 }, new byte[] { 0xFF, 0xFF, 0, 0, 0, 1, 0, 0 });
+        Assert.Equal(White, t.GetPixels32(1)[0]);
+    }
+
+    [Theory]
+    [InlineData("DXT1", new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    [InlineData("DXT3", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    [InlineData("DXT5", new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0, 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    public void DdsReadsEveryBlockOfASizeNotAMultipleOfFour(string fourCC, byte[] whiteBlock)
+    {
+        Assert.All(ReadDds(6, 6, 1, fourCC, Repeat(4, whiteBlock)).GetPixels32(), p => Assert.Equal(White, p));
+    }
+
+    [Fact]
+    public void DdsDxt3ScalesItsAlphaAndAlwaysHasFourColours()
+    {
+        // A block is 64 bits of alpha, then colours as in DXT1. Left block: alpha 15 of 15, colour 0.
+        // Right block: alpha 8, endpoints in rising order, colour 3 (2/3 of the way).
+        Color32[] p = ReadDds(8, 4, 1, "DXT3", Repeat(8, 0xFF), new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 }, Repeat(8, 0x88), new byte[] { 0, 0, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }).GetPixels32();
+        Assert.Equal(White, p[0]);
+        Assert.Equal(new Color32(170, 170, 170, 136), p[4]);
     }
 }
