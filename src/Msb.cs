@@ -40,7 +40,7 @@ public class Msb
 		// the caller.
 		try
 		{
-			using(var stream = new FileStream(filename, FileMode.Open))
+			using(var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
 			{
 				return FromStream(stream, (int)(new FileInfo(filename)).Length);
 			}
@@ -101,7 +101,7 @@ public class Msb
 				// Unknown
 				reader.BaseStream.Seek(4, SeekOrigin.Current);
 				
-				model.Filename = reader.ReadStrFromAddress(reader.BaseStream.Position);
+				model.Filename = reader.ReadStrFromAddress(initialPosition + modelPointer);
 				
 				// Unknown
 				reader.BaseStream.Seek(4, SeekOrigin.Current);

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Root archives (Bhd5), BND, TPF and DDS read back from the fake game folder; text tables, params
-/// and paramdefs written by the tool and read back.
+/// Root archives (Bhd5), BND, texture packs (Bhd), TPF and DDS read back from the fake game folder,
+/// from files the tool writes, or from DDS bytes laid out by hand after the format; text tables,
+/// params and paramdefs written by the tool and read back.
 /// </summary>
 public class ArchiveTests : IClassFixture<PlayerFixture>
 {
@@ -135,5 +137,128 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         bytes = new Paramdef { Name = "EQUIP_PARAM_WEAPON_ST", Columns = new[] { column } }.GetSerializingBytes();
         ParamdefColumn read = Paramdef.FromStream(new MemoryStream(bytes), bytes.Length).Columns[0];
         Assert.Equal((column.NameJP, column.Description), (read.NameJP, read.Description));
+    }
+
+    [Fact]
+    public void BhdPackReadsHeldAndStoredEntriesAndRewritesThemAsStored()
+    {
+        string dir = Directory.CreateTempSubdirectory("bhd").FullName;
+        byte[] data = Enumerable.Range(0, 200).Select(i => (byte)i).ToArray();
+        Bhd Read(string name)
+        {
+            Bhd read = Bhd.FromFile(Path.Combine(dir, name + ".tpfbhd"));
+            read.PairWithBinary(new Bhd5_FileStreamEntry { SourceDataFile = Path.Combine(dir, name + ".tpfbdt") });
+            return read;
+        }
+        var bhd = new Bhd();
+        bhd.Files.Add(new Bhd_BytesEntry("a.hkx.dcx", data));
+        bhd.Files.Add(new Bhd_BytesEntry("b.hkx", data));
+        // Entries built in memory read their own bytes, with no data file behind them.
+        bhd.PairWithBinary(new Bhd5_FileStreamEntry());
+        Assert.Equal(data, bhd.GetFile<Hkx>("a.hkx.dcx").GetData());
+        Assert.Equal(data, bhd.GetFile<Hkx>("b.hkx").GetData());
+        bhd.Serialize(Path.Combine(dir, "first"), "tpf");
+        // The parser is given the inflated length, and a pack read from disk saves its entries as stored.
+        Assert.Equal(data, Read("first").GetFile<Hkx>("a.hkx.dcx").GetData());
+        Read("first").Serialize(Path.Combine(dir, "second"), "tpf");
+        Assert.Equal(data, Read("second").GetFile<Hkx>("a.hkx.dcx").GetData());
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public void TpfSavedOverALongerFileLeavesNoOldBytes()
+    {
+        string file = Path.GetTempFileName();
+        var expected = new MemoryStream();
+        new Tpf().Serialize(expected);
+        File.WriteAllBytes(file, new byte[256]);
+        new Tpf().Serialize(file);
+        Assert.Equal(expected.ToArray(), File.ReadAllBytes(file));
+        File.Delete(file);
+    }
+
+    [Fact]
+    public void ParsesFilesWithoutWritePermission()
+    {
+        string dir = Directory.CreateTempSubdirectory("readonly").FullName;
+        string ReadOnly(string name, byte[] bytes = null)
+        {
+            string file = Path.Combine(dir, name);
+            if (bytes != null)
+                File.WriteAllBytes(file, bytes);
+            File.SetUnixFileMode(file, UnixFileMode.UserRead);
+            return file;
+        }
+        // Root may open them for writing anyway: the case shows the fault when run as a user.
+        var tpf = new MemoryStream();
+        new Tpf().Serialize(tpf);
+        var mtd = new MemoryStream();
+        Mount(_dir, 1).GetFile<Bnd>(FakeModels.MtdBnd).SerializeEntry(0, mtd);
+        new Bhd().Serialize(Path.Combine(dir, "pack"), "tpf");
+        Assert.NotNull(Bhd.FromFile(ReadOnly("pack.tpfbhd")));
+        Assert.NotNull(Tpf.FromFile(ReadOnly("a.tpf", tpf.ToArray())));
+        Assert.NotNull(Bnd.Parse(ReadOnly("a.bnd", FakeGameData.Bnd(dir))));
+        Assert.NotNull(Msb.FromFile(ReadOnly("a.msb", FakeMap.Msb())));
+        Assert.NotNull(Mtd.FromFile(ReadOnly("a.mtd", mtd.ToArray())));
+        Assert.NotNull(Dds.Parse(ReadOnly("a.dds", Dds.GetSerializingBytes(new Texture2D(4, 4), Dds.PixelFormat.RGBA)), Dds.PixelFormat.RGBA));
+        Directory.Delete(dir, true);
+    }
+
+    /// <summary>Reads a DDS file as its header lays it out: size, mip count, fourCC (null: 32-bit
+    /// pixels, bytes r g b a), then the levels' bytes.</summary>
+    private static Texture2D ReadDds(int width, int height, int mips, string fourCC, params byte[][] levels)
+    {
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write(Encoding.ASCII.GetBytes("DDS "));
+        foreach (int v in new[] { 124, 0, height, width, 0, 0, mips }.Concat(new int[11]).Concat(new[] { 32, 0 }))
+            w.Write(v);
+        w.Write(Encoding.ASCII.GetBytes(fourCC ?? "\0\0\0\0"));
+        foreach (int v in new[] { 32, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0, 0, 0 })
+            w.Write(v);
+        foreach (byte[] level in levels)
+            w.Write(level);
+        w.BaseStream.Position = 0;
+        return Dds.ParseStream(w.BaseStream, Dds.PixelFormat.RGBA).Texture;
+    }
+
+    private static byte[] Repeat(int count, params byte[] bytes)
+    {
+        return Enumerable.Repeat(bytes, count).SelectMany(b => b).ToArray();
+    }
+
+    private static readonly Color32 White = new Color32(255, 255, 255, 255);
+
+    [Fact]
+    public void DdsReadsEachLevelOfUncompressedPixels()
+    {
+        Texture2D t = ReadDds(4, 4, 3, null, Repeat(64, 10), Repeat(16, 20), Repeat(4, 30));
+        Assert.Equal(new Color32(30, 30, 30, 30), t.GetPixels32(2)[0]);
+    }
+
+    [Fact]
+    public void DdsDxt1LevelsHalveDownAsTheTexturesMipChain()
+    {
+        // 3x3, then 1x1: the second level's only pixel is its block's top left one (code 0), not the one below it (code 1).
+        Texture2D t = ReadDds(3, 3, 2, "DXT1", new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 }, new byte[] { 0xFF, 0xFF, 0, 0, 0, 1, 0, 0 });
+        Assert.Equal(White, t.GetPixels32(1)[0]);
+    }
+
+    [Theory]
+    [InlineData("DXT1", new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    [InlineData("DXT3", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    [InlineData("DXT5", new byte[] { 0xFF, 0, 0, 0, 0, 0, 0, 0, 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 })]
+    public void DdsReadsEveryBlockOfASizeNotAMultipleOfFour(string fourCC, byte[] whiteBlock)
+    {
+        Assert.All(ReadDds(6, 6, 1, fourCC, Repeat(4, whiteBlock)).GetPixels32(), p => Assert.Equal(White, p));
+    }
+
+    [Fact]
+    public void DdsDxt3ScalesItsAlphaAndAlwaysHasFourColours()
+    {
+        // A block is 64 bits of alpha, then colours as in DXT1. Left block: alpha 15 of 15, colour 0.
+        // Right block: alpha 8, endpoints in rising order, colour 3 (2/3 of the way).
+        Color32[] p = ReadDds(8, 4, 1, "DXT3", Repeat(8, 0xFF), new byte[] { 0xFF, 0xFF, 0, 0, 0, 0, 0, 0 }, Repeat(8, 0x88), new byte[] { 0, 0, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }).GetPixels32();
+        Assert.Equal(White, p[0]);
+        Assert.Equal(new Color32(170, 170, 170, 136), p[4]);
     }
 }
