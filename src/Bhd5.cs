@@ -123,7 +123,7 @@ public class Bhd5
 
         try
         {
-            using (var headerFileStream = new FileStream(absolutePath + HeaderExt, FileMode.Open))
+            using (var headerFileStream = new FileStream(absolutePath + HeaderExt, FileMode.Open, FileAccess.Read))
             {
                 var success = true;
 
@@ -811,7 +811,7 @@ public class Bhd5_FileStreamEntry : Bhd5_EntryBase
 
     /// <summary>
     /// T must expose a public static FromStream(Stream, int) returning a type T can be assigned to.
-    /// The size passed is the stored size, even when the stream holds inflated data.
+    /// The size passed is the length of the data in the stream, inflated if need be.
     /// </summary>
     internal T GetData<T>(bool isCompressed) where T : class
     {
@@ -829,7 +829,7 @@ public class Bhd5_FileStreamEntry : Bhd5_EntryBase
                 {
                     result = mi.Invoke(null, new object[]
                     {
-                        dataStream, SourceDataSize,
+                        dataStream, isCompressed ? (int)dataStream.Length : SourceDataSize,
                     });
                 }
                 catch (Exception e)

@@ -54,7 +54,7 @@ public class Flver
 
         try
         {
-            using (var stream = new FileStream(filename, FileMode.Open))
+            using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 FileInfo fileInfo = new FileInfo(filename);
                 return FromStream(stream, (int)fileInfo.Length);

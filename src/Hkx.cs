@@ -43,7 +43,7 @@ public class Hkx : IDisposable
     try
     {
       // Only a missing file is caught and gives null; other IO errors still throw.
-      using (var stream = new FileStream(filename, FileMode.Open))
+      using (var stream = new FileStream(filename, FileMode.Open, FileAccess.Read))
         return FromStream(stream, (int)new FileInfo(filename).Length);
     }
     catch (FileNotFoundException)

@@ -26,7 +26,7 @@ public class Tae
 
         try
         {
-            using (FileStream fs = new FileStream(filename, FileMode.Open))
+            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
             {
                 return FromStream(fs, (int)new FileInfo(filename).Length);
             }

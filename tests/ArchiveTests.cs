@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using UnityEngine;
 using Xunit;
@@ -162,6 +163,14 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         Assert.Equal(data, Read("first").GetFile<Hkx>("a.hkx.dcx").GetData());
         Read("first").Serialize(Path.Combine(dir, "second"), "tpf");
         Assert.Equal(data, Read("second").GetFile<Hkx>("a.hkx.dcx").GetData());
+        // So does a root archive, for data that shrinks when compressed.
+        File.WriteAllBytes(Path.Combine(dir, "zeros"), new byte[400]);
+        Bhd5 archive = Mount(_dir, 1);
+        archive.Entries.Add(new Bhd5_UserFileStreamEntry("/a.hkx.dcx") { SourceFile = Path.Combine(dir, "zeros") });
+        for (var save = archive.Serialize(Path.Combine(dir, "dvdbnd1"), (m, p, e) => null); save.MoveNext();)
+        {
+        }
+        Assert.Equal(new byte[400], Mount(dir, 1).GetFile<Hkx>("/a.hkx.dcx").GetData());
         Directory.Delete(dir, true);
     }
 
@@ -177,30 +186,56 @@ public class ArchiveTests : IClassFixture<PlayerFixture>
         File.Delete(file);
     }
 
+    [DllImport("libc")]
+    private static extern int setfsuid(int fsuid);
+
     [Fact]
     public void ParsesFilesWithoutWritePermission()
     {
         string dir = Directory.CreateTempSubdirectory("readonly").FullName;
+        File.SetUnixFileMode(dir, (UnixFileMode)0x1ED);
         string ReadOnly(string name, byte[] bytes = null)
         {
             string file = Path.Combine(dir, name);
             if (bytes != null)
                 File.WriteAllBytes(file, bytes);
-            File.SetUnixFileMode(file, UnixFileMode.UserRead);
+            File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
             return file;
         }
-        // Root may open them for writing anyway: the case shows the fault when run as a user.
         var tpf = new MemoryStream();
         new Tpf().Serialize(tpf);
         var mtd = new MemoryStream();
         Mount(_dir, 1).GetFile<Bnd>(FakeModels.MtdBnd).SerializeEntry(0, mtd);
+        var tae = new MemoryStream();
+        Mount(_dir, 0).GetFile<Bnd>(FakeAnim.AniBnd).SerializeEntry(3000000, tae);
+        var flver = new MemoryStream();
+        Mount(_dir, 0).GetFile<Bnd>("/chr/" + FakeAnim.NoAnimChr + ".chrbnd.dcx").SerializeEntry(200, flver);
         new Bhd().Serialize(Path.Combine(dir, "pack"), "tpf");
-        Assert.NotNull(Bhd.FromFile(ReadOnly("pack.tpfbhd")));
-        Assert.NotNull(Tpf.FromFile(ReadOnly("a.tpf", tpf.ToArray())));
-        Assert.NotNull(Bnd.Parse(ReadOnly("a.bnd", FakeGameData.Bnd(dir))));
-        Assert.NotNull(Msb.FromFile(ReadOnly("a.msb", FakeMap.Msb())));
-        Assert.NotNull(Mtd.FromFile(ReadOnly("a.mtd", mtd.ToArray())));
-        Assert.NotNull(Dds.Parse(ReadOnly("a.dds", Dds.GetSerializingBytes(new Texture2D(4, 4), Dds.PixelFormat.RGBA)), Dds.PixelFormat.RGBA));
+        foreach (string ext in new[] { ".bhd5", ".bdt" })
+            ReadOnly("dvdbnd1" + ext, File.ReadAllBytes(Path.Combine(_dir, "dvdbnd1" + ext)));
+        string pack = ReadOnly("pack.tpfbhd"), tpfFile = ReadOnly("a.tpf", tpf.ToArray()), bnd = ReadOnly("a.bnd", FakeGameData.Bnd(dir)),
+            msb = ReadOnly("a.msb", FakeMap.Msb()), mtdFile = ReadOnly("a.mtd", mtd.ToArray()), taeFile = ReadOnly("a.tae", tae.ToArray()),
+            flverFile = ReadOnly("a.flver", flver.ToArray()), hkx = ReadOnly("a.hkx", new byte[] { 1 }),
+            dds = ReadOnly("a.dds", Dds.GetSerializingBytes(new Texture2D(4, 4), Dds.PixelFormat.RGBA));
+        // Read as user nobody, since root may open the files for writing anyway.
+        int was = setfsuid(65534);
+        try
+        {
+            Assert.NotNull(Bhd.FromFile(pack));
+            Assert.NotNull(Tpf.FromFile(tpfFile));
+            Assert.NotNull(Bnd.Parse(bnd));
+            Assert.NotNull(Msb.FromFile(msb));
+            Assert.NotNull(Mtd.FromFile(mtdFile));
+            Assert.NotNull(Dds.Parse(dds, Dds.PixelFormat.RGBA));
+            Assert.NotNull(Tae.FromFile(taeFile));
+            Assert.NotNull(Flver.FromFile(flverFile));
+            Assert.NotNull(Hkx.FromFile(hkx));
+            Mount(dir, 1);
+        }
+        finally
+        {
+            setfsuid(was);
+        }
         Directory.Delete(dir, true);
     }
 
