@@ -40,10 +40,10 @@ public class ShowCharInitSelectOnClick : MonoBehaviour
 			return;
 		
 		
-		int facegenMatchboxId;
-		string facegenMatchboxDir = FileLookup.Lookup("param", out facegenMatchboxId);
-		Bnd facegenMatchbox = UnitySingleton<Workspace>.Instance.RootArchives[facegenMatchboxId].GetFile<Bnd>(facegenMatchboxDir + "GameParam/GameParam.parambnd.dcx");
-		Param charInitParam = facegenMatchbox.GetFile<Param>(0x19);
+		int gameParamsId;
+		string gameParamsDir = FileLookup.Lookup("param", out gameParamsId);
+		Bnd gameParams = UnitySingleton<Workspace>.Instance.RootArchives[gameParamsId].GetFile<Bnd>(gameParamsDir + "GameParam/GameParam.parambnd.dcx");
+		Param charInitParam = gameParams.GetFile<Param>(0x19);
 		
 		int paramDefsId;
 		string paramDefsDir = FileLookup.Lookup("paramdef", out paramDefsId);
@@ -92,15 +92,15 @@ public class ShowCharInitSelectOnClick : MonoBehaviour
 		
 		
 		Paramdef protDef = paramDefs.GetFile<Paramdef>(0x0D);
-		Param protParam = facegenMatchbox.GetFile<Param>(0x01);
+		Param protParam = gameParams.GetFile<Param>(0x01);
 		protParam.ReadColumns(protDef);
 		
 		Paramdef weapDef = paramDefs.GetFile<Paramdef>(0x0C);
-		Param weapParam = facegenMatchbox.GetFile<Param>(0x00);
+		Param weapParam = gameParams.GetFile<Param>(0x00);
 		weapParam.ReadColumns(weapDef);
 		
 		Paramdef facegenDef = paramDefs.GetFile<Paramdef>(0x25);
-		Param facegenParam = facegenMatchbox.GetFile<Param>(0x1A);
+		Param facegenParam = gameParams.GetFile<Param>(0x1A);
 		facegenParam.ReadColumns(facegenDef);
 		
 		
