@@ -60,9 +60,9 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 
 		for (int i = 0; i < startingEquipParam.Rows.Length; i++)
 		{
-			ParamRow chrInitRail = startingEquipParam.Rows[i];
+			ParamRow chrInitRow = startingEquipParam.Rows[i];
 			// Only rows already in the list are relabelled; rows added since Hydrate are skipped.
-			CharInitElement existingElement = _elements.Find(element => element.CharInitId == chrInitRail.ID);
+			CharInitElement existingElement = _elements.Find(element => element.CharInitId == chrInitRow.ID);
 			if (existingElement == null)
 			{
 				continue;
@@ -74,7 +74,7 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 			// so just check for existence first its not like it's a lot of dictionary lookups
 			if (Localization.language == "English")
 			{
-				string possibleKey = String.Format(EnglishLocalizationFormat, chrInitRail.ID);
+				string possibleKey = String.Format(EnglishLocalizationFormat, chrInitRow.ID);
 				if (Localization.Exists(possibleKey))
 				{
 					displayNameEN = Localization.Get(possibleKey);
@@ -82,7 +82,7 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 			}
 			else
 			{
-				displayNameEN = chrInitRail.Name;
+				displayNameEN = chrInitRow.Name;
 			}
 			existingElement.DisplayName = displayNameEN;
 
@@ -141,16 +141,16 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 
 		for (int i = 0; i < startingEquipParam.Rows.Length; i++)
 		{
-			ParamRow chrInitRail = startingEquipParam.Rows[i];
+			ParamRow chrInitRow = startingEquipParam.Rows[i];
 			
-			string possibleEnglishLocalizationKey = String.Format(EnglishLocalizationFormat, chrInitRail.ID);
+			string possibleEnglishLocalizationKey = String.Format(EnglishLocalizationFormat, chrInitRow.ID);
 			string displayNameEN = LanguageManager.GetFor(possibleEnglishLocalizationKey, "English");
-			string displayNameJP = chrInitRail.Name;
+			string displayNameJP = chrInitRow.Name;
 
-			CharInitElement chrInitElement = new CharInitElement(chrInitRail.ID, displayNameEN, displayNameJP);
+			CharInitElement chrInitElement = new CharInitElement(chrInitRow.ID, displayNameEN, displayNameJP);
 
-			if ((chrInitRail.ID >= ClassIdStart1 && chrInitRail.ID <= ClassIdEnd1) ||
-			    (chrInitRail.ID >= ClassIdStart2 && chrInitRail.ID <= ClassIdEnd2))
+			if ((chrInitRow.ID >= ClassIdStart1 && chrInitRow.ID <= ClassIdEnd1) ||
+			    (chrInitRow.ID >= ClassIdStart2 && chrInitRow.ID <= ClassIdEnd2))
 			{
 				startingClasses.Add(chrInitElement);
 			}
