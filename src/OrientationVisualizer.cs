@@ -159,13 +159,13 @@ public class OrientationVisualizer : MonoBehaviour
 		mesh.colors = _colors;
 
 		// Shader.Find returns null if no shader named "Vertex Color" is included in the build.
-		var shader = new Material(Shader.Find("Vertex Color"));
+		var material = new Material(Shader.Find("Vertex Color"));
 
 		var meshfilter = gameObject.AddComponent<MeshFilter>();
 		meshfilter.sharedMesh = mesh;
 
 		var renderer = gameObject.AddComponent<MeshRenderer>();
-		renderer.sharedMaterial = shader;
+		renderer.sharedMaterial = material;
 	}
 
 	public void Update()
@@ -187,11 +187,11 @@ public class OrientationVisualizer : MonoBehaviour
 	{
 		var screenPoint = _orientationCamera.WorldToScreenPoint(worldPosition);
 		// Divides by the target texture size, so the camera must render to a texture.
-		var xScreel = screenPoint.x / _orientationCamera.targetTexture.width;
-		var yScreel = screenPoint.y / _orientationCamera.targetTexture.height;
+		var xViewport = screenPoint.x / _orientationCamera.targetTexture.width;
+		var yViewport = screenPoint.y / _orientationCamera.targetTexture.height;
 		var minDimension = Mathf.Min(Screen.width, Screen.height);
 		var half = minDimension / 2;
 
-		label.transform.localPosition = new Vector3(xScreel * minDimension - half, yScreel * minDimension - half, 0);
+		label.transform.localPosition = new Vector3(xViewport * minDimension - half, yViewport * minDimension - half, 0);
 	}
 }
