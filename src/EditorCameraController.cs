@@ -139,18 +139,18 @@ public class EditorCameraController : DSMODTCameraController
 
         // Quaternion.Euler takes (x, y, z). The vertical angle _yDeg goes first as rotation about
         // x, and the horizontal _xDeg goes second about y.
-        float desiredYaw = this._yDeg;
-        float desiredPitch = this._xDeg;
+        float desiredPitch = this._yDeg;
+        float desiredYaw = this._xDeg;
         float desiredRoll = 0;
 
         if (UnitySingleton<CameraManager>.Instance.EnableCameraShiftForMenu)
         {
-            desiredYaw += targetRotate.x;
-            desiredPitch += targetRotate.y;
+            desiredPitch += targetRotate.x;
+            desiredYaw += targetRotate.y;
             desiredRoll += targetRotate.z;
         }
 
-        this._desiredRotation = Quaternion.Euler(desiredYaw, desiredPitch, desiredRoll);
+        this._desiredRotation = Quaternion.Euler(desiredPitch, desiredYaw, desiredRoll);
 		this._currentRotation = transform.rotation;
 		
 		// The factor is deltaTime * Tightness. At 60 fps with Tightness 20, about a third of the
