@@ -28,7 +28,7 @@ public static class LanguageManager {
 			Debug.LogError(string.Format("Invalid language \"{0}\" requested for key \"{1}\"", language, lookupKey));
 			return string.Empty;
 		}
-		string[] englishLines = Localization.dictionary[lookupKey];
-		return englishLines[idx];
+		string[] translations = Localization.dictionary[lookupKey];
+		return translations[idx];
 	}
 }
