@@ -40,8 +40,8 @@ public class PrepareOptionsMenu:MonoBehaviour
 		string lang=string.Empty;
 		object result=null;
 
-		ReadCommandLineArgs temp=GameObject.FindObjectOfType<ReadCommandLineArgs>();
-		if(temp!=null && temp.Parameters.TryGetValue(LanguageKey, out result))
+		ReadCommandLineArgs commandLineArgs=GameObject.FindObjectOfType<ReadCommandLineArgs>();
+		if(commandLineArgs!=null && commandLineArgs.Parameters.TryGetValue(LanguageKey, out result))
 		{
 			lang=result as string;
 		}
