@@ -177,8 +177,8 @@ public class ModalEntityListPopulator : MonoBehaviour, IScrollableVirtualList {
                             name = Localization.Get(entry.Name);
                         }
 
-                        WeaponElement newChr = new WeaponElement(entry.Name, name, Workspace.Instance.ClearDynamicData);
-                        _elements.Add(newChr);
+                        WeaponElement newWeapon = new WeaponElement(entry.Name, name, Workspace.Instance.ClearDynamicData);
+                        _elements.Add(newWeapon);
                     }
                 }
                 break;
