@@ -123,17 +123,17 @@ public class PartsDollUiGraphics : UnitySingleton<PartsDollUiGraphics> {
         tpf3.TryGetTexture("Menu07_7", out Texture2D tpf3Tex7);
         tpf3.TryGetTexture("Menu07_5", out Texture2D tpf3Tex5);
         Tpf tpf1 = UnitySingleton<Workspace>.Instance.RootArchives[index].GetFile<Tpf>(path + "menu_1.tpf.dcx");
-        tpf1.TryGetTexture("Menu12", out Texture2D tpf12Tex2);
-        tpf1.TryGetTexture("Menu13", out Texture2D tpf13Tex2);
+        tpf1.TryGetTexture("Menu12", out Texture2D tpf1Tex12);
+        tpf1.TryGetTexture("Menu13", out Texture2D tpf1Tex13);
 
         // Source rectangles are in Unity's bottom-left pixel space; their widths and heights must
         // match the SetPixels calls below or SetPixels throws.
         Color[] leftBlank = tpf3Tex7.GetPixels(704, 186, 115, 128);
         Color[] rightBlank = tpf3Tex7.GetPixels(819, 186, 115, 128);
 
-        Color[] rightWeapon = tpf12Tex2.GetPixels(0, 13 * 7, 83, 80);
-        Color[] leftWeapon = tpf12Tex2.GetPixels(83, 13 * 7, 74, 80);
-        Color[] armour = tpf12Tex2.GetPixels(239, 13 * 7, 75, 80);
+        Color[] rightWeapon = tpf1Tex12.GetPixels(0, 13 * 7, 83, 80);
+        Color[] leftWeapon = tpf1Tex12.GetPixels(83, 13 * 7, 74, 80);
+        Color[] armour = tpf1Tex12.GetPixels(239, 13 * 7, 75, 80);
 
         Color[] highlight = tpf3Tex5.GetPixels(613, 193, 81, 92);
 
@@ -141,7 +141,7 @@ public class PartsDollUiGraphics : UnitySingleton<PartsDollUiGraphics> {
 
         Color[] platter = tpf3Tex7.GetPixels(934, 273, 90, 46);
 
-        Color[] textBox = tpf13Tex2.GetPixels(724, 189, 160, 36);
+        Color[] textBox = tpf1Tex13.GetPixels(724, 189, 160, 36);
 
         // Width is 543 (115*4 + 83) so the highlight at x 462 plus its 81 columns ends exactly on
         // the edge; height is 164 (128 + 36).
