@@ -238,7 +238,7 @@ public class ModalCharInitListPopulator : MonoBehaviour, IScrollableVirtualList
 		{
 			// Gives the scrollbar position as a fraction. Example: top index 3 of 25 elements
 			// gives 3/15 = 0.2.
-			scroll = (float) _topIndex/(float) ( _elements.Count - _entryUis.Length);
+			scroll = (float) _topIndex/( _elements.Count - _entryUis.Length);
 		}
 
 		// Setting the scrollbar fires onChange; the flag stops that from re-entering SetTopIndex.

@@ -241,10 +241,10 @@ public class ModalEntityListPopulator : MonoBehaviour, IScrollableVirtualList {
         if (delta < 0) {
             // The upper clamp is Count minus the row count, so with 25 elements and 10 rows the
             // top index stops at 15 and the last row shows element 24.
-            int newTopIndex = (int)Mathf.Clamp(_topIndex + 1, 0, _elements.Count - _entryUis.Length);
+            int newTopIndex = Mathf.Clamp(_topIndex + 1, 0, _elements.Count - _entryUis.Length);
             SetTopIndex(newTopIndex);
         } else if (delta > 0) {
-            int newTopIndex = (int)Mathf.Clamp(_topIndex - 1, 0, _elements.Count - _entryUis.Length);
+            int newTopIndex = Mathf.Clamp(_topIndex - 1, 0, _elements.Count - _entryUis.Length);
             SetTopIndex(newTopIndex);
         }
     }

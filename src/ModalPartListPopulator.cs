@@ -276,10 +276,10 @@ public class ModalPartListPopulator : MonoBehaviour, IScrollableVirtualList {
 
     public void VirtualScroll (float delta) {
         if (delta < 0) {
-            int newTopIndex = (int)Mathf.Clamp(_topIndex + 1, 0, _allElements[_activeElementList].Count - _entryUis.Length);
+            int newTopIndex = Mathf.Clamp(_topIndex + 1, 0, _allElements[_activeElementList].Count - _entryUis.Length);
             SetTopIndex(newTopIndex);
         } else if (delta > 0) {
-            int newTopIndex = (int)Mathf.Clamp(_topIndex - 1, 0, _allElements[_activeElementList].Count - _entryUis.Length);
+            int newTopIndex = Mathf.Clamp(_topIndex - 1, 0, _allElements[_activeElementList].Count - _entryUis.Length);
             SetTopIndex(newTopIndex);
         }
     }
