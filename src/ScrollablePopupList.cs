@@ -277,8 +277,6 @@ public class ScrollablePopupList : MonoBehaviour
 
         for (int i = 0; i < _uiItems.Length; ++i)
         {
-            int vidx = i;
-            
             int idx = _currentTopIdx + i;
 
             // Stops at the end of the items, leaving any remaining rows with their previous
@@ -288,7 +286,7 @@ public class ScrollablePopupList : MonoBehaviour
                 break;
             }
 
-            var uiItem = _uiItems[vidx];
+            var uiItem = _uiItems[i];
             string item = _items[idx];
             uiItem.Label.text = item;
         }
