@@ -76,7 +76,7 @@ public class PartsDollUiGraphics : UnitySingleton<PartsDollUiGraphics> {
             (i).ToFractalCoordinate(out margX, out margY);
             // Each page is copied whole from mip 0; a missing page leaves its array slot null and
             // this GetPixels call throws.
-            compiled.SetPixels(margX * 512, 512 - margY * 512, 512, 512, texture2Ds[i].GetPixels(0, 0, 512, 512));
+            compiled.SetPixels(margX * texWidth, texHeight - margY * texHeight, texWidth, texHeight, texture2Ds[i].GetPixels(0, 0, texWidth, texHeight));
         }
 
         // Apply(true) rebuilds mipmaps, which the constructor enabled with its last argument.
@@ -92,7 +92,7 @@ public class PartsDollUiGraphics : UnitySingleton<PartsDollUiGraphics> {
         data.name = "DSFont24";
         // The whole grid is a single sprite, so glyph rectangles filled in by HydrateBmFont stay
         // relative to the full 1024x1024 texture.
-        data.SetRect(0, 0, 1024, 1024);
+        data.SetRect(0, 0, cx, cy);
         atlas.spriteList.Add(data);
 
         UIFont comp = _uiDataStorage.AddComponent<UIFont>();
