@@ -376,7 +376,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 		else
 		{
 			UnityEngine.Debug.Log(string.Format("Cascade loading diffuse: {0}", MyMaterial.Effect.Diffuse.ImageFilePath));
-			diffusetexture=DevILDLL.LoadImage(MyMaterial.Effect.Diffuse.ImageFilePath, 2048, 2048);
+			diffusetexture=DevILDLL.LoadImage(MyMaterial.Effect.Diffuse.ImageFilePath, DevILDLL.DiffuseMaxWidth, DevILDLL.DiffuseMaxHeight);
 			// Scans the pixels once. Any partial alpha means blended transparency. Alpha 0 with no
 			// partial values found earlier means cutout. Fully opaque pixels are skipped. The scan
 			// stops at the first non-opaque pixel, so a later partial alpha is missed when a 0
@@ -406,7 +406,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 			{
 				UnityEngine.Debug.Log(string.Format("Cascade loading bump: {0}", bumpmapPath));
 				
-				Texture2D originalBump=DevILDLL.LoadImage(bumpmapPath, 1024, 1024);
+				Texture2D originalBump=DevILDLL.LoadImage(bumpmapPath, DevILDLL.BumpSpecMaxWidth, DevILDLL.BumpSpecMaxHeight);
 				
 				// non-dsfs bump map
 				bumpMap=originalBump.ToBumpmap();
@@ -430,7 +430,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 			else
 			{
 				UnityEngine.Debug.Log(string.Format("Cascade loading specular: {0}", MyMaterial.Effect.Specular.ImageFilePath));
-				specular=DevILDLL.LoadImage(MyMaterial.Effect.Specular.ImageFilePath, 1024, 1024);
+				specular=DevILDLL.LoadImage(MyMaterial.Effect.Specular.ImageFilePath, DevILDLL.BumpSpecMaxWidth, DevILDLL.BumpSpecMaxHeight);
 			}
 		}
 		else if(diffusetexture!=null)
@@ -439,7 +439,7 @@ public class Collada_Geometry_Primitive_BasicIndexed : Collada_Geometry_Primitiv
 			if(!string.IsNullOrEmpty(specularPath)&&File.Exists(specularPath))
 			{
 				UnityEngine.Debug.Log(string.Format("Cascade loading diffuse: {0}", specularPath));
-				specular=DevILDLL.LoadImage(specularPath, 1024, 1024);
+				specular=DevILDLL.LoadImage(specularPath, DevILDLL.BumpSpecMaxWidth, DevILDLL.BumpSpecMaxHeight);
 			}
 		}
 

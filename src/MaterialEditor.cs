@@ -375,15 +375,15 @@ public class MaterialEditor : MonoBehaviour
 
         // Main and Lightmap slots load at up to 2048, while bump, detail and specular slots load
         // at 1024.
-        int horiz = 2048;
-        int vert = 2048;
+        int horiz = DevILDLL.DiffuseMaxWidth;
+        int vert = DevILDLL.DiffuseMaxHeight;
         switch (slot.SlotName)
         {
             case SlotName_Bump:
             case SlotName_BumpDetail:
             case SlotName_Specular:
-                horiz = 1024;
-                vert = 1024;
+                horiz = DevILDLL.BumpSpecMaxWidth;
+                vert = DevILDLL.BumpSpecMaxHeight;
                 break;
         }
         var tex = DevILDLL.LoadImage(files[0], horiz, vert);
