@@ -77,7 +77,7 @@ public class Collada_Geometry_Primitive_Polylist : Collada_Geometry_Primitive_Ba
         int pos = 0;
         for (int i = 0; i < _vert_IndexCounts.Length; i++)
         {
-            int IndexCount = (int)_vert_IndexCounts[i];
+            int IndexCount = _vert_IndexCounts[i];
             // Fan pivot a is the polygon's last vertex. Vertices are read in reverse, so the
             // winding flips to match the mirrored X.
             int a = tempIndices[pos + (IndexCount - 1)];
