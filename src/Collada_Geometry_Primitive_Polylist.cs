@@ -77,17 +77,17 @@ public class Collada_Geometry_Primitive_Polylist : Collada_Geometry_Primitive_Ba
         int pos = 0;
         for (int i = 0; i < _vert_IndexCounts.Length; i++)
         {
-            int IndexCount = _vert_IndexCounts[i];
+            int indexCount = _vert_IndexCounts[i];
             // Fan pivot a is the polygon's last vertex. Vertices are read in reverse, so the
             // winding flips to match the mirrored X.
-            int a = tempIndices[pos + (IndexCount - 1)];
+            int a = tempIndices[pos + (indexCount - 1)];
             int b = -1;
-            for (int j = 0; j < IndexCount; j++)
+            for (int j = 0; j < indexCount; j++)
             {
-                int c = tempIndices[pos + (IndexCount - (j + 1))];
+                int c = tempIndices[pos + (indexCount - (j + 1))];
                 // From the fourth vertex on, each new vertex adds a triangle (a, previous,
                 // current). A quad yields 6 indices.
-                if (j >= 3 && j < IndexCount)
+                if (j >= 3 && j < indexCount)
                 {
                     finalIndices.Add(a);
                     finalIndices.Add(b);
@@ -95,7 +95,7 @@ public class Collada_Geometry_Primitive_Polylist : Collada_Geometry_Primitive_Ba
                 finalIndices.Add(c);
                 b = c;
             }
-            pos += IndexCount;
+            pos += indexCount;
 		}
 
 		if(_vert_Normals!=null&&_vert_UVs!=null)
