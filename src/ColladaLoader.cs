@@ -548,14 +548,14 @@ public class ColladaLoader : MonoBehaviour
     {
         string normalUrl = url.Substring(1);
 
-        Collada_Controller geo = null;
-        if (!_libraryControllers.TryGetValue(normalUrl, out geo))
+        Collada_Controller controller = null;
+        if (!_libraryControllers.TryGetValue(normalUrl, out controller))
         {
-            geo = ParseController(dae, normalUrl);
-            _libraryControllers.Add(normalUrl, geo);
+            controller = ParseController(dae, normalUrl);
+            _libraryControllers.Add(normalUrl, controller);
         }
 
-        return geo;
+        return controller;
     }
 
     private Collada_Controller ParseController(Grendgine_Collada dae, string id)
