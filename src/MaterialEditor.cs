@@ -232,11 +232,11 @@ public class MaterialEditor : MonoBehaviour
                         AddTextureDrop("Bump", SlotName_Bump, mat, tMesh, true);
                         if (mat.HasProperty(SlotName_BumpDetail))
                         {
-                            var buMap = mat.GetTexture(SlotName_Bump);
-                            var buMapDDot = mat.GetTexture(SlotName_BumpDetail);
+                            var bumpMap = mat.GetTexture(SlotName_Bump);
+                            var detailBumpMap = mat.GetTexture(SlotName_BumpDetail);
                             // A detail slot is only shown when it differs from the base bumpmap,
                             // since a single bumpmap may fill both.
-                            if (buMap != buMapDDot)
+                            if (bumpMap != detailBumpMap)
                                 AddTextureDrop("Bump Detail", SlotName_BumpDetail, mat, tMesh, true);
                         }
                     }
