@@ -33,10 +33,10 @@ public static class GameObjectExtensions {
         Transform parentTrans = current.transform.parent;
         if (parentTrans == null)
             return null;
-        Component[] attrs = parentTrans.GetComponents<Component>();
-        foreach (Component attr in attrs) {
-            if (attr is T) {
-                return attr as T;
+        Component[] components = parentTrans.GetComponents<Component>();
+        foreach (Component component in components) {
+            if (component is T) {
+                return component as T;
             }
         }
         return current.transform.parent.gameObject.FirstInAncestor<T>();
