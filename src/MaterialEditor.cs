@@ -232,11 +232,11 @@ public class MaterialEditor : MonoBehaviour
                         AddTextureDrop("Bump", SlotName_Bump, mat, tMesh, true);
                         if (mat.HasProperty(SlotName_BumpDetail))
                         {
-                            var buMap = mat.GetTexture(SlotName_Bump);
-                            var buMapDDot = mat.GetTexture(SlotName_BumpDetail);
+                            var bumpMap = mat.GetTexture(SlotName_Bump);
+                            var detailBumpMap = mat.GetTexture(SlotName_BumpDetail);
                             // A detail slot is only shown when it differs from the base bumpmap,
                             // since a single bumpmap may fill both.
-                            if (buMap != buMapDDot)
+                            if (bumpMap != detailBumpMap)
                                 AddTextureDrop("Bump Detail", SlotName_BumpDetail, mat, tMesh, true);
                         }
                     }
@@ -375,15 +375,15 @@ public class MaterialEditor : MonoBehaviour
 
         // Main and Lightmap slots load at up to 2048, while bump, detail and specular slots load
         // at 1024.
-        int horiz = 2048;
-        int vert = 2048;
+        int horiz = DevILDLL.DiffuseMaxWidth;
+        int vert = DevILDLL.DiffuseMaxHeight;
         switch (slot.SlotName)
         {
             case SlotName_Bump:
             case SlotName_BumpDetail:
             case SlotName_Specular:
-                horiz = 1024;
-                vert = 1024;
+                horiz = DevILDLL.BumpSpecMaxWidth;
+                vert = DevILDLL.BumpSpecMaxHeight;
                 break;
         }
         var tex = DevILDLL.LoadImage(files[0], horiz, vert);
