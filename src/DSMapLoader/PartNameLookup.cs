@@ -15,22 +15,22 @@ namespace DSMapLoader {
         private Dictionary<string, PartDisplayData> _nameLookup;
 
         internal PartNameLookup() {
-            int footlessDay;
+            int archiveIndex;
             // Every root looked up here must resolve to archives 0 to 3. A result of -1 would
             // throw when used as an index into RootArchives.
-            string actualPath = FileLookup.Lookup( FileLookup.CONST_paramdef, out footlessDay );
-            Bnd paramDef = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "paramdef.paramdefbnd.dcx" );
+            string actualPath = FileLookup.Lookup( FileLookup.CONST_paramdef, out archiveIndex );
+            Bnd paramDef = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "paramdef.paramdefbnd.dcx" );
 
-            actualPath = FileLookup.Lookup( FileLookup.CONST_param, out footlessDay );
-            Bnd paramBnd = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "GameParam/GameParam.parambnd.dcx" );
+            actualPath = FileLookup.Lookup( FileLookup.CONST_param, out archiveIndex );
+            Bnd paramBnd = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "GameParam/GameParam.parambnd.dcx" );
 
-            actualPath = FileLookup.Lookup( FileLookup.CONST_msg, out footlessDay );
-            Bnd msgBndEN = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "ENGLISH/item.msgbnd" );
+            actualPath = FileLookup.Lookup( FileLookup.CONST_msg, out archiveIndex );
+            Bnd msgBndEN = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "ENGLISH/item.msgbnd" );
             // The menu message archives give a second source for names that are missing from the
             // item texts.
-            Bnd msgMenuBndEN = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "ENGLISH/menu.msgbnd" );
-            Bnd msgBndJP = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "JAPANESE/item.msgbnd" );
-            Bnd msgMenuBndJP = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "JAPANESE/menu.msgbnd" );
+            Bnd msgMenuBndEN = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "ENGLISH/menu.msgbnd" );
+            Bnd msgBndJP = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "JAPANESE/item.msgbnd" );
+            Bnd msgMenuBndJP = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "JAPANESE/menu.msgbnd" );
 
             _nameLookup = new Dictionary<string, PartDisplayData>();
 
