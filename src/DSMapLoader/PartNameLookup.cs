@@ -87,9 +87,9 @@ namespace DSMapLoader {
                     _nameLookup.Add( paramParsedName, displayData );
             }
 
-            Paramdef EquipParamProtectorDefWeapon = paramDef.GetFile<Paramdef>( 12 );
+            Paramdef EquipParamWeaponDef = paramDef.GetFile<Paramdef>( 12 );
             Param EquipParamWeapon = paramBnd.GetFile<Param>( 0 );
-            EquipParamWeapon.ReadColumns(EquipParamProtectorDefWeapon);
+            EquipParamWeapon.ReadColumns(EquipParamWeaponDef);
             Fmg WeaponNameEN = msgBndEN.GetFile<Fmg>( 11 );
             Fmg WeaponNameMenuEN = msgMenuBndEN.GetFile<Fmg>( 115 );
             Fmg WeaponNameJP = msgBndJP.GetFile<Fmg>( 11 );
@@ -97,8 +97,8 @@ namespace DSMapLoader {
 
             for ( int i = 0; i < EquipParamWeapon.Rows.Length; i++ ) { // Parsing Weapons.
 
-                ParamRow EquipParamProtectorRow = EquipParamWeapon.Rows[i];
-                int weaponNameId = EquipParamProtectorRow.ID;
+                ParamRow EquipParamWeaponRow = EquipParamWeapon.Rows[i];
+                int weaponNameId = EquipParamWeaponRow.ID;
 
                 string EnglishName;
                 if (!WeaponNameEN.Strings.TryGetValue(weaponNameId, out EnglishName)) {
@@ -112,8 +112,8 @@ namespace DSMapLoader {
 
                 if (string.IsNullOrEmpty(EnglishName)) continue;
 
-                ushort equipModelId = EquipParamWeapon.GetU16( EquipParamProtectorRow, "equipModelId" );
-                ushort weaponIconId = EquipParamWeapon.GetU16( EquipParamProtectorRow, "iconId" );
+                ushort equipModelId = EquipParamWeapon.GetU16( EquipParamWeaponRow, "equipModelId" );
+                ushort weaponIconId = EquipParamWeapon.GetU16( EquipParamWeaponRow, "iconId" );
 
                 // Every weapon is filed as WP with gender A.
                 string paramParsedName = String.Format(PartFilenameFormat, "WP", "A", equipModelId);
