@@ -127,9 +127,9 @@ public class CosplayElement : ConcreteElement {
         // non-digit there throws.
         int wpId = int.Parse(partFileId.Substring(5, 4));
 
-        int backupParamBnd;
-        string basePath = FileLookup.Lookup("param", out backupParamBnd);
-        var paramBnd = Workspace.Instance.RootArchives[backupParamBnd].GetFile<Bnd>(basePath + "GameParam/GameParam.parambnd.dcx");
+        int paramArchive;
+        string basePath = FileLookup.Lookup("param", out paramArchive);
+        var paramBnd = Workspace.Instance.RootArchives[paramArchive].GetFile<Bnd>(basePath + "GameParam/GameParam.parambnd.dcx");
 
         int paramdefBnd;
         string paramdefBasePath = FileLookup.Lookup("paramdef", out paramdefBnd);
@@ -242,57 +242,57 @@ public class CosplayElement : ConcreteElement {
                 if (entry.Id >= 5000000 && entry.Id < 6000000)
                 {
                     int animId = int.Parse(Path.GetFileNameWithoutExtension(entry.Name).Substring(1));
-                    Bnd[] corningArchive;
+                    Bnd[] candidateArchives;
                     // Group 0 is searched in three archives in order lo, md, hi, and the first hit
                     // is used.
                     if (animId == 0)
                     {
-                        corningArchive = new[] { a00_lo, a00_md, a00_hi };
+                        candidateArchives = new[] { a00_lo, a00_md, a00_hi };
 
                     }
                     else if (animId > 0 && animId < 10)
                     {
-                        corningArchive = new[] { a0x_loco };
+                        candidateArchives = new[] { a0x_loco };
                     }
                     else if (animId >= 10 && animId < 20)
                     {
-                        corningArchive = new[] { a1x_generic };
+                        candidateArchives = new[] { a1x_generic };
                     }
                     else if (animId >= 20 && animId < 30)
                     {
-                        corningArchive = new[] { a2x_behavior };
+                        candidateArchives = new[] { a2x_behavior };
                     }
                     else if (animId >= 30 && animId < 40)
                     {
-                        corningArchive = new[] { a3x_pc };
+                        candidateArchives = new[] { a3x_pc };
                     }
                     else if (animId >= 40 && animId < 50)
                     {
-                        corningArchive = new[] { a4x_canned };
+                        candidateArchives = new[] { a4x_canned };
                     }
                     else if (animId >= 50 && animId < 60)
                     {
-                        corningArchive = new[] { a5x_event };
+                        candidateArchives = new[] { a5x_event };
                     }
                     else if (animId >= 60 && animId < 70)
                     {
-                        corningArchive = new[] { a6x_cutscene_a };
+                        candidateArchives = new[] { a6x_cutscene_a };
                     }
                     else if (animId >= 70 && animId < 80)
                     {
-                        corningArchive = new[] { a7x_cutscene_b };
+                        candidateArchives = new[] { a7x_cutscene_b };
                     }
                     else if (animId >= 80 && animId < 90)
                     {
-                        corningArchive = new[] { a8x_cutscene_c };
+                        candidateArchives = new[] { a8x_cutscene_c };
                     }
                     else if (animId >= 90)
                     {
-                        corningArchive = new[] { a9x_unused };
+                        candidateArchives = new[] { a9x_unused };
                     }
                     else
                     {
-                        corningArchive = new Bnd[0];
+                        candidateArchives = new Bnd[0];
                         Debug.LogWarning(string.Format("No animId found for {0}", entry.Name));
                     }
                     var tae = c0000anibnd.GetFile<Tae>(entry.Id);
@@ -302,9 +302,9 @@ public class CosplayElement : ConcreteElement {
                         // 21 gives 30021.
                         int fullAnimId = (animId * 10000) + animIdToFilename.Key;
                         Hkx animHkx = null;
-                        for (int j = 0; j < corningArchive.Length; j++)
+                        for (int j = 0; j < candidateArchives.Length; j++)
                         {
-                            animHkx = corningArchive[j].GetFile<Hkx>(fullAnimId);
+                            animHkx = candidateArchives[j].GetFile<Hkx>(fullAnimId);
                             if (animHkx != null)
                             {
                                 break;
@@ -321,9 +321,9 @@ public class CosplayElement : ConcreteElement {
             }
 
             animation = Workspace.Instance.CosplayRoot.gameObject.AddComponent<UnityAnimation>();
-            Hkx co000 = LoadC0000Skeleton();
+            Hkx c0000 = LoadC0000Skeleton();
             // The skeleton is generated before the animations are set.
-            animation.GenerateSkeleton(co000.Skeleton);
+            animation.GenerateSkeleton(c0000.Skeleton);
             animation.SetAnimations(anims);
         }
 
