@@ -214,12 +214,12 @@ public class DSFiles
 	/// </summary>
 	internal ChrFiles GetChrUser(string customName)
 	{
-		ChrFiles skeleton = new ChrFiles();
+		ChrFiles chrFile = new ChrFiles();
 		UserChrPaths userChrPath = UnitySingleton<UserDataService>.Instance.GetUserChrPaths(customName);
-		skeleton.Mesh = Flver.FromFile(userChrPath.MeshPath);
+		chrFile.Mesh = Flver.FromFile(userChrPath.MeshPath);
 		if (!string.IsNullOrEmpty(userChrPath.CoreTpfPath))
 		{
-			skeleton.CoreTpf = Tpf.FromFile(userChrPath.CoreTpfPath);
+			chrFile.CoreTpf = Tpf.FromFile(userChrPath.CoreTpfPath);
 		}
 		if (!string.IsNullOrEmpty(userChrPath.CoreTpfbhdPath) && !string.IsNullOrEmpty(userChrPath.CoreTpfbdtPath))
 		{
@@ -229,11 +229,11 @@ public class DSFiles
 				SourceDataFile = userChrPath.CoreTpfbdtPath
 			};
 			bhd.PairWithBinary(bhd5FileStreamEntry);
-			skeleton.CoreTpfbhd = bhd;
+			chrFile.CoreTpfbhd = bhd;
 		}
 		for (int i = 0; i < userChrPath.ExtTpfPaths.Count; i++)
 		{
-			skeleton.ExtTpfs.Add(Tpf.FromFile(userChrPath.ExtTpfPaths[i]));
+			chrFile.ExtTpfs.Add(Tpf.FromFile(userChrPath.ExtTpfPaths[i]));
 		}
 		for (int j = 0; j < userChrPath.ExtTpfbhdPaths.Count; j++)
 		{
@@ -245,9 +245,9 @@ public class DSFiles
 				SourceDataFile = userChrPath.ExtTpfbdtPaths[j]
 			};
 			extBhd.PairWithBinary(extEntry);
-			skeleton.ExtTpfbhds.Add(extBhd);
+			chrFile.ExtTpfbhds.Add(extBhd);
 		}
-		skeleton.Skeleton = Hkx.FromFile(userChrPath.SkeletonPath);
+		chrFile.Skeleton = Hkx.FromFile(userChrPath.SkeletonPath);
 		foreach (KeyValuePair<int, string> animPath in userChrPath.AnimPaths)
 		{
 			int key = animPath.Key;
@@ -256,9 +256,9 @@ public class DSFiles
 			{
 				continue;
 			}
-			skeleton.Anims[key] = hkx;
+			chrFile.Anims[key] = hkx;
 		}
-		return skeleton;
+		return chrFile;
 	}
 
 	/// <summary>
