@@ -132,13 +132,13 @@ public class DSFiles
 	internal List<ExceptionTexture> GetChrExceptionData(string chrId)
 	{
 		List<ExceptionTexture> exceptionTextures = new List<ExceptionTexture>();
-		string str = chrId.Substring(0, 4);
-		int num = int.Parse(chrId.Substring(4, 1));
+		string prefix = chrId.Substring(0, 4);
+		int digit = int.Parse(chrId.Substring(4, 1));
 		for (int i = 0; i <= 9; i++)
 		{
-			if (i != num)
+			if (i != digit)
 			{
-				exceptionTextures.Add(new ExceptionTexture_Chr(string.Concat(str, i)));
+				exceptionTextures.Add(new ExceptionTexture_Chr(string.Concat(prefix, i)));
 			}
 		}
 		// Per-id extras are added after the siblings. Only the first matching branch applies.
@@ -267,9 +267,9 @@ public class DSFiles
 	/// </summary>
 	internal ObjFiles GetObjDS(string objId)
 	{
-		int num = 0;
-		string str = FileLookup.Lookup("obj", out num);
-		Bnd file = UnitySingleton<Workspace>.Instance.RootArchives[num].GetFile<Bnd>(string.Concat(str, objId, ".objbnd"));
+		int objArchive = 0;
+		string objBasePath = FileLookup.Lookup("obj", out objArchive);
+		Bnd file = UnitySingleton<Workspace>.Instance.RootArchives[objArchive].GetFile<Bnd>(string.Concat(objBasePath, objId, ".objbnd"));
 		ObjFiles objFile = new ObjFiles();
 		objFile.Mesh = file.GetFile<Flver>(200);
 		objFile.Textures = file.GetFile<Tpf>(100);
@@ -635,9 +635,9 @@ public class DSFiles
 	/// </summary>
 	internal PartFiles GetPartDS(string partId)
 	{
-		int num = 0;
-		string str = FileLookup.Lookup("parts", out num);
-		Bnd file = UnitySingleton<Workspace>.Instance.RootArchives[num].GetFile<Bnd>(string.Concat(str, partId, ".partsbnd.dcx"));
+		int partsArchive = 0;
+		string partsBasePath = FileLookup.Lookup("parts", out partsArchive);
+		Bnd file = UnitySingleton<Workspace>.Instance.RootArchives[partsArchive].GetFile<Bnd>(string.Concat(partsBasePath, partId, ".partsbnd.dcx"));
 		PartFiles partFile = new PartFiles();
 		partFile.Mesh = file.GetFile<Flver>(200);
 		partFile.Textures = file.GetFile<Tpf>(100);
@@ -650,11 +650,11 @@ public class DSFiles
 	/// </summary>
 	private void HydratePartExceptionTextures(PartFiles partFiles, string partId)
 	{
-		int num = 0;
-		string str = FileLookup.Lookup("parts", out num);
-		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[num].GetFile<Tpf>(string.Concat(str, "Common_Body.tpf")));
-		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[num].GetFile<Tpf>(string.Concat(str, "Common_Body_M.tpf")));
-		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[num].GetFile<Tpf>(string.Concat(str, "Common_Ghost.tpf")));
+		int partsArchive = 0;
+		string partsBasePath = FileLookup.Lookup("parts", out partsArchive);
+		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[partsArchive].GetFile<Tpf>(string.Concat(partsBasePath, "Common_Body.tpf")));
+		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[partsArchive].GetFile<Tpf>(string.Concat(partsBasePath, "Common_Body_M.tpf")));
+		partFiles.ExtTpfs.Add(UnitySingleton<Workspace>.Instance.RootArchives[partsArchive].GetFile<Tpf>(string.Concat(partsBasePath, "Common_Ghost.tpf")));
 		// For HD_A_9700, Tpf entry 8 of FaceGen.fgbnd goes straight into TextureCache, not into
 		// PartFiles. The lookup supplies only the archive index; the fixed path is used instead of
 		// the returned base path.
