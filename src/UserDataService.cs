@@ -980,11 +980,10 @@ internal class UserDataService : UnitySingleton<UserDataService> {
         UserPartPaths paths = new UserPartPaths();
 
         string partPath = Path.Combine(PartsPath, customName);
-        // Despite its name, this is the part's mesh folder.
-        string chrDirPath = Path.Combine(partPath, PartMeshDirName);
+        string partDirPath = Path.Combine(partPath, PartMeshDirName);
         string extDirPath = Path.Combine(partPath, PartExtraDirName);
 
-        string flverPath = Path.Combine(chrDirPath, customName + ".flver");
+        string flverPath = Path.Combine(partDirPath, customName + ".flver");
         if (!File.Exists(flverPath))
         {
             Debug.LogError("Unable to find flver");
@@ -994,7 +993,7 @@ internal class UserDataService : UnitySingleton<UserDataService> {
             paths.MeshPath = flverPath;
         }
 
-        string tpfPath = Path.Combine(chrDirPath, customName + ".tpf");
+        string tpfPath = Path.Combine(partDirPath, customName + ".tpf");
         bool tpfExists = File.Exists(tpfPath);
         if (!tpfExists)
         {
