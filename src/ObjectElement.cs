@@ -79,8 +79,8 @@ public class ObjectElement : ConcreteElement
 	/// </summary>
 	internal override void ExtractFiles (string customName)
 	{
-		string baseDir, flverDir;
-		UnitySingleton<UserDataService>.Instance.PrepareDirectoriesForUserObj (customName, out flverDir, out baseDir);
+		string extDir, flverDir;
+		UnitySingleton<UserDataService>.Instance.PrepareDirectoriesForUserObj (customName, out flverDir, out extDir);
 
 		var objectId = DynamicData.name;
 
@@ -149,7 +149,7 @@ public class ObjectElement : ConcreteElement
 		for (var i = 0; i < exceptions.Count; i++)
 		{
 			var texture = exceptions [i];
-			texture.ExtractToDir (baseDir);
+			texture.ExtractToDir (extDir);
 		}
 	}
 	
