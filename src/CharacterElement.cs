@@ -185,8 +185,8 @@ public class CharacterElement : ConcreteElement
         }
         if (!string.IsNullOrEmpty(bdtName))
         {
-            var bhdEntry = Workspace.Instance.RootArchives[path.RootArchive].GetEntry(bdtName);
-            var bdtBytes = bhdEntry.Serialize();
+            var bdtEntry = Workspace.Instance.RootArchives[path.RootArchive].GetEntry(bdtName);
+            var bdtBytes = bdtEntry.Serialize();
             // The copied data file is named after the new character name so it matches the renamed
             // header.
             using (var bdtStream = new FileStream(Path.Combine(outDir, chrName + ".chrtpfbdt"), FileMode.Create, FileAccess.Write))
