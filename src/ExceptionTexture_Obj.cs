@@ -20,10 +20,10 @@ public class ExceptionTexture_Obj : ExceptionTexture
 		var result = new List<ExceptionTextureEntry>();
 
 		int rootArchiveIndex;
-		string partsBase = FileLookup.Lookup("obj", out rootArchiveIndex);
+		string objBase = FileLookup.Lookup("obj", out rootArchiveIndex);
 		// The archive path is the lookup base for "obj" joined directly with the id, so the base
 		// must already end in a separator.
-		Bnd objBnd = UnitySingleton<Workspace>.Instance.RootArchives[rootArchiveIndex].GetFile<Bnd>(partsBase + _objId + ".objbnd");
+		Bnd objBnd = UnitySingleton<Workspace>.Instance.RootArchives[rootArchiveIndex].GetFile<Bnd>(objBase + _objId + ".objbnd");
 
 		Tpf texTpf = objBnd.GetFile<Tpf>(100);
 		IEnumerable<AliasInfo> aliases = GetTextureAliases();
@@ -41,8 +41,8 @@ public class ExceptionTexture_Obj : ExceptionTexture
 	internal override void ExtractToDir(string dir)
 	{
 		int rootArchiveIndex;
-		string partsBase = FileLookup.Lookup("obj", out rootArchiveIndex);
-		Bnd objBnd = UnitySingleton<Workspace>.Instance.RootArchives[rootArchiveIndex].GetFile<Bnd>(partsBase + _objId + ".objbnd");
+		string objBase = FileLookup.Lookup("obj", out rootArchiveIndex);
+		Bnd objBnd = UnitySingleton<Workspace>.Instance.RootArchives[rootArchiveIndex].GetFile<Bnd>(objBase + _objId + ".objbnd");
 
 		var texTpf = objBnd.GetFile<Tpf>(100);
 		// The output name comes from the object id rather than from the name inside the bundle.
