@@ -76,7 +76,7 @@ public class WeaponElement : ConcreteElement
     {
         UnitySingleton<UserDataService>.Instance.PrepareDirectoriesForUserPart(customName, out var commonDir, out var outDir);
 
-        var gameObject = (GameObject)DynamicData;
+        var gameObject = DynamicData;
         var partId = gameObject.name;
 
         var archiveType = FileLookup.Lookup("parts", out var archiveId);
@@ -118,7 +118,7 @@ public class WeaponElement : ConcreteElement
 
             if (entry.Id == 200)
             {
-                flver = (Flver) partsBnd.GetFile<Flver>(entry.Id);
+                flver = partsBnd.GetFile<Flver>(entry.Id);
             }
             var ext = Path.GetExtension(entryName).ToLower();
             // Texture packs are skipped here and written by ExtractTextures under the formatted
