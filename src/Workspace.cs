@@ -375,7 +375,7 @@ public class Workspace : UnitySingleton<Workspace>
             // y=0.
             fullFontSheet.SetPixels(col * singleCellImgWidth,
                                     singleCellImgHeight - row * singleCellImgHeight, // Flip textures
-                                    512, 512,
+                                    singleCellImgWidth, singleCellImgHeight,
                                     texs[i].GetPixels(0, 0, singleCellImgWidth, singleCellImgHeight));
         }
         // The sheet was created with mipmaps, so Apply(true) rebuilds them after the pixel copy.
