@@ -19,9 +19,8 @@ public class DSFiles
 			{
 				return DSFiles._instance;
 			}
-			DSFiles dSFile = new DSFiles();
-			DSFiles._instance = dSFile;
-			return dSFile;
+			DSFiles._instance = new DSFiles();
+			return DSFiles._instance;
 		}
 	}
 
