@@ -15,22 +15,22 @@ namespace DSMapLoader {
         private Dictionary<string, PartDisplayData> _nameLookup;
 
         internal PartNameLookup() {
-            int footlessDay;
+            int archiveIndex;
             // Every root looked up here must resolve to archives 0 to 3. A result of -1 would
             // throw when used as an index into RootArchives.
-            string actualPath = FileLookup.Lookup( FileLookup.CONST_paramdef, out footlessDay );
-            Bnd paramDef = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "paramdef.paramdefbnd.dcx" );
+            string actualPath = FileLookup.Lookup( FileLookup.CONST_paramdef, out archiveIndex );
+            Bnd paramDef = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "paramdef.paramdefbnd.dcx" );
 
-            actualPath = FileLookup.Lookup( FileLookup.CONST_param, out footlessDay );
-            Bnd paramBnd = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "GameParam/GameParam.parambnd.dcx" );
+            actualPath = FileLookup.Lookup( FileLookup.CONST_param, out archiveIndex );
+            Bnd paramBnd = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "GameParam/GameParam.parambnd.dcx" );
 
-            actualPath = FileLookup.Lookup( FileLookup.CONST_msg, out footlessDay );
-            Bnd msgBndEN = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "ENGLISH/item.msgbnd" );
+            actualPath = FileLookup.Lookup( FileLookup.CONST_msg, out archiveIndex );
+            Bnd msgBndEN = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "ENGLISH/item.msgbnd" );
             // The menu message archives give a second source for names that are missing from the
             // item texts.
-            Bnd msgMenuBndEN = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "ENGLISH/menu.msgbnd" );
-            Bnd msgBndJP = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "JAPANESE/item.msgbnd" );
-            Bnd msgMenuBndJP = UnitySingleton<Workspace>.Instance.RootArchives[footlessDay].GetFile<Bnd>( actualPath + "JAPANESE/menu.msgbnd" );
+            Bnd msgMenuBndEN = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "ENGLISH/menu.msgbnd" );
+            Bnd msgBndJP = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "JAPANESE/item.msgbnd" );
+            Bnd msgMenuBndJP = UnitySingleton<Workspace>.Instance.RootArchives[archiveIndex].GetFile<Bnd>( actualPath + "JAPANESE/menu.msgbnd" );
 
             _nameLookup = new Dictionary<string, PartDisplayData>();
 
@@ -87,9 +87,9 @@ namespace DSMapLoader {
                     _nameLookup.Add( paramParsedName, displayData );
             }
 
-            Paramdef EquipParamProtectorDefWeapon = paramDef.GetFile<Paramdef>( 12 );
+            Paramdef EquipParamWeaponDef = paramDef.GetFile<Paramdef>( 12 );
             Param EquipParamWeapon = paramBnd.GetFile<Param>( 0 );
-            EquipParamWeapon.ReadColumns(EquipParamProtectorDefWeapon);
+            EquipParamWeapon.ReadColumns(EquipParamWeaponDef);
             Fmg WeaponNameEN = msgBndEN.GetFile<Fmg>( 11 );
             Fmg WeaponNameMenuEN = msgMenuBndEN.GetFile<Fmg>( 115 );
             Fmg WeaponNameJP = msgBndJP.GetFile<Fmg>( 11 );
@@ -97,8 +97,8 @@ namespace DSMapLoader {
 
             for ( int i = 0; i < EquipParamWeapon.Rows.Length; i++ ) { // Parsing Weapons.
 
-                ParamRow EquipParamProtectorRow = EquipParamWeapon.Rows[i];
-                int weaponNameId = EquipParamProtectorRow.ID;
+                ParamRow EquipParamWeaponRow = EquipParamWeapon.Rows[i];
+                int weaponNameId = EquipParamWeaponRow.ID;
 
                 string EnglishName;
                 if (!WeaponNameEN.Strings.TryGetValue(weaponNameId, out EnglishName)) {
@@ -112,8 +112,8 @@ namespace DSMapLoader {
 
                 if (string.IsNullOrEmpty(EnglishName)) continue;
 
-                ushort equipModelId = EquipParamWeapon.GetU16( EquipParamProtectorRow, "equipModelId" );
-                ushort weaponIconId = EquipParamWeapon.GetU16( EquipParamProtectorRow, "iconId" );
+                ushort equipModelId = EquipParamWeapon.GetU16( EquipParamWeaponRow, "equipModelId" );
+                ushort weaponIconId = EquipParamWeapon.GetU16( EquipParamWeaponRow, "iconId" );
 
                 // Every weapon is filed as WP with gender A.
                 string paramParsedName = String.Format(PartFilenameFormat, "WP", "A", equipModelId);
