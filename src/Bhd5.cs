@@ -352,7 +352,7 @@ public class Bhd5
             bhd5Writer.Write(MainHeaderSize);
 
             // Write tables
-            var tableHeaderLength = buckets.Count * 8;
+            var tableHeaderLength = buckets.Count * TableSize;
             var runningEntryCount = 0;
             for (var index = 0; index < buckets.Count; index++)
             {
