@@ -17,10 +17,10 @@ public class Paramdef
     /// </summary>
     public static Paramdef FromStream(Stream stream, int size)
     {
-        Paramdef remdef = new Paramdef();
-        remdef.ReadStream(stream);
+        Paramdef paramdef = new Paramdef();
+        paramdef.ReadStream(stream);
 
-        return remdef;
+        return paramdef;
     }
 
     protected void ReadStream(Stream stream)
