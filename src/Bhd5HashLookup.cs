@@ -22,24 +22,24 @@ public class Bhd5HashLookup
 		TextAsset textAsset = (TextAsset)Resources.Load("data/bhd5data", typeof(TextAsset));
 		using (StringReader reader = new StringReader(textAsset.text))
 		{
-			string lines;
-			while ((lines = reader.ReadLine()) != null)
+			string line;
+			while ((line = reader.ReadLine()) != null)
 			{
-				string[] split = lines.Split(new char[] { ':' });
+				string[] split = line.Split(new char[] { ':' });
 				if (split.Length != 2)
 				{
-					Debug.LogWarning(string.Format("Malformed BHD5 lookup entry: {0}", lines));
+					Debug.LogWarning(string.Format("Malformed BHD5 lookup entry: {0}", line));
 				}
 				else
 				{
-					uint num;
-					if (!uint.TryParse(split[0], out num))
+					uint hash;
+					if (!uint.TryParse(split[0], out hash))
 					{
 						Debug.LogWarning(string.Format("Invalid hash in BHD5 lookup: {0}", split[0]));
 					}
 					else
 					{
-						Bhd5HashLookup.LookupTable.Add(num, split[1]);
+						Bhd5HashLookup.LookupTable.Add(hash, split[1]);
 					}
 				}
 			}
@@ -64,9 +64,9 @@ public class Bhd5HashLookup
 		int count = Bhd5HashLookup.LookupTable.Count;
 		Bhd5HashLookup.Bhd5HashToName[] bhd5HashToNameArray = new Bhd5HashLookup.Bhd5HashToName[count];
 		int num = 0;
-		foreach (KeyValuePair<uint, string> lookupTable in Bhd5HashLookup.LookupTable)
+		foreach (KeyValuePair<uint, string> entry in Bhd5HashLookup.LookupTable)
 		{
-			bhd5HashToNameArray[num] = new Bhd5HashLookup.Bhd5HashToName(lookupTable.Key, lookupTable.Value);
+			bhd5HashToNameArray[num] = new Bhd5HashLookup.Bhd5HashToName(entry.Key, entry.Value);
 			num++;
 		}
 		return bhd5HashToNameArray;
