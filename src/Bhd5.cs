@@ -65,9 +65,9 @@ public class Bhd5
 
     public Bhd5_FileStreamEntry GetEntry(string filename)
     {
-        Bhd5_FileStreamEntry je;
-        GetEntry(filename, out je);
-        return je;
+        Bhd5_FileStreamEntry entry;
+        GetEntry(filename, out entry);
+        return entry;
     }
 
     /// <summary>
