@@ -310,8 +310,7 @@ internal class Bhd_BytesEntry : Bhd_StreamEntry {
                     }
                 }
                 //Size values
-                var cmpCmp_Size = (msBytes.Position - dcaSizeLoc);
-                long comp_Size = cmpCmp_Size;
+                long comp_Size = (msBytes.Position - dcaSizeLoc);
                 msBytes.Position = compDataSize_Loc;
                 // Patched back big-endian into the slot that was set aside earlier.
                 var corrCompSize_Pad = new byte[] {
