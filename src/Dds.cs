@@ -330,7 +330,7 @@ public class Dds
                             throw new IOException("Invalid bit count for DDS File");
                         }
 
-                        int[] moves = new int[4] { 
+                        int[] masks = new int[4] { 
                             (int)rBitMask,
                             (int)gBitMask,
                             (int)bBitMask,
@@ -362,23 +362,23 @@ public class Dds
                                 {
                                     int i = (int)(y * imgWidth * bytesPerPixel + x * bytesPerPixel);
 
-                                    int xXX = 0;
+                                    int packed = 0;
                                     for (int j = 0; j < bytesPerPixel; j++)
                                     {
                                         // Byte j of the pixel is masked with the j-th channel mask
                                         // and shifted to bits 24 - 8j. Byte 0 becomes the first
                                         // Color32 component (r) and byte 3 the last (a).
-                                        xXX |= ((int)pixelData[i + j] & moves[j]) << (32 - (j + 1) * 8 & 0xff);
+                                        packed |= ((int)pixelData[i + j] & masks[j]) << (32 - (j + 1) * 8 & 0xff);
                                     }
 
-                                    byte a = (byte)((xXX >> 24 & 0xff));
-                                    byte b = (byte)((xXX >> 16 & 0xff));
-                                    byte c = (byte)((xXX >> 8 & 0xff));
-                                    byte d = (byte)((xXX >> 0 & 0xff));
+                                    byte r = (byte)((packed >> 24 & 0xff));
+                                    byte g = (byte)((packed >> 16 & 0xff));
+                                    byte b = (byte)((packed >> 8 & 0xff));
+                                    byte a = (byte)((packed >> 0 & 0xff));
 
                                     // Rows are flipped here as in the compressed paths, because
                                     // Texture2D rows start at the bottom.
-                                    l.Pixels[(imgHeight - 1 - y) * imgWidth + x] = new Color32(a, b, c, d);
+                                    l.Pixels[(imgHeight - 1 - y) * imgWidth + x] = new Color32(r, g, b, a);
                                 }
                             }
 
