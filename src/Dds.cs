@@ -2200,13 +2200,13 @@ public class Dds
 
                 }
 
-                byte[] w565_0 = BitConverter.GetBytes(dw);
+                byte[] indexBytes = BitConverter.GetBytes(dw);
 
                 // Only the low three bytes of dw hold indices. The first eight pixels go to
                 // dxt[2..4] and the next eight to dxt[5..7], least significant byte first.
-                dxt[2 + k * 3] = w565_0[0];
-                dxt[3 + k * 3] = w565_0[1];
-                dxt[4 + k * 3] = w565_0[2];
+                dxt[2 + k * 3] = indexBytes[0];
+                dxt[3 + k * 3] = indexBytes[1];
+                dxt[4 + k * 3] = indexBytes[2];
             }
 
             writer.Write(dxt);
