@@ -1395,12 +1395,8 @@ public class Dds
         HS.y = end.y;
         HS.z = end.z;
 
-        byte[] sw = Encode565DUDV(LS);
-        byte[] bw = Encode565DUDV(HS);
-
-
-        byte[] w565_0 = sw;
-        byte[] w565_1 = bw;
+        byte[] w565_0 = Encode565DUDV(LS);
+        byte[] w565_1 = Encode565DUDV(HS);
 
         // Lite extra ? borde kanske vara ovan
         if(w565_0 == w565_1)
@@ -1717,11 +1713,8 @@ public class Dds
 
 
 
-        byte[] sw = Encode565(pMin);
-        byte[] bw = Encode565(pMax);
-
-        byte[] w565_0 = sw;
-        byte[] w565_1 = bw;
+        byte[] w565_0 = Encode565(pMin);
+        byte[] w565_1 = Encode565(pMax);
 
         // Lite extra ? borde kanske vara ovan
         if (w565_0 == w565_1)
