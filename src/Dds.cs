@@ -1415,7 +1415,7 @@ public class Dds
         Decode565DUDV(ref LS, w565_0);
         Decode565DUDV(ref HS, w565_1);
 
-        bool flag = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
+        bool sameEndpoints = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
 
         // now dxt buffer must be filled and can not be zero as in the non-optimized version
         start.x = LS.x;
@@ -1469,7 +1469,7 @@ public class Dds
         advance.z = cont[1].z - cont[0].z;
 
         // set a distance if there is ... 3/
-        float fDistance = flag ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
+        float fDistance = sameEndpoints ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
 
         // set step for each pixel (which will then be 3, 6, 9, 12)
         advance.x *= fDistance;
@@ -1735,7 +1735,7 @@ public class Dds
 
         // When both endpoints encode the same, the step is set to 0 and every pixel gets code 0,
         // which avoids dividing by a zero length.
-        bool flag = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
+        bool sameEndpoints = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
 
         // now dxt buffer must be filled and can not be zero as in the non-optimized version
         start.x = pOut.x;
@@ -1789,7 +1789,7 @@ public class Dds
         advance.z = cont[1].z - cont[0].z;
         
         // set a distance if there is ... 3/
-        float fDistance = flag ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
+        float fDistance = sameEndpoints ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
 
         // set step for each pixel (which will then be 3, 6, 9, 12)
         advance.x *= fDistance;
