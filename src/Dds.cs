@@ -619,12 +619,12 @@ public class Dds
         byte alpha0 = reader.ReadByte();
         byte alpha1 = reader.ReadByte();
 
-        byte[] stuff = reader.ReadBytes(6);
+        byte[] alphaIndexBytes = reader.ReadBytes(6);
         // The 48 bits of 3-bit alpha indices are split into the low 16 bits (alphaMask2) and the
         // high 32 bits (alphaMask). Pixel p's index starts at bit 3 * p, so k only takes multiples
         // of 3 from 0 to 45.
-        int alphaMask = (stuff[2] | (stuff[3] << 8) | (stuff[4] << 16) | (stuff[5] << 24));
-        int alphaMask2 = (stuff[0] | (stuff[1] << 8));
+        int alphaMask = (alphaIndexBytes[2] | (alphaIndexBytes[3] << 8) | (alphaIndexBytes[4] << 16) | (alphaIndexBytes[5] << 24));
+        int alphaMask2 = (alphaIndexBytes[0] | (alphaIndexBytes[1] << 8));
 
         ushort colour0 = reader.ReadUInt16();
         ushort colour1 = reader.ReadUInt16();
