@@ -470,7 +470,7 @@ public class Dds
         {
             for (int i = 0; i < Math.Min(4, width); ++i)
             {
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 // Each pixel has a 2-bit colour code. Pixel (i, j) sits at bits 2 * (4j + i), so
                 // pixel 0 is in the lowest two bits.
                 uint index = (offsets >> (2 * (4 * j + i))) & 0x03;
@@ -562,7 +562,7 @@ public class Dds
         {
             for (int i = 0; i < Math.Min(4, width); ++i)
             {
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 // DXT3 stores 4 bits of alpha per pixel in the 64-bit word, with pixel (i, j) at
                 // bits 4 * (4j + i), scaled from 0..15 to 0..255.
                 byte alpha = (byte)(((alphas >> (4 * (4 * j + i))) & 0x0fL) * 17);
@@ -701,7 +701,7 @@ public class Dds
                 }
 
                 byte colorCodeIndex = (byte)((offsets >> (2 * (4 * j + i))) & 0x03);
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 switch (colorCodeIndex)
                 {
                     case 0:
@@ -739,7 +739,7 @@ public class Dds
             case PixelFormat._U_V:
                 return new Color32(g, (byte)(255 - g), g, r);
             default:
-                return new Color32((byte)0, (byte)0, (byte)0, (byte)0);
+                return new Color32(0, 0, 0, 0);
         }
     }
 
@@ -2017,7 +2017,7 @@ public class Dds
                                 // GetPixels needs the whole 4x4 region inside the texture, and the
                                 // texture must be readable. Other sizes throw, and the catch logs
                                 // the block position before rethrowing.
-                                Color[] pixels = texture.GetPixels((int)(x * 4), (int)(y * 4), 4, 4, (int)0);
+                                Color[] pixels = texture.GetPixels(x * 4, y * 4, 4, 4, 0);
 
                                 // Kärnan i programmet.
                                 CompressBlockDXT5(format, pixels, writer);
