@@ -70,7 +70,7 @@ public static class DevILDLL
 		// Pixels must all be copied before this releases the native buffer.
 		DeleteImageBuffer();
 
-		var tex = new Texture2D((int)retImage.Width, (int)retImage.Height, TextureFormat.ARGB32, true);
+		var tex = new Texture2D(retImage.Width, retImage.Height, TextureFormat.ARGB32, true);
 		tex.SetPixels32(colors);
 		tex.Apply();
 		return tex;
