@@ -117,7 +117,7 @@ public class Flver
         uint meshCount = reader.ReadUInt32();
         // The file stores the mesh count before the vertex info count, the order Serialize writes
         // them in.
-        uint vertexIndexCount = reader.ReadUInt32();
+        uint vertexInfoCount = reader.ReadUInt32();
 
         _bba = reader.ReadVector3();
         _bbb = reader.ReadVector3();
@@ -136,7 +136,7 @@ public class Flver
 
         Meshes = ArrayExtensions.GetFilledArray<Flver_Mesh>(meshCount);
         Facesets = ArrayExtensions.GetFilledArray<Flver_Faceset>(facesetCount);
-        VertexInfos = ArrayExtensions.GetFilledArray<Flver_VertexInfo>(vertexIndexCount);
+        VertexInfos = ArrayExtensions.GetFilledArray<Flver_VertexInfo>(vertexInfoCount);
         Materials = ArrayExtensions.GetFilledArray<Flver_Material>(materialCount);
         Bones = ArrayExtensions.GetFilledArray<Flver_Bone>(boneCount);
         VertexDescriptors = ArrayExtensions.GetFilledArray<Flver_VertexDescriptor>(vertexDescriptorCount);
@@ -211,10 +211,10 @@ public class Flver
         // VertexInfos
         //
 
-        for (int i = 0; i < vertexIndexCount; i++)
+        for (int i = 0; i < vertexInfoCount; i++)
         {
-            var vertIndex = VertexInfos[i];
-            vertIndex.Deserialize(reader, dataOffset);
+            var vertexInfo = VertexInfos[i];
+            vertexInfo.Deserialize(reader, dataOffset);
         }
 
         //
@@ -327,7 +327,7 @@ public class Flver
         // Vertex/Index buffer parsing
         //
 
-        long accountIndexLocation = reader.BaseStream.Position;
+        long savedPosition = reader.BaseStream.Position;
 
         for (var faceSetIndex = 0; faceSetIndex < Facesets.Length; faceSetIndex++)
         {
@@ -344,7 +344,7 @@ public class Flver
         }
 
         // Return the position to what it was so we don't keep the root point around anymore
-        reader.BaseStream.Position = accountIndexLocation;
+        reader.BaseStream.Position = savedPosition;
     }
 
 	internal void Serialize(string path)
