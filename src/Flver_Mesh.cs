@@ -197,8 +197,8 @@ public class Flver_Mesh
     // NOTE: Assuming vertexBytes.Length = vertCount * vertSize
     for (int i = 0; i < vertCount; i++)
     {
-      // Get the number of UVCoords
-      var uvCount = vd.GetUVDescriptorCount(flver);
+      // Get which UVCoord types are present
+      var uvTypes = vd.GetUVDescriptorTypes(flver);
 
       // Get the offsets for both UVCoord descriptors up front (will still be -1 if it doesn't use one)
       int uv1Offset = vd.GetUv1Offset(flver);
@@ -270,7 +270,7 @@ public class Flver_Mesh
           case 5:
             // Every UV stream in the layout reaches this case, so the same UV bytes may be written
             // once for each such stream.
-            switch (uvCount)
+            switch (uvTypes)
             {
               case Flver_VertexDescriptor.DescriptorType.Single:
                 writeOffset = (i * vertSize) + uv1Offset;
@@ -386,7 +386,7 @@ public class Flver_Mesh
     Flver_VertexDescriptor vd = flver.VertexDescriptors[vi.VertexDescriptorIndex];
     int vertCount = vi.VertexCount;
     int vertSize = vd.GetVertexSize(flver);
-    var uvCount = vd.GetUVDescriptorCount(flver);
+    var uvTypes = vd.GetUVDescriptorTypes(flver);
     int uv1Offset = vd.GetUv1Offset(flver);
     int uv2Offset = vd.GetUv2Offset(flver);
     int posOffset = vd.GetPositionOffset(flver);
@@ -404,8 +404,8 @@ public class Flver_Mesh
     VertexNormals = new Vector3[normalOffset < 0 ? 0 : vertCount];
     VertexTangents = new Vector4[tangentOffset < 0 || normalOffset < 0 ? 0 : vertCount];
     VertexColors = new Color32[colorOffset < 0 ? 0 : vertCount];
-    VertexUV1s = new Vector2[uvCount == Flver_VertexDescriptor.DescriptorType.None ? 0 : vertCount];
-    VertexUV2s = new Vector2[(uvCount & Flver_VertexDescriptor.DescriptorType.Double) == 0 ? 0 : vertCount];
+    VertexUV1s = new Vector2[uvTypes == Flver_VertexDescriptor.DescriptorType.None ? 0 : vertCount];
+    VertexUV2s = new Vector2[(uvTypes & Flver_VertexDescriptor.DescriptorType.Double) == 0 ? 0 : vertCount];
 
     for (int i = 0; i < vertCount; i++)
     {
@@ -455,7 +455,7 @@ public class Flver_Mesh
       {
         VertexColors[i] = new Color32(data[v + colorOffset], data[v + colorOffset + 1], data[v + colorOffset + 2], data[v + colorOffset + 3]);
       }
-      switch (uvCount)
+      switch (uvTypes)
       {
         case Flver_VertexDescriptor.DescriptorType.Single:
           VertexUV1s[i] = ReadUv(data, v + uv1Offset);

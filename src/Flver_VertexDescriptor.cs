@@ -71,9 +71,9 @@ public class Flver_VertexDescriptor
   }
 
   /// <summary>
-  /// Despite the name this gives flags showing which UV data types are present, not a count.
+  /// Gives flags showing which UV data types are present.
   /// </summary>
-  internal DescriptorType GetUVDescriptorCount(Flver flver)
+  internal DescriptorType GetUVDescriptorTypes(Flver flver)
   {
     uint first = FirstStreamDescriptorIndex;
     uint last = (FirstStreamDescriptorIndex + StreamDescriptorCount);
