@@ -46,50 +46,42 @@ public class Flver_Material
 	// Get texture names from the matching material parameters
 	public string GetDiffuse1TexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Diffuse1);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Diffuse1);
     }
 
     public string GetDiffuse2TexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Diffuse2);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Diffuse2);
     }
 
     public string GetDiffuseDetailTexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_DetailDiffuse);
-        return raw;
+        return GetTextureFilename(flver, ParamName_DetailDiffuse);
     }
 
     public string GetBumpmap1TexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Bump1);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Bump1);
     }
 
     public string GetBumpmap2TexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Bump2);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Bump2);
     }
 
     public string GetBumpmapDetailTexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_DetailBump);
-        return raw;
+        return GetTextureFilename(flver, ParamName_DetailBump);
     }
 
     public string GetSpecularTexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Specular);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Specular);
     }
 
     public string GetLightmapTexName(Flver flver)
     {
-        string raw = GetTextureFilename(flver, ParamName_Lightmap);
-        return raw;
+        return GetTextureFilename(flver, ParamName_Lightmap);
     }
 
 	// This is used to set texnames directly on matparams
