@@ -330,7 +330,7 @@ public class Dds
                             throw new IOException("Invalid bit count for DDS File");
                         }
 
-                        int[] moves = new int[4] { 
+                        int[] masks = new int[4] { 
                             (int)rBitMask,
                             (int)gBitMask,
                             (int)bBitMask,
@@ -362,23 +362,23 @@ public class Dds
                                 {
                                     int i = (int)(y * imgWidth * bytesPerPixel + x * bytesPerPixel);
 
-                                    int xXX = 0;
+                                    int packed = 0;
                                     for (int j = 0; j < bytesPerPixel; j++)
                                     {
                                         // Byte j of the pixel is masked with the j-th channel mask
                                         // and shifted to bits 24 - 8j. Byte 0 becomes the first
                                         // Color32 component (r) and byte 3 the last (a).
-                                        xXX |= ((int)pixelData[i + j] & moves[j]) << (32 - (j + 1) * 8 & 0xff);
+                                        packed |= ((int)pixelData[i + j] & masks[j]) << (32 - (j + 1) * 8 & 0xff);
                                     }
 
-                                    byte a = (byte)((xXX >> 24 & 0xff));
-                                    byte b = (byte)((xXX >> 16 & 0xff));
-                                    byte c = (byte)((xXX >> 8 & 0xff));
-                                    byte d = (byte)((xXX >> 0 & 0xff));
+                                    byte r = (byte)((packed >> 24 & 0xff));
+                                    byte g = (byte)((packed >> 16 & 0xff));
+                                    byte b = (byte)((packed >> 8 & 0xff));
+                                    byte a = (byte)((packed >> 0 & 0xff));
 
                                     // Rows are flipped here as in the compressed paths, because
                                     // Texture2D rows start at the bottom.
-                                    l.Pixels[(imgHeight - 1 - y) * imgWidth + x] = new Color32(a, b, c, d);
+                                    l.Pixels[(imgHeight - 1 - y) * imgWidth + x] = new Color32(r, g, b, a);
                                 }
                             }
 
@@ -470,7 +470,7 @@ public class Dds
         {
             for (int i = 0; i < Math.Min(4, width); ++i)
             {
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 // Each pixel has a 2-bit colour code. Pixel (i, j) sits at bits 2 * (4j + i), so
                 // pixel 0 is in the lowest two bits.
                 uint index = (offsets >> (2 * (4 * j + i))) & 0x03;
@@ -562,7 +562,7 @@ public class Dds
         {
             for (int i = 0; i < Math.Min(4, width); ++i)
             {
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 // DXT3 stores 4 bits of alpha per pixel in the 64-bit word, with pixel (i, j) at
                 // bits 4 * (4j + i), scaled from 0..15 to 0..255.
                 byte alpha = (byte)(((alphas >> (4 * (4 * j + i))) & 0x0fL) * 17);
@@ -619,12 +619,12 @@ public class Dds
         byte alpha0 = reader.ReadByte();
         byte alpha1 = reader.ReadByte();
 
-        byte[] stuff = reader.ReadBytes(6);
+        byte[] alphaIndexBytes = reader.ReadBytes(6);
         // The 48 bits of 3-bit alpha indices are split into the low 16 bits (alphaMask2) and the
         // high 32 bits (alphaMask). Pixel p's index starts at bit 3 * p, so k only takes multiples
         // of 3 from 0 to 45.
-        int alphaMask = (stuff[2] | (stuff[3] << 8) | (stuff[4] << 16) | (stuff[5] << 24));
-        int alphaMask2 = (stuff[0] | (stuff[1] << 8));
+        int alphaMask = (alphaIndexBytes[2] | (alphaIndexBytes[3] << 8) | (alphaIndexBytes[4] << 16) | (alphaIndexBytes[5] << 24));
+        int alphaMask2 = (alphaIndexBytes[0] | (alphaIndexBytes[1] << 8));
 
         ushort colour0 = reader.ReadUInt16();
         ushort colour1 = reader.ReadUInt16();
@@ -701,7 +701,7 @@ public class Dds
                 }
 
                 byte colorCodeIndex = (byte)((offsets >> (2 * (4 * j + i))) & 0x03);
-                Color32 final = (Color32)Color.clear;
+                Color32 final = Color.clear;
                 switch (colorCodeIndex)
                 {
                     case 0:
@@ -739,7 +739,7 @@ public class Dds
             case PixelFormat._U_V:
                 return new Color32(g, (byte)(255 - g), g, r);
             default:
-                return new Color32((byte)0, (byte)0, (byte)0, (byte)0);
+                return new Color32(0, 0, 0, 0);
         }
     }
 
@@ -1395,12 +1395,8 @@ public class Dds
         HS.y = end.y;
         HS.z = end.z;
 
-        byte[] sw = Encode565DUDV(LS);
-        byte[] bw = Encode565DUDV(HS);
-
-
-        byte[] w565_0 = sw;
-        byte[] w565_1 = bw;
+        byte[] w565_0 = Encode565DUDV(LS);
+        byte[] w565_1 = Encode565DUDV(HS);
 
         // Lite extra ? borde kanske vara ovan
         if(w565_0 == w565_1)
@@ -1419,7 +1415,7 @@ public class Dds
         Decode565DUDV(ref LS, w565_0);
         Decode565DUDV(ref HS, w565_1);
 
-        bool flag = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
+        bool sameEndpoints = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
 
         // now dxt buffer must be filled and can not be zero as in the non-optimized version
         start.x = LS.x;
@@ -1473,7 +1469,7 @@ public class Dds
         advance.z = cont[1].z - cont[0].z;
 
         // set a distance if there is ... 3/
-        float fDistance = flag ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
+        float fDistance = sameEndpoints ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
 
         // set step for each pixel (which will then be 3, 6, 9, 12)
         advance.x *= fDistance;
@@ -1717,11 +1713,8 @@ public class Dds
 
 
 
-        byte[] sw = Encode565(pMin);
-        byte[] bw = Encode565(pMax);
-
-        byte[] w565_0 = sw;
-        byte[] w565_1 = bw;
+        byte[] w565_0 = Encode565(pMin);
+        byte[] w565_1 = Encode565(pMax);
 
         // Lite extra ? borde kanske vara ovan
         if (w565_0 == w565_1)
@@ -1742,7 +1735,7 @@ public class Dds
 
         // When both endpoints encode the same, the step is set to 0 and every pixel gets code 0,
         // which avoids dividing by a zero length.
-        bool flag = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
+        bool sameEndpoints = w565_0[0] == w565_1[0] && w565_0[1] == w565_1[1];
 
         // now dxt buffer must be filled and can not be zero as in the non-optimized version
         start.x = pOut.x;
@@ -1796,7 +1789,7 @@ public class Dds
         advance.z = cont[1].z - cont[0].z;
         
         // set a distance if there is ... 3/
-        float fDistance = flag ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
+        float fDistance = sameEndpoints ? 0 : 3f / (advance.x * advance.x + advance.y * advance.y + advance.z * advance.z);
 
         // set step for each pixel (which will then be 3, 6, 9, 12)
         advance.x *= fDistance;
@@ -2024,7 +2017,7 @@ public class Dds
                                 // GetPixels needs the whole 4x4 region inside the texture, and the
                                 // texture must be readable. Other sizes throw, and the catch logs
                                 // the block position before rethrowing.
-                                Color[] pixels = texture.GetPixels((int)(x * 4), (int)(y * 4), 4, 4, (int)0);
+                                Color[] pixels = texture.GetPixels(x * 4, y * 4, 4, 4, 0);
 
                                 // Kärnan i programmet.
                                 CompressBlockDXT5(format, pixels, writer);
@@ -2200,13 +2193,13 @@ public class Dds
 
                 }
 
-                byte[] w565_0 = BitConverter.GetBytes(dw);
+                byte[] indexBytes = BitConverter.GetBytes(dw);
 
                 // Only the low three bytes of dw hold indices. The first eight pixels go to
                 // dxt[2..4] and the next eight to dxt[5..7], least significant byte first.
-                dxt[2 + k * 3] = w565_0[0];
-                dxt[3 + k * 3] = w565_0[1];
-                dxt[4 + k * 3] = w565_0[2];
+                dxt[2 + k * 3] = indexBytes[0];
+                dxt[3 + k * 3] = indexBytes[1];
+                dxt[4 + k * 3] = indexBytes[2];
             }
 
             writer.Write(dxt);
